@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using Peldenor.Cake.Desktop.ViewModels;
+
+namespace Peldenor.Cake.Desktop.Views
+{
+    /// <summary>
+    /// Interaction logic for UsbInlineSensorConfigurationView.xaml
+    /// </summary>
+    public partial class UsbInlineSensorConfigurationView : UserControl
+    {
+        /// <summary>
+        /// Everything else for this view is declared in XAML.
+        /// </summary>
+        public UsbInlineSensorConfigurationView()
+        {
+            InitializeComponent();
+        }
+    }
+}
