@@ -523,7 +523,7 @@ namespace Peldenor.IO.D2xx
 
 		public int GetRxByteCount()
 		{
-			ushort rxQueueCount;
+			uint rxQueueCount;
 			// Returns the number of bytes waiting in the driver's receive queue.
 			FTStatus status = NativeMethods.FT_GetQueueStatusEx(ftdiHandle, out rxQueueCount);
 			if (status != FTStatus.Ok)
@@ -531,7 +531,7 @@ namespace Peldenor.IO.D2xx
 				throw UnexpectedStatusException(status);
 			}
 
-			return rxQueueCount;
+			return (int)rxQueueCount;
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
