@@ -235,7 +235,8 @@ namespace Peldenor.IO.D2xx
         /// </exception>
         public StopBits StopBits
         {
-            get { return (StopBits)ftdiStopBits; }
+            // FTStopBits numbers differ from StopBits (OneBit is 0, which is StopBits.None), so map back.
+            get { return ftdiStopBits == FTStopBits.TwoBits ? StopBits.Two : StopBits.One; }
             set
             {
                 // Only One and Two are mapped; None and OnePointFive throw here.
@@ -891,9 +892,10 @@ namespace Peldenor.IO.D2xx
         {
             if (!IsOpen) { throw ConnectionMustBeOpenException(); }
             ftdiStream.CyclePort();
-            // The handle is closed after cycling because the device re-enumerates and the old
-            // handle no longer refers to it.
-            Close();
+            // The stream is closed after cycling because the device re-enumerates and the old
+            // handle no longer refers to it; the cycle already disposed the handle, so IsOpen is
+            // false and the stream is closed directly rather than through Close().
+            ftdiStream.Close();
 
             if (reconnect)
             {
@@ -1181,10 +1183,9 @@ namespace Peldenor.IO.D2xx
                             }
                         }
 
-                        // A negative ReadTimeout (the default -1) makes this true after the first
-                        // unmatched character, so a line must already be waiting or arrive at
-                        // once.
-                        if ((DateTime.Now - start2).TotalMilliseconds > stream.ReadTimeout)
+                        // An infinite ReadTimeout (the default -1) never times out here; each
+                        // Read then waits for the driver.
+                        if (stream.ReadTimeout != Timeout.Infinite && (DateTime.Now - start2).TotalMilliseconds > stream.ReadTimeout)
                         {
                             throw new TimeoutException("Timeout reading to end of line character(s).");
                         }

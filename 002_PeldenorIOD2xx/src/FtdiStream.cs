@@ -485,8 +485,8 @@ namespace Peldenor.IO.D2xx
 			NativeMethods.FT_GetLibraryVersion(out version);
 
 			FTStatus status;
-			// On older libraries the older program call runs first, then execution still goes on
-			// to FT_EEPROM_Program below, so both calls are made.
+			// On older libraries the older program call is the only one made, because they lack
+			// FT_EEPROM_Program.
 			if (version < 0x30000)
 			{
 				// FT_EE_Program is not available for X Series FTDI device types
@@ -502,6 +502,7 @@ namespace Peldenor.IO.D2xx
 				{
 					throw new FtdiException(status);
 				}
+				return;
 			}
 
 			NativeMethods.FtdiEeprom232R eeprom232R = eeprom.Eeprom;
