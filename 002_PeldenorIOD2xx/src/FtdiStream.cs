@@ -485,8 +485,8 @@ namespace Peldenor.IO.D2xx
 			NativeMethods.FT_GetLibraryVersion(out version);
 
 			FTStatus status;
-			// On older libraries the older program call runs first, then execution still goes on
-			// to FT_EEPROM_Program below, so both calls are made.
+			// On older libraries the older program call is the only one made, because they lack
+			// FT_EEPROM_Program.
 			if (version < 0x30000)
 			{
 				// FT_EE_Program is not available for X Series FTDI device types
@@ -502,6 +502,7 @@ namespace Peldenor.IO.D2xx
 				{
 					throw new FtdiException(status);
 				}
+				return;
 			}
 
 			NativeMethods.FtdiEeprom232R eeprom232R = eeprom.Eeprom;
@@ -523,7 +524,7 @@ namespace Peldenor.IO.D2xx
 
 		public int GetRxByteCount()
 		{
-			ushort rxQueueCount;
+			uint rxQueueCount;
 			// Returns the number of bytes waiting in the driver's receive queue.
 			FTStatus status = NativeMethods.FT_GetQueueStatusEx(ftdiHandle, out rxQueueCount);
 			if (status != FTStatus.Ok)
@@ -531,7 +532,7 @@ namespace Peldenor.IO.D2xx
 				throw UnexpectedStatusException(status);
 			}
 
-			return rxQueueCount;
+			return (int)rxQueueCount;
 		}
 
 		public override int Read(byte[] buffer, int offset, int count)
