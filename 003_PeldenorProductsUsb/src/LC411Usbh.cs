@@ -152,10 +152,10 @@ namespace Peldenor.Products.Usb
                 units = rangeParts[3].Trim();
 
             serialNumber = ReadSerialNumber();
-            // The boxcar filter and sample rate are not read here. Their properties return the
-            // defaults until they are written.
             iirFilter = ReadIirFilter();
             movingAverageFilter = ReadMovingAverageFilter();
+            boxcarFilter = ReadBoxcarFilter();
+            sampleRate = ReadSampleRate();
         }
 
         protected virtual void OnReadingsReceived(ReadingsReceivedEventArgs args)

@@ -326,6 +326,9 @@ namespace Peldenor.Products.Usb
       // Query current moving average filter value.
       this.movingAverageFilter = this.ReadMovingAverageFilter();
 
+      // Query current boxcar filter value and sample rate.
+      this.boxcarFilter = this.ReadBoxcarFilter();
+      this.sampleRate = this.ReadSampleRate();
     }
 
     /// <summary>

@@ -184,8 +184,8 @@ namespace Peldenor.Products.Usb
 
           NativeMethods.FT_OpenEx(node.locId, NativeMethods.FtdiOpenExFlags.FT_OPEN_BY_LOCATION, out device);
 
-          // The FTDI handle is released once the caller asks for the next element. The returned
-          // instance reaches the device only through its COM port.
+          // The FTDI handle is released before the instance is returned: the instance reaches the
+          // device only through its COM port, which stays busy while the handle is open.
           using (device)
           {
             uint portNumber;
@@ -200,6 +200,7 @@ namespace Peldenor.Products.Usb
             // The port is named from the number FTDI reports. For example, 7 gives "COM7".
             instance.port.PortName = string.Format("COM{0}", portNumber);
 
+            device.Dispose();
             yield return instance;
           }
         }

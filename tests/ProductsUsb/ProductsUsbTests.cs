@@ -1,20 +1,192 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
+using Peldenor.IO.D2xx;
 using Peldenor.Products.Usb;
 using Xunit;
 
 namespace Peldenor.Tests.ProductsUsb
 {
-    // Devices: tests/devices.txt, served by the ftd2xx stand-in (stubs/with-devices).
+    // 003's jobs through the ftd2xx stand-in: the devices are in tests/devices.txt.
     public class ProductsUsbTests
     {
-        [Fact]
-        public void RHUsb_DetectOpenRead()
+        private static IEnumerable<UsbDriverBase> Detect(Type product)
         {
-            using (var rh = RHUsb.DetectDevices().First())
+            return (IEnumerable<UsbDriverBase>)product.GetMethod("DetectDevices").Invoke(null, null);
+        }
+
+        private static T Open<T>(IEnumerable<T> found) where T : UsbDriverBase
+        {
+            T device = found.First();
+            device.Initialize();
+            return device;
+        }
+
+        [Theory]
+        [InlineData(typeof(IRUsb), "IR-USB 1.10", "ReadTemperatureCelsius", 25.5)]
+        [InlineData(typeof(RHUsb), "RH-USB 2.20", "ReadRelativeHumidity", 45.2)]
+        [InlineData(typeof(TJUsb), "TJ-USB 3.01", "ReadTemperatureFahrenheit", 214.25)]
+        [InlineData(typeof(UtcUsb), "UTC-USB 1.40", "ReadAmbientTemperatureFahrenheit", 70.2)]
+        [InlineData(typeof(PX409Usb), "PX409-USB 2.03", "ReadPressure", 14.696)]
+        [InlineData(typeof(PX409Usbh), "PX409-USBH 3.10", "ReadPressure", 250.5)]
+        [InlineData(typeof(LC411Usbh), "LC411-USBH 1.07", "ReadLoad", 12.75)]
+        public void DetectOpenAndRead(Type product, string firmware, string read, double expected)
+        {
+            using (UsbDriverBase device = Detect(product).First())
             {
-                rh.Initialize();
-                Assert.Equal("RH-USB", rh.FirmwareName);
-                Assert.Equal(45.2, rh.ReadRelativeHumidity());
+                device.Initialize();
+                dynamic d = device;
+
+                Assert.Equal(firmware, d.FirmwareName + " " + d.FirmwareVersion);
+                Assert.Equal(expected, (double)product.GetMethod(read).Invoke(device, null));
+            }
+        }
+
+        [Fact]
+        public void InitializeReadsEnqDetails()
+        {
+            using (var tj = Open(TJUsb.DetectDevices()))
+            using (var px = Open(PX409Usb.DetectDevices()))
+            using (var lc = Open(LC411Usbh.DetectDevices()))
+            {
+                Assert.Equal("TJ123456", tj.SerialNumber);
+                Assert.Equal("psi", px.Units);
+                Assert.Equal("0 to 100 psi", px.Range);
+                Assert.Equal("LC-778899", lc.SerialNumber);
+                Assert.Equal("lbs", lc.Units);
+            }
+        }
+
+        [Fact]
+        public void SettingsWrittenAreReadBack()
+        {
+            using (var ir = Open(IRUsb.DetectDevices()))
+            using (var utc = Open(UtcUsb.DetectDevices()))
+            using (var px = Open(PX409Usbh.DetectDevices()))
+            {
+                Assert.Equal(0.95, ir.Emissivity);
+                Assert.Equal(UtcUsb.ThermocoupleType.K, utc.TCType);
+
+                ir.Emissivity = 0.904;
+                ir.IirFilter = 7;
+                utc.TCType = UtcUsb.ThermocoupleType.J;
+                utc.MovingAverageFilter = 12;
+                px.SampleRate = PX409Usbh.Rate.Sps80;
+                px.BoxcarFilter = 20;
+
+                Assert.Equal(0.9, ir.Emissivity);
+                Assert.Equal(PX409Usbh.Rate.Sps80, px.SampleRate);
+                Assert.Equal(1500, px.Port.ReadTimeout);
+            }
+
+            using (var ir = Open(IRUsb.DetectDevices()))
+            using (var utc = Open(UtcUsb.DetectDevices()))
+            using (var px = Open(PX409Usbh.DetectDevices()))
+            {
+                Assert.Equal(0.9, ir.Emissivity);
+                Assert.Equal(7, ir.IirFilter);
+                Assert.Equal(UtcUsb.ThermocoupleType.J, utc.TCType);
+                Assert.Equal(12, utc.MovingAverageFilter);
+                Assert.Equal(PX409Usbh.Rate.Sps80, px.SampleRate);
+                Assert.Equal(20, px.BoxcarFilter);
+
+                // Back to the device file's values for the other tests.
+                ir.Emissivity = 0.95;
+                ir.IirFilter = 2;
+                utc.TCType = UtcUsb.ThermocoupleType.K;
+                utc.MovingAverageFilter = 5;
+                px.SampleRate = PX409Usbh.Rate.Sps160;
+                px.BoxcarFilter = 8;
+            }
+        }
+
+        // The streams: PX409-USBH sends 00 00 AA 42 (85.0f) with its AA escaped, LC411-USBH 12.5f.
+        [Theory]
+        [InlineData(typeof(PX409Usbh), "ReadPressure", 85.0, 250.5)]
+        [InlineData(typeof(LC411Usbh), "ReadLoad", 12.5, 12.75)]
+        public void StreamingRaisesReadingsReceived(Type product, string read, double streamed, double polled)
+        {
+            using (UsbDriverBase device = Detect(product).First())
+            {
+                device.Initialize();
+                dynamic d = device;
+                var readings = new BlockingCollection<double>();
+                d.ReadingsReceived += new EventHandler<ReadingsReceivedEventArgs>((s, e) =>
+                {
+                    foreach (double reading in e.Readings)
+                    {
+                        readings.Add(reading);
+                    }
+                });
+
+                d.StartStreaming();
+                Assert.True(readings.TryTake(out double first, 3000));
+                Assert.True(readings.TryTake(out double second, 3000));
+                Assert.True(d.IsStreaming);
+                var busy = Assert.Throws<System.Reflection.TargetInvocationException>(() => product.GetMethod(read).Invoke(device, null));
+                Assert.IsType<InvalidOperationException>(busy.InnerException);
+                d.StopStreaming();
+
+                Assert.False(d.IsStreaming);
+                Assert.Equal(streamed, first);
+                Assert.Equal(streamed, second);
+                Assert.Equal(polled, (double)product.GetMethod(read).Invoke(device, null));
+            }
+        }
+
+        [Fact]
+        public void OnlyFreeDevicesWithTheClassDescriptionAreDetected()
+        {
+            Assert.Equal(new[] { "PX000001" }, PX409Usb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray());
+
+            using (var held = new FtdiDevice { DeviceInfo = FtdiDevice.GetListOfDevices().Single(d => d.SerialNumber == "RH000001") })
+            {
+                held.Open();
+                Assert.Equal(new[] { "RH000002" }, RHUsb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ReplyThatDoesNotParseThrowsFormatException()
+        {
+            Assert.Throws<InvalidOperationException>(() => new RHUsb().ReadRelativeHumidity());
+
+            using (var rh = Open(RHUsb.DetectDevices().Where(d => d.UsbSerialNumber == "RH000002")))
+            {
+                Assert.Throws<FormatException>(() => rh.ReadRelativeHumidity());
+                Assert.Equal(23.1, rh.ReadTemperatureCelsius());
+            }
+        }
+
+        // UsbDriverBase.DetectDevices kept the D2XX handle open while the caller initialized the
+        // device through its COM port, which the driver keeps busy meanwhile.
+        [Fact]
+        public void DeviceCanBeInitializedWhileDetectionGoesOn()
+        {
+            foreach (var tj in TJUsb.DetectDevices())
+            {
+                using (tj)
+                {
+                    tj.Initialize();
+                    Assert.Equal("TJ-USB", tj.FirmwareName);
+                }
+            }
+        }
+
+        // Initialize read neither the boxcar filter nor the sample rate, so both gave defaults.
+        [Theory]
+        [InlineData(typeof(PX409Usbh), 8, 5)]
+        [InlineData(typeof(LC411Usbh), 4, 6)]
+        public void InitializeReadsBoxcarFilterAndSampleRate(Type product, int boxcar, int rate)
+        {
+            using (UsbDriverBase device = Detect(product).First())
+            {
+                device.Initialize();
+                dynamic d = device;
+
+                Assert.Equal(boxcar, (int)d.BoxcarFilter);
+                Assert.Equal(rate, (int)d.SampleRate);
             }
         }
     }
