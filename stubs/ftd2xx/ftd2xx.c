@@ -20,6 +20,7 @@
  *                                 next command
  *   RATE * -> Calibrating...\r\n  set prefix: sent before the set answer of "RATE <value>"
  *   IFILTER = 4                   a remembered setting with its starting value
+ *   -> >                          a rule with no command answers an empty (or blank) command
  *
  * Replies and packets take C escapes (\r \n \t \0 \\ \xHH); surrounding spaces are trimmed, so a
  * leading or trailing space is written \x20. Every line after "device" belongs to that device.
