@@ -88,7 +88,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                                         out SafeFtdiHandle _);
 
                 // Exclude if the device is already open
-                if (status != FTStatus.Ok || (flags & NativeMethods.DeviceInfoFlags.Open) > 0)
+                if (status != FTStatus.Ok || (flags & NativeMethods.DeviceInfoFlags.FT_FLAGS_OPENED) > 0)
                 {
                     continue;
                 }

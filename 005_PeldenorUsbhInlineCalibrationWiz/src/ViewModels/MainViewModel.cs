@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight;
-using Peldenor.UsbhInlineCalibrationWizard.Models;
 using Peldenor.UsbhInlineCalibrationWizard.Services;
 using Peldenor.UsbhInlineCalibrationWizard.Views;
 using System;

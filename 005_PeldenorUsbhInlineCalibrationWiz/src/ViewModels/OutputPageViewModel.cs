@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using GalaSoft.MvvmLight.Command;
-using Peldenor.UsbhInlineCalibrationWizard.Model;
 using System.Windows;
 using System.Windows.Controls;
 using Peldenor.UsbhInlineCalibrationWizard.Resources;

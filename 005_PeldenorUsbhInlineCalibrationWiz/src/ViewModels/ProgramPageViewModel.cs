@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
-using Peldenor.UsbhInlineCalibrationWizard.Model;
 using Peldenor.UsbhInlineCalibrationWizard.Resources;
 using Peldenor.UsbhInlineCalibrationWizard.Services;
 using System.Windows.Input;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
 using GalaSoft.MvvmLight.Command;
-using Peldenor.UsbhInlineCalibrationWizard.Model;
 using Peldenor.UsbhInlineCalibrationWizard.Resources;
 using Peldenor.UsbhInlineCalibrationWizard.Services;
 
