@@ -78,16 +78,17 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                     var uom = SensorConfiguration == null ? null : SensorConfiguration.UserSensorScaleUnitOfMeasure;
                     if (!string.IsNullOrWhiteSpace(uom))
                     {
-                        // Matching is by prefix, so a stored "psi G" resolves to "psi". The first
-                        // match in list order wins, so a shorter name listed earlier could shadow
-                        // a longer one.
-                        var index = availableUnitsOfMeasure.FindIndex(u => uom.StartsWith(u.DisplayName, StringComparison.InvariantCultureIgnoreCase));
+                        // The unit is the part before the space, so a stored "psi G" resolves to
+                        // "psi" and "N-m" stays "N-m"; "mb" is how mbar is stored.
+                        var parts = uom.Split(' ');
+                        var unit = parts[0].Equals("mb", StringComparison.InvariantCultureIgnoreCase) ? "mbar" : parts[0];
+                        var index = availableUnitsOfMeasure.FindIndex(u => !u.IsHeader && unit.Equals(u.DisplayName, StringComparison.InvariantCultureIgnoreCase));
                         if (index >= 0)
                         {
                             SelectedUnitOfMeasure = availableUnitsOfMeasure[index].DisplayName;
-                            // Only the last character is taken as the reference, which relies on
-                            // pressure strings ending with the one-letter key.
-                            SelectedPressureReference = IsPressureUnit ? uom.Substring(uom.Length-1) : string.Empty;
+                            // The reference is the letter after the space; a gauge in-H2O is
+                            // stored with none.
+                            SelectedPressureReference = IsPressureUnit ? (parts.Length > 1 ? parts[1] : "G") : string.Empty;
                         }
                     }
 
@@ -158,9 +159,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
             {
                 if (!string.IsNullOrWhiteSpace(SelectedPressureReference))
                 {
-                    // This branch matches only a lowercase "g", while the reference keys are
-                    // uppercase, so the usual path for "in-H2O G" is the general case below.
-                    if (SelectedUnitOfMeasure == "in-H2O" && SelectedPressureReference == "g")
+                    // A gauge in-H2O is stored as "in-H2O" alone; the sensor has no "in-H2O G".
+                    if (SelectedUnitOfMeasure == "in-H2O" && SelectedPressureReference == "G")
                     {
                         SensorConfiguration.UserSensorScaleUnitOfMeasure = SelectedUnitOfMeasure;
                     }
