@@ -152,10 +152,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 config.UserSensorHighOutputCounts = ReadUserSensorFullOutputCounts(serial);
                 config.UserSensorLowOutputScaleValue = ReadUserSensorZeroOutputScaleValue(serial);
                 config.UserSensorHighOutputScaleValue = ReadUserSensorFullOutputScaleValue(serial);
-                // The overload alarm is read only when the firmware version string sorts after
-                // "1.1.14.1010". This is an ordinal string comparison, not a numeric version
-                // comparison.
-                if (config.FirmwareDescription.Version.CompareTo("1.1.14.1010") > 0)
+                // The overload alarm is read only when the firmware version is newer than
+                // 1.1.14.1010, compared as a version number.
+                if (new Version(config.FirmwareDescription.Version).CompareTo(new Version("1.1.14.1010")) > 0)
                 {
                     config.SensorOverloadAlarmValue = ReadSensorAlarmValue(serial);
                 }
@@ -253,7 +252,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                     WriteUserSensorFullOutputCounts(serial, config.Ufsraw);
                     WriteUserSensorZeroOutputScaleValue(serial, config.UserSensorLowOutputScaleValue);
                     WriteUserSensorFullOutputScaleValue(serial, config.UserSensorHighOutputScaleValue);
-                    if (config.FirmwareDescription.Version.CompareTo("1.1.14.1010") > 0)
+                    if (new Version(config.FirmwareDescription.Version).CompareTo(new Version("1.1.14.1010")) > 0)
                     {
                         // The value the sensor echoes back replaces SensorOverloadAlarmValue, so
                         // the logged configuration reflects what the sensor accepted.
@@ -292,7 +291,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 w.WriteLine("    {0}:{1}", "UFSRAW      ", config.Ufsraw);
                 w.WriteLine("    {0}:{1}", "UZCAL       ", config.UserSensorLowOutputScaleValue);
                 w.WriteLine("    {0}:{1}", "UFSCAL      ", config.UserSensorHighOutputScaleValue);
-                w.WriteLine("    {0}:{1}", "OVRALRM     ", config.SaturationAlarmValue);
+                w.WriteLine("    {0}:{1}", "OVRALRM     ", config.SensorOverloadAlarmValue);
                 w.WriteLine();
             }
         }
