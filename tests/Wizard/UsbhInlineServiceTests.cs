@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Peldenor.UsbhInlineCalibrationWizard;
 using Peldenor.UsbhInlineCalibrationWizard.Services;
 using Xunit;
@@ -88,14 +89,14 @@ namespace Peldenor.Tests.Wizard
         // Firmware 1.1.9.0 is older than 1.1.14.1010 and has no OVRALRM: neither the read nor the
         // write may send it (the sensor would not answer).
         [Fact]
-        public void OlderFirmwareIsReadAndProgrammedWithoutOverloadAlarm()
+        public async Task OlderFirmwareIsReadAndProgrammedWithoutOverloadAlarm()
         {
             var sensor = detected["IN100001"];
             var config = service.ReadInlineSensorConfiguration(sensor);
             Assert.Equal("1.1.9.0", config.FirmwareDescription.Version);
             Assert.Equal(0, config.SensorOverloadAlarmValue);
 
-            service.WriteInlineSensorConfiguration(sensor, config, null, false).Wait();
+            await service.WriteInlineSensorConfiguration(sensor, config, null, false);
         }
 
         [Fact]
@@ -130,14 +131,14 @@ namespace Peldenor.Tests.Wizard
         // URNGL 5, URNGH 50, UUNITS 16 and OVRALRM 467 are answered only as the device file
         // expects them; the rest is read back.
         [Fact]
-        public void WriteInlineSensorConfigurationSendsTheComputedValues()
+        public async Task WriteInlineSensorConfigurationSendsTheComputedValues()
         {
             var sensor = detected["IN200001"];
             var config = NewConfiguration(sensor);
             Assert.Equal(467, config.SaturationAlarmValue);
             var progress = new List<int>();
 
-            service.WriteInlineSensorConfiguration(sensor, config, (p, s) => progress.Add(p), false).Wait();
+            await service.WriteInlineSensorConfiguration(sensor, config, (p, s) => progress.Add(p), false);
 
             Assert.Equal(new[] { 0, 25, 75 }, progress);
             Assert.Equal(450, config.SensorOverloadAlarmValue);
@@ -150,25 +151,24 @@ namespace Peldenor.Tests.Wizard
         }
 
         [Fact]
-        public void UnitTheSensorLacksFailsTheWrite()
+        public async Task UnitTheSensorLacksFailsTheWrite()
         {
             var sensor = detected["IN100001"];
             var config = service.ReadInlineSensorConfiguration(sensor);
             config.UserSensorScaleUnitOfMeasure = "lb G";
 
-            var e = Assert.Throws<AggregateException>(() => service.WriteInlineSensorConfiguration(sensor, config, null, false).Wait());
-            Assert.IsType<ArgumentException>(e.InnerException);
+            await Assert.ThrowsAsync<ArgumentException>(() => service.WriteInlineSensorConfiguration(sensor, config, null, false));
         }
 
         // The log holds the overload alarm the sensor had (40) and the one it accepted (450).
         [Fact]
-        public void LogHoldsTheOverloadAlarmReadAndAccepted()
+        public async Task LogHoldsTheOverloadAlarmReadAndAccepted()
         {
             var sensor = detected["IN200001"];
             var config = NewConfiguration(sensor);
             long start = File.Exists(service.LogFilePath) ? new FileInfo(service.LogFilePath).Length : 0;
 
-            service.WriteInlineSensorConfiguration(sensor, config, null, true).Wait();
+            await service.WriteInlineSensorConfiguration(sensor, config, null, true);
 
             string logged;
             using (var log = File.OpenRead(service.LogFilePath))
