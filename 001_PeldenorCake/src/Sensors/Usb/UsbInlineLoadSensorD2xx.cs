@@ -1,9 +1,7 @@
 namespace Peldenor.Cake.Sensors.Usb
 {
     using Peldenor.Cake.Measures;
-    using Peldenor.Diagnostics;
     using Peldenor.IO.D2xx;
-    using Peldenor.Serial;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

@@ -10,7 +10,6 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using Peldenor.Cake.Measures;
-using Peldenor.Driver.Usb.Utilities;
 using Peldenor.IO.D2xx;
 
 namespace Peldenor.Cake.Sensors.Usb
