@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Peldenor.Cake.Channels;
 using Peldenor.Cake.Desktop.Properties;
 using Peldenor.Cake.Desktop.ViewModels;

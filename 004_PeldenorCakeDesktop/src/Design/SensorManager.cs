@@ -19,11 +19,11 @@ namespace Peldenor.Cake.Desktop.Design
             // The read-only wrapper passes on the backing collection's change events, which
             // ChannelManager subscribes to.
             this.sensorsReadOnly = new ReadOnlyObservableCollection<ISensor>(sensors);
-            sensors.Add(new StableSensor(new Measurement(-0.0001, EngineeringUnit.MilliBar)));
-            sensors.Add(new StableSensor(new Measurement(77, EngineeringUnit.DegreeC)));
-            sensors.Add(new StableSensor(new Measurement(20, EngineeringUnit.DegreeCelcius)));
-            sensors.Add(new StableSensor(new PressureMeasurement(14.3, EngineeringUnit.psi, PressureReferenceType.AbsolutePressure)));
-            sensors.Add(new StableSensor(new PressureMeasurement(0.0001, EngineeringUnit.psi, PressureReferenceType.Gauge)));
+            sensors.Add(new StableSensor(new Measurement(-0.0001, EngineeringUnit.Millibar)));
+            sensors.Add(new StableSensor(new Measurement(77, EngineeringUnit.DegreeCelsius)));
+            sensors.Add(new StableSensor(new Measurement(20, EngineeringUnit.DegreeCelsius)));
+            sensors.Add(new StableSensor(new PressureMeasurement(14.3, EngineeringUnit.Psi, PressureReferenceType.Absolute)));
+            sensors.Add(new StableSensor(new PressureMeasurement(0.0001, EngineeringUnit.Psi, PressureReferenceType.Gauge)));
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using PixelLab.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,6 +24,16 @@ using WinForms = System.Windows.Forms;
 
 namespace Peldenor.Cake.Desktop.ViewModels
 {
+    /// <summary>
+    /// The chart's point, as the older OxyPlot API had it; OxyPlot 2.0 reads it as an
+    /// IDataPointProvider.
+    /// </summary>
+    public interface IDataPoint : IDataPointProvider
+    {
+        double X { get; set; }
+        double Y { get; set; }
+    }
+
     public class ChannelChartViewModel : GalaSoft.MvvmLight.ViewModelBase
     {
         private ChannelManager channelManager;
@@ -584,6 +593,11 @@ namespace Peldenor.Cake.Desktop.ViewModels
                     get { return this.value; }
                     set { }
                 }
+
+                DataPoint IDataPointProvider.GetDataPoint()
+                {
+                    return new DataPoint(this.timeValue, this.value);
+                }
             }
 
             public void AddDataPoints(List<IDataPoint> data)
@@ -810,7 +824,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 PlotModel.IsLegendVisible = false;
 
                 // initialize the X axis
-                xAxis = new DateTimeAxis(AxisPosition.Bottom);
+                xAxis = new DateTimeAxis { Position = AxisPosition.Bottom };
                 // Reports only whether the latest change was a zoom or pan. A later change of
                 // another kind, such as the window shifting, clears the flag again.
                 xAxis.AxisChanged += (s, e) =>
@@ -845,7 +859,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         // New axes alternate left, right, left, right. The tier rises after each
                         // right-side axis, so the first two sit on tier 0 and the next two on tier
                         // 1.
-                        temp = new LinearAxis(left ? AxisPosition.Right : AxisPosition.Left, sharedUnit);
+                        temp = new LinearAxis { Position = left ? AxisPosition.Right : AxisPosition.Left, Title = sharedUnit };
                         temp.Key = sharedUnit;
                         temp.PositionTier = heightCounter;
                         this.YAxes.Add(new AxisViewModel(temp));
@@ -869,7 +883,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         ch.LineColor = defaultColors[colorIndex++];
                     }
 
-                    ch.LineSeries = new LineSeries(OxyColor.FromArgb(ch.LineColor.A, ch.LineColor.R, ch.LineColor.G, ch.LineColor.B));
+                    ch.LineSeries = new LineSeries { Color = OxyColor.FromArgb(ch.LineColor.A, ch.LineColor.R, ch.LineColor.G, ch.LineColor.B) };
 
                     // For example, 3 decimal places gives the format "0.000". With 0 places it
                     // gives "0.", which shows whole numbers.
@@ -1067,7 +1081,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 PlotModel.Series.Clear();
                 PlotModel.Axes.Clear();
-                PlotModel.PlotControl.RefreshPlot(true);
+                PlotModel.InvalidatePlot(true);
                 PlotModel = null;
             }
 
@@ -1091,7 +1105,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 // Skips updates until the plot is attached to a control. The timer is still
                 // rearmed so updates begin once it is attached.
-                if (PlotModel.PlotControl != null)
+                if (PlotModel.PlotView != null)
                 {
                     UpdateChartWindow();
                 }
@@ -1168,7 +1182,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 if (PlotModel != null)
                 {
-                    PlotModel.RefreshPlot(true);
+                    PlotModel.InvalidatePlot(true);
                 }
                 alreadyEnqueued = false;
             }

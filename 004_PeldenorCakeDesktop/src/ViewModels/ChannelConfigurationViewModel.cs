@@ -182,7 +182,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             // ValidSampleRateValues maps a label to a rate, so each pair is
                             // flipped into rate to label. Reverse sets the order in which the
                             // rates are listed.
-                            foreach (var kv in usbLoadChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbLoadChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -198,7 +198,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbConnChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbConnChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbConnChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -214,7 +214,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbPressureChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbPressureChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbPressureChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -230,7 +230,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbLoadInlineChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbLoadInlineChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbLoadInlineChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -246,7 +246,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (px51HighSpeedChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in px51HighSpeedChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in px51HighSpeedChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -262,7 +262,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbInlineChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbInlineChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbInlineChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -706,9 +706,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
             public void DetermineValidUnits()
             {
                 var validUnits = Enumerable.Empty<EngineeringUnit>();
-                if (this.channel.Configuration.ChannelUnit == EngineeringUnit.None)
+                if (this.channel.Configuration.ChannelUnit == EngineeringUnit.Unknown)
                 {
-                    validUnits = new EngineeringUnit[] { EngineeringUnit.None };
+                    validUnits = new EngineeringUnit[] { EngineeringUnit.Unknown };
                 }
                 else if (Measurement.PressureUnits.Contains(this.channel.Configuration.ChannelUnit))
                 {

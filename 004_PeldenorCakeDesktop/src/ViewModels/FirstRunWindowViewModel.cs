@@ -26,7 +26,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 			this.usbSensorManager = usbSensorManager;
 
 			// Subscribed before the initial copy so no sensor that arrives meanwhile is missed.
-			this.usbSensorManager.Sensors.CollectionChanged += this.DetectedSensors_CollectionChanged;
+			((INotifyCollectionChanged)this.usbSensorManager.Sensors).CollectionChanged += this.DetectedSensors_CollectionChanged;
 
 			foreach (ISensor sensor in this.usbSensorManager.Sensors)
 			{
@@ -55,7 +55,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 		/// </summary>
 		public override void Cleanup()
 		{
-			this.usbSensorManager.Sensors.CollectionChanged -= this.DetectedSensors_CollectionChanged;
+			((INotifyCollectionChanged)this.usbSensorManager.Sensors).CollectionChanged -= this.DetectedSensors_CollectionChanged;
 			this.detectTimer.Dispose();
 
 			base.Cleanup();

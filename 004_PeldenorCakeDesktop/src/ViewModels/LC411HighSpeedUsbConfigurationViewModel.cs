@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Peldenor.Cake.Channels;
 using Peldenor.Cake.Desktop.ViewModels;
 using Peldenor.Cake.Properties;

@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Windows;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Peldenor.Cake.Channels;
 using Peldenor.Cake.Properties;
 using Peldenor.Cake.Sensors;
@@ -164,7 +164,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             /// <see cref="PX409HighSpeedUsbSensorD2xx.ManualRate"/>
             static readonly List<KeyValuePair<string, PX409HighSpeedSampleRate>> validSampleRateValues =
                 (from fi in typeof(PX409HighSpeedSampleRate).GetFields(BindingFlags.Public | BindingFlags.Static)
-                 select new KeyValuePair<string, PX409HighSpeedSampleRate>(Properties.Resources.ResourceManager.GetString("SampleRate_" + fi.Name), (PX409HighSpeedSampleRate)fi.GetValue(null))).ToList();
+                 select new KeyValuePair<string, PX409HighSpeedSampleRate>(Peldenor.Cake.Properties.Resources.ResourceManager.GetString("SampleRate_" + fi.Name), (PX409HighSpeedSampleRate)fi.GetValue(null))).ToList();
 
             /// <summary>
             /// The shunt resistor values

@@ -5,7 +5,7 @@ using System.Windows;
 using Peldenor.Cake.Sensors.Usb;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Peldenor.Cake.Desktop.ViewModels
 {

@@ -1,8 +1,6 @@
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
-using Peldenor.Cake.Charting.OxyPlot.OxyPlotChannelChartViewModel;
-using Peldenor.Cake.Desktop.ChannelManager;
+using CommonServiceLocator;
 using Peldenor.Cake.Properties;
 using Peldenor.Cake.Sensors;
 using Peldenor.Cake.Sensors.Usb;

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Peldenor.Cake.Sensors.Usb;
 
 namespace Peldenor.Cake.Desktop.ViewModels

@@ -8,7 +8,7 @@ using Peldenor.Cake.Sensors;
 using System.Windows;
 using Peldenor.Cake.Sensors.Usb;
 using System.Windows.Input;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Peldenor.Cake.Channels;
 using Peldenor.Cake.Properties;
 

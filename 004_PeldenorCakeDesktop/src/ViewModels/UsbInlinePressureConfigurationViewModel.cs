@@ -12,7 +12,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
     using Peldenor.Cake.Sensors;
     using Peldenor.Cake.Sensors.Usb;
 
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
     using GalaSoft.MvvmLight.Command;
 
     public class UsbInlinePressureConfigurationViewModel : ViewModelBase

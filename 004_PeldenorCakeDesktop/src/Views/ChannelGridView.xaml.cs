@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading;
 using System.Windows.Threading;
-using Peldenor.Cake.Desktop.ViewModels.ChannelGridViewModel;
+using static Peldenor.Cake.Desktop.ViewModels.ChannelGridViewModel;
 
 namespace Peldenor.Cake.Desktop.Views
 {

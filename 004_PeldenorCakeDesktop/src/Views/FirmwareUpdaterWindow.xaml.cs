@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using PJRC.HalfKay;
 using Peldenor.Cake.Desktop.ViewModels;
 
 namespace Peldenor.Cake.Desktop.Views

@@ -2,10 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using Peldenor.Cake.Desktop.Controls;
-using Peldenor.Cake.Desktop.Views.Controls;
 using Peldenor.Cake.Desktop.ViewModels;
-using Peldenor.Cake.Desktop.ViewModels.SensorConfigurationViewModel;
 
 namespace Peldenor.Cake.Desktop.Views
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Peldenor.Cake.Desktop.Controls;
 using Peldenor.Cake.Desktop.ViewModels;
-using Peldenor.Cake.Desktop.ViewModels.SensorConfigurationViewModel;
 
 namespace Peldenor.Cake.Desktop.Views
 {
