@@ -201,8 +201,9 @@ namespace Peldenor.Cake.Desktop
                 settings.Save();
             }
 
-            // Dispose the sensor manager and free the application mutex
-            var targetManager = this.SensorManager as IDisposable;
+            // Dispose the sensor manager and free the application mutex. A duplicate copy has no
+            // locator, so it asks for none and builds no sensor manager only to dispose it.
+            var targetManager = e.ApplicationExitCode != 99 ? this.SensorManager as IDisposable : null;
             if (targetManager != null)
                 targetManager.Dispose();
 

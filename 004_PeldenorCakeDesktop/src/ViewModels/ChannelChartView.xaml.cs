@@ -71,6 +71,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
             this.ResetChartCommand = new GalaSoft.MvvmLight.Command.RelayCommand(ResetChart_Executed, () => PlotModel != null);
 
             this.channelManager.Channels.CollectionChanged += Channels_CollectionChanged;
+            // Channels detected before this view model is built are listed too.
+            this.Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.channelManager.Channels.ToList()));
         }
 
         #region Constants
@@ -517,9 +519,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             DateTime end = OxyPlot.Axes.DateTimeAxis.ToDateTime(this.DataPoints.Last().X);
                             TimeSpan span = end - start;
                             // Spreads the session evenly over its real start-to-end span. For
-                            // example, 10 points over 2 seconds gives a 0.2 second step, so the
-                            // last point lands one step before the recorded end time.
-                            TimeSpan interval = TimeSpan.FromTicks(span.Ticks / dataInSeries);
+                            // example, 10 points over 1.8 seconds gives a 0.2 second step, so the
+                            // last point lands on the recorded end time.
+                            TimeSpan interval = TimeSpan.FromTicks(span.Ticks / Math.Max(dataInSeries - 1, 1));
 
                             DateTime timeKeeper = start;
                             for (; lastContIndex < this.DataPoints.Count; ++lastContIndex)

@@ -19,8 +19,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
         private ChannelManager channelManager;
 
         /// <summary>
-        /// The list starts empty and is filled only from the manager's change notifications, so it
-        /// shows only channels added after this view model is built.
+        /// The list starts with the manager's channels, as detection may have made them before this
+        /// view model is built, and then follows the manager's change notifications.
         /// </summary>
         public ChannelConfigurationViewModel(ChannelManager channelManager)
         {
@@ -28,6 +28,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             this.Channels = new ObservableCollection<ChannelConfigurationItemViewModel>();
             ((INotifyCollectionChanged)this.channelManager.Channels).CollectionChanged += Channels_CollectionChanged;
+            this.Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.channelManager.Channels.ToList()));
         }
 
         public ObservableCollection<ChannelConfigurationItemViewModel> Channels { get; private set; }
@@ -721,6 +722,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 else if (Measurement.LoadUnits.Contains(this.channel.Configuration.ChannelUnit))
                 {
                     validUnits = Measurement.LoadUnits;
+                }
+                else if (Measurement.TorqueUnits.Contains(this.channel.Configuration.ChannelUnit))
+                {
+                    validUnits = Measurement.TorqueUnits;
                 }
 
                 this.PopulateValidUnits(validUnits);

@@ -216,8 +216,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 validIirFilterValues = (new [] { zero }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
                 var zero2 = new KeyValuePair<string, int>("OFF", 0);
-                // Range(2, 61) yields 2 to 62, one fewer than the UTC and TJ moving-average lists.
-                validMovingAverageFilterValues = (new [] { zero2 }.Concat(Enumerable.Range(2, 61).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                // Range(2, 62) yields 2 to 63, as the UTC and TJ moving-average lists do.
+                validMovingAverageFilterValues = (new [] { zero2 }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
                 // Range(10, 91) divided by 100 gives 0.10 to 1.00 in steps of 0.01; an emissivity
                 // off this grid matches no entry.
