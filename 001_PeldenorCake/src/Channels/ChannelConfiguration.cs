@@ -206,12 +206,12 @@ namespace Peldenor.Cake.Channels
             var jreader = new JsonTextReader(reader);
             var serializer = new JsonSerializer();
             // Types named in the JSON are ignored on load, so the input cannot choose which types
-            // are created.
+            // are created; each entry is read as the SensorChannelConfiguration that channels save.
             serializer.TypeNameHandling = TypeNameHandling.None;
             serializer.Formatting = Formatting.Indented;
             serializer.Converters.Add(new StringEnumConverter());
-            var configs = serializer.Deserialize<List<ChannelConfiguration>>(jreader);
-            return configs;
+            var configs = serializer.Deserialize<List<SensorChannelConfiguration>>(jreader);
+            return configs?.ToList<ChannelConfiguration>();
         }
 
         /// <summary>
@@ -223,8 +223,7 @@ namespace Peldenor.Cake.Channels
         {
             var jwriter = new JsonTextWriter(writer);
             var serializer = new JsonSerializer();
-            // Save writes type names while Load ignores them, so saved files still load into the
-            // declared types.
+            // Save writes type names while Load ignores them.
             serializer.TypeNameHandling = TypeNameHandling.All;
             serializer.Formatting = Formatting.Indented;
             serializer.Converters.Add(new StringEnumConverter());
