@@ -130,16 +130,16 @@ namespace Peldenor.Cake.Channels
                     lock (this.logLock)
                     {
                         SensorChannel sc = this.Channel as SensorChannel;
-                        if (this.LoggedMeasurementsCount > 0 && sc != null && sc.Sensor is IStreamMeasurements)
+                        if (this.LoggedMeasurementsCount > 1 && sc != null && sc.Sensor is IStreamMeasurements)
                         {
                             if (!sc.PollingRate.HasValue)
                             {
                                 // For a streamed sensor with no polling rate, the end time is
-                                // rebuilt from the average spacing. For example, a 10 s span over
-                                // 5 readings gives 2 s steps, and the end becomes start plus 4×2
-                                // s, which is 8 s.
+                                // rebuilt from the average spacing, as ReadLogEntries spreads it.
+                                // For example, a 10 s span over 5 readings gives 2.5 s steps, and
+                                // the end stays at start plus 4×2.5 s, which is 10 s.
                                 var totalInterval = this.EndTime.Value - this.StartTime.Value;
-                                var averageInterval = TimeSpan.FromTicks(totalInterval.Ticks / this.LoggedMeasurementsCount);
+                                var averageInterval = TimeSpan.FromTicks(totalInterval.Ticks / (this.LoggedMeasurementsCount - 1));
                                 DateTime adjustedEndTime = StartTime.Value;
                                 for (int i = 1; i < LoggedMeasurementsCount; i++)
                                 {
