@@ -4,7 +4,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using PixelLab.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,6 +24,16 @@ using WinForms = System.Windows.Forms;
 
 namespace Peldenor.Cake.Desktop.ViewModels
 {
+    /// <summary>
+    /// The chart's point, as the older OxyPlot API had it; OxyPlot 2.0 reads it as an
+    /// IDataPointProvider.
+    /// </summary>
+    public interface IDataPoint : IDataPointProvider
+    {
+        double X { get; set; }
+        double Y { get; set; }
+    }
+
     public class ChannelChartViewModel : GalaSoft.MvvmLight.ViewModelBase
     {
         private ChannelManager channelManager;
@@ -62,6 +71,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
             this.ResetChartCommand = new GalaSoft.MvvmLight.Command.RelayCommand(ResetChart_Executed, () => PlotModel != null);
 
             this.channelManager.Channels.CollectionChanged += Channels_CollectionChanged;
+            // Channels detected before this view model is built are listed too.
+            this.Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.channelManager.Channels.ToList()));
         }
 
         #region Constants
@@ -508,9 +519,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             DateTime end = OxyPlot.Axes.DateTimeAxis.ToDateTime(this.DataPoints.Last().X);
                             TimeSpan span = end - start;
                             // Spreads the session evenly over its real start-to-end span. For
-                            // example, 10 points over 2 seconds gives a 0.2 second step, so the
-                            // last point lands one step before the recorded end time.
-                            TimeSpan interval = TimeSpan.FromTicks(span.Ticks / dataInSeries);
+                            // example, 10 points over 1.8 seconds gives a 0.2 second step, so the
+                            // last point lands on the recorded end time.
+                            TimeSpan interval = TimeSpan.FromTicks(span.Ticks / Math.Max(dataInSeries - 1, 1));
 
                             DateTime timeKeeper = start;
                             for (; lastContIndex < this.DataPoints.Count; ++lastContIndex)
@@ -583,6 +594,11 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 {
                     get { return this.value; }
                     set { }
+                }
+
+                DataPoint IDataPointProvider.GetDataPoint()
+                {
+                    return new DataPoint(this.timeValue, this.value);
                 }
             }
 
@@ -810,7 +826,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 PlotModel.IsLegendVisible = false;
 
                 // initialize the X axis
-                xAxis = new DateTimeAxis(AxisPosition.Bottom);
+                xAxis = new DateTimeAxis { Position = AxisPosition.Bottom };
                 // Reports only whether the latest change was a zoom or pan. A later change of
                 // another kind, such as the window shifting, clears the flag again.
                 xAxis.AxisChanged += (s, e) =>
@@ -845,7 +861,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         // New axes alternate left, right, left, right. The tier rises after each
                         // right-side axis, so the first two sit on tier 0 and the next two on tier
                         // 1.
-                        temp = new LinearAxis(left ? AxisPosition.Right : AxisPosition.Left, sharedUnit);
+                        temp = new LinearAxis { Position = left ? AxisPosition.Right : AxisPosition.Left, Title = sharedUnit };
                         temp.Key = sharedUnit;
                         temp.PositionTier = heightCounter;
                         this.YAxes.Add(new AxisViewModel(temp));
@@ -869,7 +885,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         ch.LineColor = defaultColors[colorIndex++];
                     }
 
-                    ch.LineSeries = new LineSeries(OxyColor.FromArgb(ch.LineColor.A, ch.LineColor.R, ch.LineColor.G, ch.LineColor.B));
+                    ch.LineSeries = new LineSeries { Color = OxyColor.FromArgb(ch.LineColor.A, ch.LineColor.R, ch.LineColor.G, ch.LineColor.B) };
 
                     // For example, 3 decimal places gives the format "0.000". With 0 places it
                     // gives "0.", which shows whole numbers.
@@ -1067,7 +1083,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 PlotModel.Series.Clear();
                 PlotModel.Axes.Clear();
-                PlotModel.PlotControl.RefreshPlot(true);
+                PlotModel.InvalidatePlot(true);
                 PlotModel = null;
             }
 
@@ -1091,7 +1107,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 // Skips updates until the plot is attached to a control. The timer is still
                 // rearmed so updates begin once it is attached.
-                if (PlotModel.PlotControl != null)
+                if (PlotModel.PlotView != null)
                 {
                     UpdateChartWindow();
                 }
@@ -1168,7 +1184,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             {
                 if (PlotModel != null)
                 {
-                    PlotModel.RefreshPlot(true);
+                    PlotModel.InvalidatePlot(true);
                 }
                 alreadyEnqueued = false;
             }

@@ -19,8 +19,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
         private ChannelManager channelManager;
 
         /// <summary>
-        /// The list starts empty and is filled only from the manager's change notifications, so it
-        /// shows only channels added after this view model is built.
+        /// The list starts with the manager's channels, as detection may have made them before this
+        /// view model is built, and then follows the manager's change notifications.
         /// </summary>
         public ChannelConfigurationViewModel(ChannelManager channelManager)
         {
@@ -28,6 +28,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             this.Channels = new ObservableCollection<ChannelConfigurationItemViewModel>();
             ((INotifyCollectionChanged)this.channelManager.Channels).CollectionChanged += Channels_CollectionChanged;
+            this.Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.channelManager.Channels.ToList()));
         }
 
         public ObservableCollection<ChannelConfigurationItemViewModel> Channels { get; private set; }
@@ -182,7 +183,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             // ValidSampleRateValues maps a label to a rate, so each pair is
                             // flipped into rate to label. Reverse sets the order in which the
                             // rates are listed.
-                            foreach (var kv in usbLoadChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbLoadChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -198,7 +199,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbConnChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbConnChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbConnChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -214,7 +215,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbPressureChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbPressureChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbPressureChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -230,7 +231,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbLoadInlineChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbLoadInlineChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbLoadInlineChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -246,7 +247,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (px51HighSpeedChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in px51HighSpeedChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in px51HighSpeedChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -262,7 +263,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         if (usbInlineChannel != null)
                         {
                             var validChannelRates = new Dictionary<object, string>();
-                            foreach (var kv in usbInlineChannel.Configuration.ValidSampleRateValues.Reverse())
+                            foreach (var kv in usbInlineChannel.Configuration.ValidSampleRateValues.AsEnumerable().Reverse())
                             {
                                 validChannelRates.Add(kv.Value, kv.Key);
                             }
@@ -706,9 +707,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
             public void DetermineValidUnits()
             {
                 var validUnits = Enumerable.Empty<EngineeringUnit>();
-                if (this.channel.Configuration.ChannelUnit == EngineeringUnit.None)
+                if (this.channel.Configuration.ChannelUnit == EngineeringUnit.Unknown)
                 {
-                    validUnits = new EngineeringUnit[] { EngineeringUnit.None };
+                    validUnits = new EngineeringUnit[] { EngineeringUnit.Unknown };
                 }
                 else if (Measurement.PressureUnits.Contains(this.channel.Configuration.ChannelUnit))
                 {
@@ -721,6 +722,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 else if (Measurement.LoadUnits.Contains(this.channel.Configuration.ChannelUnit))
                 {
                     validUnits = Measurement.LoadUnits;
+                }
+                else if (Measurement.TorqueUnits.Contains(this.channel.Configuration.ChannelUnit))
+                {
+                    validUnits = Measurement.TorqueUnits;
                 }
 
                 this.PopulateValidUnits(validUnits);
