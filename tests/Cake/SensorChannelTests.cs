@@ -56,6 +56,57 @@ namespace Peldenor.Tests.Cake
                     Assert.Equal(EngineeringUnit.Psi, channel.Configuration.ChannelUnit);
                     Assert.Equal("psi G", channel.ChannelUnitAbbreviation);
                     Assert.Equal(110, channel.Configuration.OverloadAlarmHigh.TriggerValue, 9);
+
+                    // A tare asked for while listening is taken from the next reading.
+                    channel.ToggleTare();
+                    WaitForReadings(channel, 1);
+                    Assert.Equal(10, channel.TareMeasurement.Value);
+                    channel.ToggleTare();
+                    Assert.Null(channel.TareMeasurement);
+
+                    channel.ResetCounters();
+                    Assert.Null(channel.LowestMeasurement);
+                    Assert.Null(channel.HighestMeasurement);
+                }
+                finally { channel.Cleanup(); }
+            }
+        }
+
+        [Theory]
+        [InlineData(2.0, null)]
+        [InlineData(null, 6.0)]
+        public void ProcessScalingAndAlarmsFollowAChangeOfUnit(double? factor, double? offset)
+        {
+            const double psiToBar = 0.0689475729;
+            double processed = 10 * (factor ?? 1) + (offset ?? 0);
+            using (var sensor = OpenSensor<PX409UsbSensorD2xx>("CAKE0001"))
+            {
+                var channel = new SensorChannel(sensor);
+                try
+                {
+                    // As 004's channel configuration dialog sets them.
+                    channel.Configuration.ProcessFactor = factor;
+                    channel.Configuration.ProcessOffset = offset;
+                    var alarm = new ChannelAlarm { Title = "High", AlarmUnit = channel.Configuration.ChannelUnit, TriggerValue = 15, DeadbandValue = 1, IsEnabled = true };
+                    channel.Configuration.Alarms.Add(alarm);
+                    Assert.Equal(processed, channel.LastMeasurement.Value, 9);
+                    Assert.Equal("psi G*", channel.ChannelUnitAbbreviation);
+
+                    channel.Configuration.ChannelUnit = EngineeringUnit.Bar;
+
+                    Assert.Equal("bar G*", channel.ChannelUnitAbbreviation);
+                    Assert.Equal(factor, channel.Configuration.ProcessFactor);
+                    Assert.Equal(processed * psiToBar, channel.LastMeasurement.Value, 6);
+                    Assert.Equal(processed * psiToBar, channel.HighestMeasurement.Value, 6);
+                    Assert.Equal(15 * psiToBar, alarm.TriggerValue, 6);
+                    Assert.Equal(1 * psiToBar, alarm.DeadbandValue, 6);
+                    Assert.Equal((110 * (factor ?? 1) + (offset ?? 0)) * psiToBar, channel.Configuration.OverloadAlarmHigh.TriggerValue, 6);
+
+                    channel.StartListening();
+                    WaitForReadings(channel, 1);
+                    Assert.Equal(processed * psiToBar, channel.LastMeasurement.Value, 6);
+                    Assert.True(alarm.IsTriggered);
+                    Assert.False(channel.Configuration.OverloadAlarmHigh.IsTriggered);
                 }
                 finally { channel.Cleanup(); }
             }

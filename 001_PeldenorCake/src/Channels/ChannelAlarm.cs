@@ -172,7 +172,9 @@ namespace Peldenor.Cake.Channels
             {
                 triggerValue = newConversion.Convert(triggerValue);
                 deadbandValue *= newConversion.Factor;
-                invConversion = invConversion.Chain(newConversion);
+                // The value is already in goalUnit: the factor is applied again as it is, the
+                // offset in goalUnit's scale.
+                invConversion = new UnitConversion(goalUnit, goalUnit, invConversion.Factor, invConversion.Offset * newConversion.Factor);
             }
             alarmUnit = goalUnit;
 

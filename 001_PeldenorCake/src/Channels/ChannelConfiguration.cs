@@ -53,7 +53,7 @@ namespace Peldenor.Cake.Channels
                     EngineeringUnit oldValue = ChannelUnit;
                     if (Set(() => ChannelUnit, ref channelUnit, value))
                     {
-                        // Alarms are rescaled before the process values below are converted, so
+                        // Alarms are rescaled before the process offset below is converted, so
                         // they still see the factor and offset in the old unit.
                         foreach (var alarm in Alarms)
                             if (ProcessOffset != null || ProcessFactor != null)
@@ -63,17 +63,13 @@ namespace Peldenor.Cake.Channels
                         UnitConversion conversion = null;
                         if (UnitConversionGraph.Default.TryFindConversion(oldValue, ChannelUnit, out conversion))
                         {
+                            // The factor stays, since the readings themselves are converted.
                             if (ProcessOffset != null)
                             {
                                 // The offset is scaled by the unit factor only; the unit's own
                                 // offset does not apply to it.
                                 processOffset = conversion.Factor * processOffset;
                                 RaisePropertyChanged(() => ProcessOffset);
-                            }
-                            if (ProcessFactor != null)
-                            {
-                                processFactor = conversion.Factor * processFactor;
-                                RaisePropertyChanged(() => ProcessFactor);
                             }
                         }
                     }

@@ -698,7 +698,7 @@ namespace Peldenor.Cake.Channels
 					reverseProcessConversion = new UnitConversion(
 						reverseProcessConversion.StartUnit,
 						reverseProcessConversion.GoalUnit,
-						reverseProcessConversion.Factor,
+						reverseProcessConversion.Factor / temp.Factor,
 						reverseProcessConversion.Offset - temp.Offset);
 				}
 
@@ -710,7 +710,7 @@ namespace Peldenor.Cake.Channels
 				{
 					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
 						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
-						1, -reverseProcessConversion.Offset));
+						1, reverseProcessConversion.Offset));
 				}
 
 				this.LastMeasurement = tempMaxMeasurement;
@@ -737,7 +737,7 @@ namespace Peldenor.Cake.Channels
 					reverseProcessConversion = new UnitConversion(
 						reverseProcessConversion.StartUnit,
 						reverseProcessConversion.GoalUnit,
-						reverseProcessConversion.Factor,
+						reverseProcessConversion.Factor / temp.Factor,
 						reverseProcessConversion.Offset - temp.Offset);
 				}
 
@@ -749,7 +749,7 @@ namespace Peldenor.Cake.Channels
 				{
 					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
 						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
-						1, -reverseProcessConversion.Offset));
+						1, reverseProcessConversion.Offset));
 				}
 
 				this.HighestMeasurement = tempMaxMeasurement;
@@ -776,7 +776,7 @@ namespace Peldenor.Cake.Channels
 					reverseProcessConversion = new UnitConversion(
 						reverseProcessConversion.StartUnit,
 						reverseProcessConversion.GoalUnit,
-						reverseProcessConversion.Factor,
+						reverseProcessConversion.Factor / temp.Factor,
 						reverseProcessConversion.Offset - temp.Offset);
 				}
 
@@ -788,7 +788,7 @@ namespace Peldenor.Cake.Channels
 				{
 					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
 						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
-						1, -reverseProcessConversion.Offset));
+						1, reverseProcessConversion.Offset));
 				}
 
 				this.LowestMeasurement = tempMaxMeasurement;
@@ -815,7 +815,7 @@ namespace Peldenor.Cake.Channels
 					reverseProcessConversion = new UnitConversion(
 						reverseProcessConversion.StartUnit,
 						reverseProcessConversion.GoalUnit,
-						reverseProcessConversion.Factor,
+						reverseProcessConversion.Factor / temp.Factor,
 						reverseProcessConversion.Offset - temp.Offset);
 				}
 				
@@ -827,7 +827,7 @@ namespace Peldenor.Cake.Channels
 				{
 					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
 						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
-						1, -reverseProcessConversion.Offset));
+						1, reverseProcessConversion.Offset));
 				}
 
 				this.TareMeasurement = tempMaxMeasurement;
