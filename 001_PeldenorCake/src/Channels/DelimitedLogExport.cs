@@ -52,15 +52,9 @@ namespace Peldenor.Cake.Channels
 
                 foreach (var channel in this.Channels)
                 {
+                    // ChannelUnitAbbreviation already gives the process unit name, or the "*",
+                    // when a scale or offset applies.
                     string units = channel.ChannelUnitAbbreviation;
-                    var config = channel.Configuration;
-                    if (config != null && (config.ProcessOffset != null || config.ProcessFactor != null))
-                    {
-                        // Once a scale or offset applies, the raw unit no longer describes the
-                        // values. Without a process unit name the abbreviation gets a "*", so "V"
-                        // becomes "V*".
-                        units = string.IsNullOrEmpty(config.ProcessUnitName) ? units + "*" : config.ProcessUnitName;
-                    }
                     lineBuilder.AppendFormat("Units:{0}{1}{0}", this.Delimiter, units);
                 }
 
@@ -98,16 +92,15 @@ namespace Peldenor.Cake.Channels
 
                 foreach (var channel in this.Channels)
                 {
-                    // "hh" is the 12-hour clock with no AM/PM marker, so a morning time and an
-                    // evening time with the same hour print alike in the header.
-                    lineBuilder.AppendFormat("Start:{0}{1:yyyy-MM-dd hh:mm:ss.fff}{0}", this.Delimiter, channel.StartTime);
+                    // "hh" is the 12-hour clock, so the AM/PM marker follows, as in the data rows.
+                    lineBuilder.AppendFormat("Start:{0}{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}", this.Delimiter, channel.StartTime);
                 }
 
                 this.RemoveTrailingDelimiterWriteLineAndClearBuilder(lineBuilder, writer);
 
                 foreach (var channel in this.Channels)
                 {
-                    lineBuilder.AppendFormat("End:{0}{1:yyyy-MM-dd hh:mm:ss.fff}{0}", this.Delimiter, channel.EndTime);
+                    lineBuilder.AppendFormat("End:{0}{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}", this.Delimiter, channel.EndTime);
                 }
 
                 this.RemoveTrailingDelimiterWriteLineAndClearBuilder(lineBuilder, writer);

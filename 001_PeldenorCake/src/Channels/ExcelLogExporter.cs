@@ -53,12 +53,8 @@ namespace Peldenor.Cake.Channels
                 col = 1;
                 foreach (var channel in this.Channels)
                 {
+                    // Already with the process unit name, or the "*", when a scale or offset applies.
                     string units = channel.ChannelUnitAbbreviation;
-                    var config = channel.Configuration;
-                    if (config != null && (config.ProcessOffset != null || config.ProcessFactor != null))
-                    {
-                        units = string.IsNullOrEmpty(config.ProcessUnitName) ? units + "*" : config.ProcessUnitName;
-                    }
                     ws.Cells[row, col++].Value = "Units:";
                     ws.Cells[row, col++].Value = units;
                 }
@@ -129,9 +125,7 @@ namespace Peldenor.Cake.Channels
                 {
                     ws.Cells[row, col++].Value = "Low:";
                     ws.Cells[row, col++].Value = channel.LowestMeasurement.Value;
-                    // This formats the cell after the value, which is the next channel's label
-                    // column, not the value just written.
-                    ws.Cells[row, col].Style.Numberformat.Format = "0.######";
+                    ws.Cells[row, col - 1].Style.Numberformat.Format = "0.######";
                 }
                 
                 row++;
@@ -140,7 +134,7 @@ namespace Peldenor.Cake.Channels
                 {
                     ws.Cells[row, col++].Value = "High:";
                     ws.Cells[row, col++].Value = channel.HighestMeasurement.Value;
-                    ws.Cells[row, col].Style.Numberformat.Format = "0.######";
+                    ws.Cells[row, col - 1].Style.Numberformat.Format = "0.######";
                 }
 
                 // Skipping two rows leaves one blank row between the header block and the
@@ -208,6 +202,9 @@ namespace Peldenor.Cake.Channels
             // The target file is deleted first because FileInfo.MoveTo does not overwrite an
             // existing file.
             File.Delete(this.FilePath);
+            // EPPlus wrote the file after tempFile last looked at it; .NET Core's MoveTo checks
+            // that cached state, so it is refreshed first.
+            tempFile.Refresh();
             tempFile.MoveTo(this.FilePath);
 
             if (channelExceedsExcelMaxRows)
