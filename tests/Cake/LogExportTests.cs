@@ -110,5 +110,37 @@ namespace Peldenor.Tests.Cake
                 Assert.Null(ws.Cells[12 + streamedLog.LoggedMeasurementsCount, 4].Value);
             }
         }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ExportThatStopsEarlyLeavesNoLogFileOpen(bool excel)
+        {
+            string logDir = Path.Combine(Path.GetTempPath(), "USBH Application");
+            string polledLogFile = Path.Combine(logDir, "PX409-USB - CAKE0001-log.txt");
+            File.Delete(Path.Combine(logDir, "PX409-USBH - CAKE0002-log.txt"));
+
+            Assert.Throws<FileNotFoundException>(() =>
+            {
+                if (excel)
+                {
+                    var exporter = new ExcelLogExporter(exportPath);
+                    exporter.Channels.Add(polledLog);
+                    exporter.Channels.Add(streamedLog);
+                    exporter.Export();
+                }
+                else
+                {
+                    var exporter = new DelimitedLogExport(exportPath, ",");
+                    exporter.Channels.Add(polledLog);
+                    exporter.Channels.Add(streamedLog);
+                    exporter.Export();
+                }
+            });
+
+            // The files this process holds open, as Linux lists them.
+            var open = new DirectoryInfo("/proc/self/fd").GetFiles().Select(fd => { try { return fd.LinkTarget; } catch (IOException) { return null; } });
+            Assert.DoesNotContain(polledLogFile, open);
+        }
     }
 }

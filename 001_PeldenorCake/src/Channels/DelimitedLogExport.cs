@@ -43,8 +43,7 @@ namespace Peldenor.Cake.Channels
                     // trailing delimiter is removed.
                     lineBuilder.AppendFormat("{1}{0}{0}", this.Delimiter, channel.Configuration.Title);
                     // The enumerators are opened lazily here and read row by row in the final
-                    // loop. They are never disposed, so a log file stays open if the loop does not
-                    // run to the end.
+                    // loop, which disposes them.
                     readers.Add(channel.ReadLogEntries().GetEnumerator());
                 }
                 
@@ -139,31 +138,42 @@ namespace Peldenor.Cake.Channels
                 // Each pass writes one row holding the next reading of every channel. When a
                 // shorter channel runs out it leaves two empty cells, so the columns stay aligned.
                 // The loop ends on the first pass where no reader advances.
-                for (bool readNoMore = false; readNoMore != true; )
+                // The readers are disposed however the loop ends, so no log file stays open.
+                try
                 {
-                    bool readSomeMore = false;
+                    for (bool readNoMore = false; readNoMore != true; )
+                    {
+                        bool readSomeMore = false;
+                        foreach (var reader in readers)
+                        {
+                            if (reader.MoveNext())
+                            {
+                                readSomeMore = true;
+                                lineBuilder.AppendFormat("{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}{2}{0}", this.Delimiter, reader.Current.Time, reader.Current.Value);
+                            }
+                            else
+                            {
+                                lineBuilder.AppendFormat("{0}{0}", this.Delimiter);
+                            }
+                        }
+                        if (readSomeMore)
+                        {
+                            // A data row always ends in exactly one delimiter, so it is trimmed
+                            // without checking. The header rows can instead end with an empty value,
+                            // which the helper handles.
+                            lineBuilder.Remove(lineBuilder.Length - this.Delimiter.Length, this.Delimiter.Length);
+                            writer.WriteLine(lineBuilder.ToString());
+                        }
+                        lineBuilder.Clear();
+                        readNoMore = !readSomeMore;
+                    }
+                }
+                finally
+                {
                     foreach (var reader in readers)
                     {
-                        if (reader.MoveNext())
-                        {
-                            readSomeMore = true;
-                            lineBuilder.AppendFormat("{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}{2}{0}", this.Delimiter, reader.Current.Time, reader.Current.Value);
-                        }
-                        else
-                        {
-                            lineBuilder.AppendFormat("{0}{0}", this.Delimiter);
-                        }
+                        reader.Dispose();
                     }
-                    if (readSomeMore)
-                    {
-                        // A data row always ends in exactly one delimiter, so it is trimmed
-                        // without checking. The header rows can instead end with an empty value,
-                        // which the helper handles.
-                        lineBuilder.Remove(lineBuilder.Length - this.Delimiter.Length, this.Delimiter.Length);
-                        writer.WriteLine(lineBuilder.ToString());
-                    }
-                    lineBuilder.Clear();
-                    readNoMore = !readSomeMore;
                 }
             }
         }

@@ -147,49 +147,60 @@ namespace Peldenor.Cake.Channels
                     ws.Cells[row, col++].Value = "Value";
                 }
 
-                for (bool readNoMore = false; readNoMore != true; )
+                // The readers are disposed however the loop ends, so no log file stays open.
+                try
                 {
-                    bool readSomeMore = false;
-                    row++;
-                    col = 1;
-                    foreach (var reader in readers)
+                    for (bool readNoMore = false; readNoMore != true; )
                     {
-                        if (reader.MoveNext())
+                        bool readSomeMore = false;
+                        row++;
+                        col = 1;
+                        foreach (var reader in readers)
                         {
-                            // Past this row only a marker is written and readSomeMore stays false.
-                            // A pass where every channel has overflowed stops the loop, and any
-                            // remaining readings are dropped.
-                            if (row >= 1048575)
+                            if (reader.MoveNext())
                             {
-                                channelExceedsExcelMaxRows = true;
-                                var error = ws.Cells[row, col++];
-                                error.Value = "Exceeded Excel maximum row count";
-                                // The second column of the channel's pair is skipped so the next
-                                // channel still lands on its own columns.
-                                col++;
+                                // Past this row only a marker is written and readSomeMore stays false.
+                                // A pass where every channel has overflowed stops the loop, and any
+                                // remaining readings are dropped.
+                                if (row >= 1048575)
+                                {
+                                    channelExceedsExcelMaxRows = true;
+                                    var error = ws.Cells[row, col++];
+                                    error.Value = "Exceeded Excel maximum row count";
+                                    // The second column of the channel's pair is skipped so the next
+                                    // channel still lands on its own columns.
+                                    col++;
+                                }
+                                else
+                                {
+                                    readSomeMore = true;
+                                    var t = ws.Cells[row, col++];
+                                    t.Value = reader.Current.Time;
+                                    // Only the time of day is shown. The date is still stored in the
+                                    // cell value.
+                                    t.Style.Numberformat.Format = "hh:mm:ss.000";
+                                    var p = ws.Cells[row, col++];
+                                    p.Style.Numberformat.Format = "0.######";
+                                    p.Value = reader.Current.Value;
+                                }
                             }
                             else
                             {
-                                readSomeMore = true;
-                                var t = ws.Cells[row, col++];
-                                t.Value = reader.Current.Time;
-                                // Only the time of day is shown. The date is still stored in the
-                                // cell value.
-                                t.Style.Numberformat.Format = "hh:mm:ss.000";
-                                var p = ws.Cells[row, col++];
-                                p.Style.Numberformat.Format = "0.######";
-                                p.Value = reader.Current.Value;
+                                // A channel with no more readings leaves both cells empty but keeps
+                                // the column positions.
+                                col = col + 2;
                             }
                         }
-                        else
-                        {
-                            // A channel with no more readings leaves both cells empty but keeps
-                            // the column positions.
-                            col = col + 2;
-                        }
-                    }
 
-                    readNoMore = !readSomeMore;
+                        readNoMore = !readSomeMore;
+                    }
+                }
+                finally
+                {
+                    foreach (var reader in readers)
+                    {
+                        reader.Dispose();
+                    }
                 }
 
                 Enumerable.Range(1, lastCol)
