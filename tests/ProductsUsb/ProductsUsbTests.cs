@@ -138,7 +138,10 @@ namespace Peldenor.Tests.ProductsUsb
         [Fact]
         public void OnlyFreeDevicesWithTheClassDescriptionAreDetected()
         {
-            Assert.Equal(new[] { "PX000001" }, PX409Usb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray());
+            // Other parts' tests add "USB Pressure" devices of their own; "USB Pressure Gauge" matches no class.
+            var pressure = PX409Usb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray();
+            Assert.Contains("PX000001", pressure);
+            Assert.DoesNotContain("PX000099", pressure);
 
             using (var held = new FtdiDevice { DeviceInfo = FtdiDevice.GetListOfDevices().Single(d => d.SerialNumber == "RH000001") })
             {

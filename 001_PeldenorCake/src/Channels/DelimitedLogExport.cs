@@ -43,8 +43,7 @@ namespace Peldenor.Cake.Channels
                     // trailing delimiter is removed.
                     lineBuilder.AppendFormat("{1}{0}{0}", this.Delimiter, channel.Configuration.Title);
                     // The enumerators are opened lazily here and read row by row in the final
-                    // loop. They are never disposed, so a log file stays open if the loop does not
-                    // run to the end.
+                    // loop, which disposes them.
                     readers.Add(channel.ReadLogEntries().GetEnumerator());
                 }
                 
@@ -52,15 +51,9 @@ namespace Peldenor.Cake.Channels
 
                 foreach (var channel in this.Channels)
                 {
+                    // ChannelUnitAbbreviation already gives the process unit name, or the "*",
+                    // when a scale or offset applies.
                     string units = channel.ChannelUnitAbbreviation;
-                    var config = channel.Configuration;
-                    if (config != null && (config.ProcessOffset != null || config.ProcessFactor != null))
-                    {
-                        // Once a scale or offset applies, the raw unit no longer describes the
-                        // values. Without a process unit name the abbreviation gets a "*", so "V"
-                        // becomes "V*".
-                        units = string.IsNullOrEmpty(config.ProcessUnitName) ? units + "*" : config.ProcessUnitName;
-                    }
                     lineBuilder.AppendFormat("Units:{0}{1}{0}", this.Delimiter, units);
                 }
 
@@ -98,16 +91,15 @@ namespace Peldenor.Cake.Channels
 
                 foreach (var channel in this.Channels)
                 {
-                    // "hh" is the 12-hour clock with no AM/PM marker, so a morning time and an
-                    // evening time with the same hour print alike in the header.
-                    lineBuilder.AppendFormat("Start:{0}{1:yyyy-MM-dd hh:mm:ss.fff}{0}", this.Delimiter, channel.StartTime);
+                    // "hh" is the 12-hour clock, so the AM/PM marker follows, as in the data rows.
+                    lineBuilder.AppendFormat("Start:{0}{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}", this.Delimiter, channel.StartTime);
                 }
 
                 this.RemoveTrailingDelimiterWriteLineAndClearBuilder(lineBuilder, writer);
 
                 foreach (var channel in this.Channels)
                 {
-                    lineBuilder.AppendFormat("End:{0}{1:yyyy-MM-dd hh:mm:ss.fff}{0}", this.Delimiter, channel.EndTime);
+                    lineBuilder.AppendFormat("End:{0}{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}", this.Delimiter, channel.EndTime);
                 }
 
                 this.RemoveTrailingDelimiterWriteLineAndClearBuilder(lineBuilder, writer);
@@ -146,31 +138,42 @@ namespace Peldenor.Cake.Channels
                 // Each pass writes one row holding the next reading of every channel. When a
                 // shorter channel runs out it leaves two empty cells, so the columns stay aligned.
                 // The loop ends on the first pass where no reader advances.
-                for (bool readNoMore = false; readNoMore != true; )
+                // The readers are disposed however the loop ends, so no log file stays open.
+                try
                 {
-                    bool readSomeMore = false;
+                    for (bool readNoMore = false; readNoMore != true; )
+                    {
+                        bool readSomeMore = false;
+                        foreach (var reader in readers)
+                        {
+                            if (reader.MoveNext())
+                            {
+                                readSomeMore = true;
+                                lineBuilder.AppendFormat("{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}{2}{0}", this.Delimiter, reader.Current.Time, reader.Current.Value);
+                            }
+                            else
+                            {
+                                lineBuilder.AppendFormat("{0}{0}", this.Delimiter);
+                            }
+                        }
+                        if (readSomeMore)
+                        {
+                            // A data row always ends in exactly one delimiter, so it is trimmed
+                            // without checking. The header rows can instead end with an empty value,
+                            // which the helper handles.
+                            lineBuilder.Remove(lineBuilder.Length - this.Delimiter.Length, this.Delimiter.Length);
+                            writer.WriteLine(lineBuilder.ToString());
+                        }
+                        lineBuilder.Clear();
+                        readNoMore = !readSomeMore;
+                    }
+                }
+                finally
+                {
                     foreach (var reader in readers)
                     {
-                        if (reader.MoveNext())
-                        {
-                            readSomeMore = true;
-                            lineBuilder.AppendFormat("{1:yyyy-MM-dd hh:mm:ss.fff tt}{0}{2}{0}", this.Delimiter, reader.Current.Time, reader.Current.Value);
-                        }
-                        else
-                        {
-                            lineBuilder.AppendFormat("{0}{0}", this.Delimiter);
-                        }
+                        reader.Dispose();
                     }
-                    if (readSomeMore)
-                    {
-                        // A data row always ends in exactly one delimiter, so it is trimmed
-                        // without checking. The header rows can instead end with an empty value,
-                        // which the helper handles.
-                        lineBuilder.Remove(lineBuilder.Length - this.Delimiter.Length, this.Delimiter.Length);
-                        writer.WriteLine(lineBuilder.ToString());
-                    }
-                    lineBuilder.Clear();
-                    readNoMore = !readSomeMore;
                 }
             }
         }
