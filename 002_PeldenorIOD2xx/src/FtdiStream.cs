@@ -963,11 +963,12 @@ namespace Peldenor.IO.D2xx
 				NativeMethods.FT_SetEventNotification(ftdiHandle, NativeMethods.FtdiEventStatus.FT_EVENT_RXCHAR, notificationResetEvent.SafeWaitHandle);
 
 				// Runs on a background thread until Dispose sets stopEventLoop and signals the
-				// event, which wakes this wait so the loop can exit.
+				// event, which wakes this wait so the loop can exit; the flag is read again after
+				// the reset, so a signal that came before the reset is not lost.
 				while (!stopEventLoop)
 				{
 					notificationResetEvent.Reset();
-					if (notificationResetEvent.WaitOne())
+					if (!stopEventLoop && notificationResetEvent.WaitOne())
 					{
 						// Do not make callback if shutdown was requested during wait
 						if (!stopEventLoop)

@@ -100,6 +100,7 @@ typedef struct {
   UCHAR rx[RXMAX]; int rxlen;        /* D2XX receive queue */
   char line[256]; int linelen, lastcr, lineside;
   rule_t *stream; int streamside;    /* side: 0 D2XX, 1 COM port */
+  long long due;                     /* ms when a reply's receive event is set (0: none) */
   int master, slave, linked;         /* pseudo-terminal */
   char link[16];
   UCHAR ee[1024]; DWORD eelen;       /* FT_EEPROM_* structure as programmed */
@@ -312,6 +313,10 @@ static void *service(void *arg)
         }
       }
       if (d->stream && tick) evs[i] = emit(d, d->streamside, d->stream->bytes, d->stream->len);
+      if (d->due && now.tv_sec * 1000LL + now.tv_nsec / 1000000 >= d->due) {
+        d->due = 0;
+        if (!evs[i] && d->open) evs[i] = d->open->event;
+      }
     }
     pthread_mutex_unlock(&mu);
     for (int i = 0; i < ndev; i++) fire(evs[i]);
@@ -520,6 +525,14 @@ FT_STATUS FT_Write(void *h, const UCHAR *buf, DWORD n, DWORD *written)
   void *ev = NULL;
   pthread_mutex_lock(&mu);
   if (!d->baud || hd->baud == d->baud) ev = receive(d, 0, buf, n);
+  /* Like the chip's latency timer, a reply's receive event comes after the latency time, so a
+     caller that writes a command and then starts waiting for the event still gets it. */
+  if (ev) {
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    d->due = now.tv_sec * 1000LL + now.tv_nsec / 1000000 + hd->latency;
+    ev = NULL;
+  }
   pthread_mutex_unlock(&mu);
   fire(ev);
   *written = n;

@@ -146,12 +146,13 @@ namespace Peldenor.Cake.Sensors.Usb
         static object d2xxDetectLock = new object();
 
         /// <summary>
-        /// Scans every loaded assembly, so drivers in assemblies not yet loaded are not found.
+        /// Scans every loaded assembly, so drivers in assemblies not yet loaded are not found; of an
+        /// assembly whose types cannot all load (WPF ones where WPF is missing) the loaded ones count.
         /// </summary>
         public static IEnumerable<Type> GetUsbSensorTypes()
         {
             return AppDomain.CurrentDomain.GetAssemblies().SelectMany(
-                 assembly => assembly.GetTypes(),
+                 assembly => { try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } },
                  (assembly, type) => new { assembly, type })
                  .Where(a => Attribute.IsDefined(a.type, typeof(UsbDescriptionAttribute)))
                  .Select(a => a.type);

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Peldenor.Cake.Measures;
+using Peldenor.Cake.Sensors;
+using Peldenor.Cake.Sensors.Usb;
+using Xunit;
+
+namespace Peldenor.Tests.Sensors
+{
+    public class SimpleSensorTests
+    {
+        [Theory]
+        [InlineData("HSPX409", 12.34, EngineeringUnit.Psi)]
+        [InlineData("HSTJ", 72.5, EngineeringUnit.DegreeFahrenheit)]
+        [InlineData("HSRH", 45.2, EngineeringUnit.RelativeHumidity)]
+        [InlineData("HSIR", 98.6, EngineeringUnit.DegreeFahrenheit)]
+        [InlineData("HSUTC", 451.5, EngineeringUnit.DegreeFahrenheit)]
+        public void InitializeAndGetMeasurement_GiveTheDevicesReading(string serial, double value, EngineeringUnit unit)
+        {
+            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
+            {
+                Assert.True(sensor.IsInitialized);
+                var m = sensor.GetMeasurement();
+                Assert.Equal(value, m.Value);
+                Assert.Equal(unit, m.UnitOfMeasure);
+            }
+        }
+
+        [Fact]
+        public void PX409_ReadsItsRangeAndPressureReference()
+        {
+            using (var sensor = SensorDevices.Open<PX409UsbSensorD2xx>("HSPX409"))
+            {
+                Assert.Equal("PX409-USB", sensor.FirmwareName);
+                Assert.Equal(100.0, sensor.HighRange);
+                Assert.Equal(PressureReferenceType.Gauge, ((PressureMeasurement)sensor.GetMeasurement()).PressureReferenceType);
+                Assert.Equal(2, sensor.CalibratedDecimalPlaces);
+            }
+        }
+
+        [Theory]
+        [InlineData("HSPX409", 12.34, true)]
+        [InlineData("HSTJ", 72.5, false)]
+        public void PollingSensor_PollsAtItsInterval(string serial, double value, bool pressure)
+        {
+            var measurements = new List<Measurement>();
+            using (var polling = new PollingSensor(SensorDevices.Open<IUsbSensor>(serial)))
+            using (var three = new CountdownEvent(3))
+            {
+                polling.PollingInterval = TimeSpan.FromMilliseconds(200);
+                polling.MeasurementsAvailable += (s, e) => { lock (measurements) { measurements.AddRange(e.Measurements); if (!three.IsSet) three.Signal(); } };
+
+                polling.StartStreaming();
+                Assert.True(three.Wait(TimeSpan.FromSeconds(5)));
+                polling.StopStreaming();
+            }
+
+            lock (measurements)
+            {
+                Assert.All(measurements, m => Assert.Equal(value, m.Value));
+                Assert.All(measurements, m => Assert.Equal(pressure, m is PressureMeasurement));
+                Assert.InRange((measurements[2].TimeTaken - measurements[0].TimeTaken).TotalMilliseconds, 300, 1000);
+            }
+        }
+    }
+}
