@@ -148,8 +148,8 @@ namespace Peldenor.Cake.Sensors {
                         try {
                             var usbsensor = this.sensor as UsbSensorBaseD2xx;
                             // The port is reopened only for non-sensor errors on a USB sensor
-                            // whose port name is empty; a failed reopen stops streaming.
-                            if (!(ex is SensorException) && usbsensor != null && String.IsNullOrEmpty(usbsensor.PortName)) {
+                            // that has its port name; a failed reopen stops streaming.
+                            if (!(ex is SensorException) && usbsensor != null && !String.IsNullOrEmpty(usbsensor.PortName)) {
                                 usbsensor.Close();
                                 usbsensor.Initialize();
                             }

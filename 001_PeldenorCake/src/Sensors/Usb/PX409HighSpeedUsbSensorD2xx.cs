@@ -85,10 +85,10 @@ namespace Peldenor.Cake.Sensors.Usb
                 {"mmHg A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Absolute)},
                 {"mmHg V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Vacuum)},
                 {"mmHg D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Differential)},
-                {"ft-H2O G", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-                {"ft-H2O A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Absolute)},
-                {"ft-H2O V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Vacuum)},
-                {"ft-H2O D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Differential)}
+                {"ft-H2O G", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
+                {"ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Absolute)},
+                {"ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Vacuum)},
+                {"ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Differential)}
             };
 
         #endregion

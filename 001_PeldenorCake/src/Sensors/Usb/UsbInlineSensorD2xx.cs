@@ -92,10 +92,10 @@ namespace Peldenor.Cake.Sensors.Usb
 			{"mmHg A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
 			{"mmHg V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
 			{"mmHg D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"ft-H2O G", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"ft-H2O A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"ft-H2O V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"ft-H2O D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)}
+			{"ft-H2O G", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
+			{"ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
+			{"ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
+			{"ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)}
 		};
 
 		private static Dictionary<string, int> unitToCodeMapping = new Dictionary<string, int>
@@ -477,7 +477,7 @@ namespace Peldenor.Cake.Sensors.Usb
 			{
 				if (!this.userSensorZeroScale.HasValue)
 				{
-					this.ReadUserSensorLowOutputScaleValue();
+					this.ReadUserSensorZeroScale();
 				}
 
 				return this.userSensorZeroScale.Value;
@@ -485,7 +485,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
 			set
 			{
-				this.WriteUserSensorLowOutputScaleValue(value);
+				this.WriteUserSensorZeroScale(value);
 			}
 		}
 
@@ -495,7 +495,7 @@ namespace Peldenor.Cake.Sensors.Usb
 			{
 				if (!this.userSensorFullScale.HasValue)
 				{
-					this.ReadUserSensorHighOutputScaleValue();
+					this.ReadUserSensorFullScale();
 				}
 
 				return this.userSensorFullScale.Value;
@@ -503,7 +503,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
 			set
 			{
-				this.WriteUserSensorHighOutputScaleValue(value);
+				this.WriteUserSensorFullScale(value);
 			}
 		}
 
@@ -904,10 +904,11 @@ namespace Peldenor.Cake.Sensors.Usb
 					EngineeringUnit unit;
 					Tuple<EngineeringUnit, PressureReferenceType> pressure;
 
-					// Load units are checked first. A unit found only in the pressure table
-					// produces a PressureMeasurement. A unit found in neither table leaves unit at
+					// Load and torque units are checked first. A unit found only in the pressure
+					// table produces a PressureMeasurement. A unit found in no table leaves unit at
 					// the default value of EngineeringUnit.
 					if (!loadUnitsMapping.TryGetValue(split[1].Trim(), out unit)
+						&& !torqueUnitsMapping.TryGetValue(split[1].Trim(), out unit)
 						&& pressureUnitsMapping.TryGetValue(split[1].Trim(), out pressure))
 					{
 						return new PressureMeasurement(measureValue, pressure.Item1, pressure.Item2);
@@ -1343,8 +1344,9 @@ namespace Peldenor.Cake.Sensors.Usb
 				Tuple<EngineeringUnit, PressureReferenceType> pressure;
 
 				// pressureReferenceType is only changed when the unit is a pressure unit, so a
-				// load unit leaves any earlier pressure reference in place.
+				// load or torque unit leaves any earlier pressure reference in place.
 				if (!loadUnitsMapping.TryGetValue(split[3], out unit)
+					&& !torqueUnitsMapping.TryGetValue(split[3], out unit)
 					&& pressureUnitsMapping.TryGetValue(split[3], out pressure))
 				{
 					unit = pressure.Item1;
@@ -1930,10 +1932,9 @@ namespace Peldenor.Cake.Sensors.Usb
 
 			try
 			{
-				// This is a string comparison, not a numeric one. Firmware versions above
-				// "1.1.14.1010" in that ordering support OVRALRM, and older ones fall back to a
-				// locally computed value.
-				if (this.FirmwareVersion.CompareTo("1.1.14.1010") > 0)
+				// Versions compare number by number: firmware newer than 1.1.14.1010 supports
+				// OVRALRM, and older ones fall back to a locally computed value.
+				if (new Version(this.FirmwareVersion).CompareTo(new Version("1.1.14.1010")) > 0)
 				{
 					this.Device.ReadExisting();
 					this.Device.WriteLine("OVRALRM");
@@ -1978,7 +1979,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
 			try
 			{
-				if (this.FirmwareVersion.CompareTo("1.1.14.1010") > 0)
+				if (new Version(this.FirmwareVersion).CompareTo(new Version("1.1.14.1010")) > 0)
 				{
 					this.Device.ReadExisting();
 					this.Device.WriteLine("OVRALRM " + value.ToString(CultureInfo.InvariantCulture));
