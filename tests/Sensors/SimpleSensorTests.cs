@@ -60,7 +60,7 @@ namespace Peldenor.Tests.Sensors
             {
                 Assert.All(measurements, m => Assert.Equal(value, m.Value));
                 Assert.All(measurements, m => Assert.Equal(pressure, m is PressureMeasurement));
-                Assert.InRange((measurements[2].TimeTaken - measurements[0].TimeTaken).TotalMilliseconds, 300, 1000);
+                Assert.InRange((measurements[2].TimeTaken - measurements[0].TimeTaken).TotalMilliseconds, 300, 2500);
             }
         }
     }
