@@ -1,4 +1,6 @@
 using System;
+using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using Peldenor.Cake.Measures;
 using Peldenor.Cake.Sensors;
@@ -28,6 +30,29 @@ namespace Peldenor.Tests.Sensors
 
                 Assert.Equal(3, polling.Sensor.MovingAverageFilterValue);
                 Assert.True(polling.IsInitialized);
+            }
+        }
+
+        // After HSPOLLH's P timeout the reopen fails, as the COM side left its RATE unreadable.
+        [Fact]
+        public void PollingSensor_StopsStreamingWhenTheReopenFails()
+        {
+            var sensor = (PX409HighSpeedUsbSensorD2xx)UsbSensorDetection.DetectSensors(true).Single(s => s.UsbSerialNumber == "HSPOLLH");
+            using (var port = new SerialPort("COM98", 115200) { NewLine = "\r\n" })
+            using (var polling = new PollingSensor(sensor))
+            {
+                port.Open();
+                sensor.Initialize();
+                polling.PollingInterval = TimeSpan.FromSeconds(10);
+
+                polling.StartStreaming();
+                port.WriteLine("RATE fast");
+                var deadline = DateTime.Now.AddSeconds(8);
+                while (polling.IsStreaming && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+                port.WriteLine("RATE 3");
+
+                Assert.False(polling.IsStreaming);
             }
         }
 

@@ -154,7 +154,7 @@ namespace Peldenor.Cake.Sensors {
                                 usbsensor.Initialize();
                             }
                         }
-                        catch (Peldenor.IO.D2xx.FtdiException) { this.IsStreaming = false; }
+                        catch (Exception reopenEx) when (reopenEx is Peldenor.IO.D2xx.FtdiException || reopenEx is SensorException || reopenEx is TimeoutException) { this.IsStreaming = false; }
                     }
                     else { this.IsStreaming = false; }
                 }
