@@ -36,7 +36,9 @@
  *
  * Receive events: FT_SetEventNotification keeps the wait handle it is given; when bytes reach the
  * device's receive queue the stand-in calls the function that stubs/ftd2xx/hook registers through
- * FT_StubSetNotify, with the raw handle, and that function sets it.
+ * FT_StubSetNotify, with the raw handle, and that function sets it. For the reply to a command
+ * written through D2XX this happens once the handle's latency time has passed, as the chip's
+ * latency timer holds a short reply back.
  */
 #define _GNU_SOURCE
 #include <ctype.h>

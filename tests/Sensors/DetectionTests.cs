@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Peldenor.Cake.Sensors;
 using Peldenor.Cake.Sensors.Usb;
 using Xunit;
 
@@ -23,9 +24,11 @@ namespace Peldenor.Tests.Sensors
             { "HSIN2", typeof(UsbInlinePressureSensorD2xx) },
         };
 
+        // As in 004, MvvmLight is loaded when sensors are detected; here its WPF types cannot load.
         [Fact]
         public void DetectSensors_GivesTheDriverOfEachDescription()
         {
+            new SensorConfiguration();
             var sensors = UsbSensorDetection.DetectSensors(true).ToList();
 
             foreach (var d in drivers)

@@ -48,6 +48,7 @@ namespace Peldenor.Tests.Sensors
 
                 stream.StartStreaming();
                 Assert.True(stream.IsStreaming);
+                Assert.Throws<InvalidOperationException>(() => sensor.GetMeasurement());
                 Assert.True(five.Wait(TimeSpan.FromSeconds(5)));
                 stream.StopStreaming();
 

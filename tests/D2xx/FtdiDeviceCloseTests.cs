@@ -1,0 +1,26 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Peldenor.IO.D2xx;
+using Xunit;
+
+namespace Peldenor.Tests.D2xx
+{
+    public class FtdiDeviceCloseTests
+    {
+        // 001's detection opens and closes every device on each scan; a close that came while the
+        // receive-event thread was between its stop check and its wait hung there for ever.
+        [Fact]
+        public void CloseRightAfterOpenNeverHangs()
+        {
+            var info = FtdiDevice.GetListOfDevices().Single(d => d.SerialNumber == "HSRH");
+            var cycles = Task.Run(() =>
+            {
+                for (int i = 0; i < 20000; i++)
+                    using (var device = new FtdiDevice { DeviceInfo = info })
+                        device.Open();
+            });
+            Assert.True(cycles.Wait(TimeSpan.FromSeconds(30)));
+        }
+    }
+}
