@@ -53,7 +53,7 @@ namespace Peldenor.Cake.Channels
                     EngineeringUnit oldValue = ChannelUnit;
                     if (Set(() => ChannelUnit, ref channelUnit, value))
                     {
-                        // Alarms are rescaled before the process values below are converted, so
+                        // Alarms are rescaled before the process offset below is converted, so
                         // they still see the factor and offset in the old unit.
                         foreach (var alarm in Alarms)
                             if (ProcessOffset != null || ProcessFactor != null)
@@ -63,17 +63,13 @@ namespace Peldenor.Cake.Channels
                         UnitConversion conversion = null;
                         if (UnitConversionGraph.Default.TryFindConversion(oldValue, ChannelUnit, out conversion))
                         {
+                            // The factor stays, since the readings themselves are converted.
                             if (ProcessOffset != null)
                             {
                                 // The offset is scaled by the unit factor only; the unit's own
                                 // offset does not apply to it.
                                 processOffset = conversion.Factor * processOffset;
                                 RaisePropertyChanged(() => ProcessOffset);
-                            }
-                            if (ProcessFactor != null)
-                            {
-                                processFactor = conversion.Factor * processFactor;
-                                RaisePropertyChanged(() => ProcessFactor);
                             }
                         }
                     }
@@ -206,12 +202,12 @@ namespace Peldenor.Cake.Channels
             var jreader = new JsonTextReader(reader);
             var serializer = new JsonSerializer();
             // Types named in the JSON are ignored on load, so the input cannot choose which types
-            // are created.
+            // are created; each entry is read as the SensorChannelConfiguration that channels save.
             serializer.TypeNameHandling = TypeNameHandling.None;
             serializer.Formatting = Formatting.Indented;
             serializer.Converters.Add(new StringEnumConverter());
-            var configs = serializer.Deserialize<List<ChannelConfiguration>>(jreader);
-            return configs;
+            var configs = serializer.Deserialize<List<SensorChannelConfiguration>>(jreader);
+            return configs?.ToList<ChannelConfiguration>();
         }
 
         /// <summary>
@@ -223,8 +219,7 @@ namespace Peldenor.Cake.Channels
         {
             var jwriter = new JsonTextWriter(writer);
             var serializer = new JsonSerializer();
-            // Save writes type names while Load ignores them, so saved files still load into the
-            // declared types.
+            // Save writes type names while Load ignores them.
             serializer.TypeNameHandling = TypeNameHandling.All;
             serializer.Formatting = Formatting.Indented;
             serializer.Converters.Add(new StringEnumConverter());

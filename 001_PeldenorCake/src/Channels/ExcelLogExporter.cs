@@ -53,12 +53,8 @@ namespace Peldenor.Cake.Channels
                 col = 1;
                 foreach (var channel in this.Channels)
                 {
+                    // Already with the process unit name, or the "*", when a scale or offset applies.
                     string units = channel.ChannelUnitAbbreviation;
-                    var config = channel.Configuration;
-                    if (config != null && (config.ProcessOffset != null || config.ProcessFactor != null))
-                    {
-                        units = string.IsNullOrEmpty(config.ProcessUnitName) ? units + "*" : config.ProcessUnitName;
-                    }
                     ws.Cells[row, col++].Value = "Units:";
                     ws.Cells[row, col++].Value = units;
                 }
@@ -129,9 +125,7 @@ namespace Peldenor.Cake.Channels
                 {
                     ws.Cells[row, col++].Value = "Low:";
                     ws.Cells[row, col++].Value = channel.LowestMeasurement.Value;
-                    // This formats the cell after the value, which is the next channel's label
-                    // column, not the value just written.
-                    ws.Cells[row, col].Style.Numberformat.Format = "0.######";
+                    ws.Cells[row, col - 1].Style.Numberformat.Format = "0.######";
                 }
                 
                 row++;
@@ -140,7 +134,7 @@ namespace Peldenor.Cake.Channels
                 {
                     ws.Cells[row, col++].Value = "High:";
                     ws.Cells[row, col++].Value = channel.HighestMeasurement.Value;
-                    ws.Cells[row, col].Style.Numberformat.Format = "0.######";
+                    ws.Cells[row, col - 1].Style.Numberformat.Format = "0.######";
                 }
 
                 // Skipping two rows leaves one blank row between the header block and the
@@ -153,49 +147,60 @@ namespace Peldenor.Cake.Channels
                     ws.Cells[row, col++].Value = "Value";
                 }
 
-                for (bool readNoMore = false; readNoMore != true; )
+                // The readers are disposed however the loop ends, so no log file stays open.
+                try
                 {
-                    bool readSomeMore = false;
-                    row++;
-                    col = 1;
-                    foreach (var reader in readers)
+                    for (bool readNoMore = false; readNoMore != true; )
                     {
-                        if (reader.MoveNext())
+                        bool readSomeMore = false;
+                        row++;
+                        col = 1;
+                        foreach (var reader in readers)
                         {
-                            // Past this row only a marker is written and readSomeMore stays false.
-                            // A pass where every channel has overflowed stops the loop, and any
-                            // remaining readings are dropped.
-                            if (row >= 1048575)
+                            if (reader.MoveNext())
                             {
-                                channelExceedsExcelMaxRows = true;
-                                var error = ws.Cells[row, col++];
-                                error.Value = "Exceeded Excel maximum row count";
-                                // The second column of the channel's pair is skipped so the next
-                                // channel still lands on its own columns.
-                                col++;
+                                // Past this row only a marker is written and readSomeMore stays false.
+                                // A pass where every channel has overflowed stops the loop, and any
+                                // remaining readings are dropped.
+                                if (row >= 1048575)
+                                {
+                                    channelExceedsExcelMaxRows = true;
+                                    var error = ws.Cells[row, col++];
+                                    error.Value = "Exceeded Excel maximum row count";
+                                    // The second column of the channel's pair is skipped so the next
+                                    // channel still lands on its own columns.
+                                    col++;
+                                }
+                                else
+                                {
+                                    readSomeMore = true;
+                                    var t = ws.Cells[row, col++];
+                                    t.Value = reader.Current.Time;
+                                    // Only the time of day is shown. The date is still stored in the
+                                    // cell value.
+                                    t.Style.Numberformat.Format = "hh:mm:ss.000";
+                                    var p = ws.Cells[row, col++];
+                                    p.Style.Numberformat.Format = "0.######";
+                                    p.Value = reader.Current.Value;
+                                }
                             }
                             else
                             {
-                                readSomeMore = true;
-                                var t = ws.Cells[row, col++];
-                                t.Value = reader.Current.Time;
-                                // Only the time of day is shown. The date is still stored in the
-                                // cell value.
-                                t.Style.Numberformat.Format = "hh:mm:ss.000";
-                                var p = ws.Cells[row, col++];
-                                p.Style.Numberformat.Format = "0.######";
-                                p.Value = reader.Current.Value;
+                                // A channel with no more readings leaves both cells empty but keeps
+                                // the column positions.
+                                col = col + 2;
                             }
                         }
-                        else
-                        {
-                            // A channel with no more readings leaves both cells empty but keeps
-                            // the column positions.
-                            col = col + 2;
-                        }
-                    }
 
-                    readNoMore = !readSomeMore;
+                        readNoMore = !readSomeMore;
+                    }
+                }
+                finally
+                {
+                    foreach (var reader in readers)
+                    {
+                        reader.Dispose();
+                    }
                 }
 
                 Enumerable.Range(1, lastCol)
@@ -208,6 +213,9 @@ namespace Peldenor.Cake.Channels
             // The target file is deleted first because FileInfo.MoveTo does not overwrite an
             // existing file.
             File.Delete(this.FilePath);
+            // EPPlus wrote the file after tempFile last looked at it; .NET Core's MoveTo checks
+            // that cached state, so it is refreshed first.
+            tempFile.Refresh();
             tempFile.MoveTo(this.FilePath);
 
             if (channelExceedsExcelMaxRows)
