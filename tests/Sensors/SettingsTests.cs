@@ -44,13 +44,15 @@ namespace Peldenor.Tests.Sensors
         [InlineData("HSINF")]
         [InlineData("HSIN1")]
         [InlineData("HSIN2")]
-        public void BoxcarAndSampleRate(string serial)
+        public void BoxcarSampleRateAndLatency(string serial)
         {
             using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
             {
                 dynamic s = sensor;
                 s.BoxcarFilterValue = 8;
                 s.SampleRate = PX409HighSpeedSampleRate.Sps80;
+                ((UsbSensorBaseD2xx)sensor).LatencyTimeout = 4;
+                Assert.Equal(4, ((UsbSensorBaseD2xx)sensor).LatencyTimeout);
             }
             using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
             {
