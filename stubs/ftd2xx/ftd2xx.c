@@ -36,7 +36,9 @@
  *
  * Receive events: FT_SetEventNotification keeps the wait handle it is given; when bytes reach the
  * device's receive queue the stand-in calls the function that stubs/ftd2xx/hook registers through
- * FT_StubSetNotify, with the raw handle, and that function sets it.
+ * FT_StubSetNotify, with the raw handle, and that function sets it. For the reply to a command
+ * written through D2XX this happens once the handle's latency time has passed, as the chip's
+ * latency timer holds a short reply back.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -64,7 +66,7 @@ enum { FT_OK, FT_INVALID_HANDLE, FT_DEVICE_NOT_FOUND, FT_DEVICE_NOT_OPENED, FT_I
 #define FT_OPEN_BY_DESCRIPTION 2
 #define FT_OPEN_BY_LOCATION 4
 #define FT_FLAGS_OPENED 1
-#define MAXDEV 32
+#define MAXDEV 64
 #define MAXRULE 64
 #define MAXSET 32
 #define RXMAX 65536
@@ -101,6 +103,7 @@ typedef struct {
   UCHAR rx[RXMAX]; int rxlen;        /* D2XX receive queue */
   char line[256]; int linelen, lastcr, lineside;
   rule_t *stream; int streamside;    /* side: 0 D2XX, 1 COM port */
+  long long due;                     /* ms when a reply's receive event is set (0: none) */
   int master, slave, linked;         /* pseudo-terminal */
   char link[16];
   UCHAR ee[1024]; DWORD eelen;       /* FT_EEPROM_* structure as programmed */
@@ -313,6 +316,10 @@ static void *service(void *arg)
         }
       }
       if (d->stream && tick) evs[i] = emit(d, d->streamside, d->stream->bytes, d->stream->len);
+      if (d->due && now.tv_sec * 1000LL + now.tv_nsec / 1000000 >= d->due) {
+        d->due = 0;
+        if (!evs[i] && d->open) evs[i] = d->open->event;
+      }
     }
     pthread_mutex_unlock(&mu);
     for (int i = 0; i < ndev; i++) fire(evs[i]);
@@ -521,6 +528,14 @@ FT_STATUS FT_Write(void *h, const UCHAR *buf, DWORD n, DWORD *written)
   void *ev = NULL;
   pthread_mutex_lock(&mu);
   if (!d->baud || hd->baud == d->baud) ev = receive(d, 0, buf, n);
+  /* Like the chip's latency timer, a reply's receive event comes after the latency time, so a
+     caller that writes a command and then starts waiting for the event still gets it. */
+  if (ev) {
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    d->due = now.tv_sec * 1000LL + now.tv_nsec / 1000000 + hd->latency;
+    ev = NULL;
+  }
   pthread_mutex_unlock(&mu);
   fire(ev);
   *written = n;

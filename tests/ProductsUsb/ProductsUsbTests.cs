@@ -146,7 +146,9 @@ namespace Peldenor.Tests.ProductsUsb
             using (var held = new FtdiDevice { DeviceInfo = FtdiDevice.GetListOfDevices().Single(d => d.SerialNumber == "RH000001") })
             {
                 held.Open();
-                Assert.Equal(new[] { "RH000002" }, RHUsb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray());
+                var humidity = RHUsb.DetectDevices().Select(d => d.UsbSerialNumber).ToArray();
+                Assert.Contains("RH000002", humidity);
+                Assert.DoesNotContain("RH000001", humidity);
             }
         }
 

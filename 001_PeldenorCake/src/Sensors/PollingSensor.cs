@@ -148,13 +148,13 @@ namespace Peldenor.Cake.Sensors {
                         try {
                             var usbsensor = this.sensor as UsbSensorBaseD2xx;
                             // The port is reopened only for non-sensor errors on a USB sensor
-                            // whose port name is empty; a failed reopen stops streaming.
-                            if (!(ex is SensorException) && usbsensor != null && String.IsNullOrEmpty(usbsensor.PortName)) {
+                            // that has its port name; a failed reopen stops streaming.
+                            if (!(ex is SensorException) && usbsensor != null && !String.IsNullOrEmpty(usbsensor.PortName)) {
                                 usbsensor.Close();
                                 usbsensor.Initialize();
                             }
                         }
-                        catch (Peldenor.IO.D2xx.FtdiException) { this.IsStreaming = false; }
+                        catch (Exception reopenEx) when (reopenEx is Peldenor.IO.D2xx.FtdiException || reopenEx is SensorException || reopenEx is TimeoutException) { this.IsStreaming = false; }
                     }
                     else { this.IsStreaming = false; }
                 }
