@@ -8,8 +8,8 @@ namespace Peldenor.Tests.D2xx
 {
     public class FtdiDeviceCloseTests
     {
-        // 001's detection opens and closes every device on each scan; a close that came while the
-        // receive-event thread was between its stop check and its wait hung there for ever.
+        // 001's detection opens and closes every device on each scan: a close that comes at any
+        // point of the receive-event thread's loop ends it.
         [Fact]
         public void CloseRightAfterOpenNeverHangs()
         {

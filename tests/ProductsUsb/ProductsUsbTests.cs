@@ -164,12 +164,14 @@ namespace Peldenor.Tests.ProductsUsb
             }
         }
 
-        // UsbDriverBase.DetectDevices kept the D2XX handle open while the caller initialized the
-        // device through its COM port, which the driver keeps busy meanwhile.
+        // A detected device is initialized through its COM port, which the driver keeps busy
+        // while the D2XX handle is open.
         [Fact]
         public void DeviceCanBeInitializedWhileDetectionGoesOn()
         {
-            foreach (var tj in TJUsb.DetectDevices())
+            var devices = TJUsb.DetectDevices().ToList();
+            Assert.NotEmpty(devices);
+            foreach (var tj in devices)
             {
                 using (tj)
                 {
@@ -179,7 +181,7 @@ namespace Peldenor.Tests.ProductsUsb
             }
         }
 
-        // Initialize read neither the boxcar filter nor the sample rate, so both gave defaults.
+        // Initialize reads the device's boxcar filter and sample rate (not the defaults).
         [Theory]
         [InlineData(typeof(PX409Usbh), 8, 5)]
         [InlineData(typeof(LC411Usbh), 4, 6)]

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
 using System.Threading;
 using Peldenor.Cake.Measures;
 using Peldenor.Cake.Sensors;
@@ -61,6 +63,51 @@ namespace Peldenor.Tests.Sensors
                 Assert.All(measurements, m => Assert.Equal(value, m.Value));
                 Assert.All(measurements, m => Assert.Equal(pressure, m is PressureMeasurement));
                 Assert.InRange((measurements[2].TimeTaken - measurements[0].TimeTaken).TotalMilliseconds, 300, 2500);
+            }
+        }
+
+        // HSPOLL never answers P; its MFILTER query answers 3 whatever was set. Reopening the
+        // sensor after the timeout reads the filter again.
+        [Fact]
+        public void PollingSensor_ReopensAUsbSensorAfterATimeout()
+        {
+            using (var polling = new PollingSensor<PX409UsbSensorD2xx>(SensorDevices.Open<PX409UsbSensorD2xx>("HSPOLL")))
+            {
+                polling.Sensor.MovingAverageFilterValue = 7;
+                Assert.Equal(7, polling.Sensor.MovingAverageFilterValue);
+                polling.PollingInterval = TimeSpan.FromSeconds(5);
+
+                polling.StartStreaming();
+                var deadline = DateTime.Now.AddSeconds(4);
+                while (polling.Sensor.MovingAverageFilterValue != 3 && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+                polling.StopStreaming();
+
+                Assert.Equal(3, polling.Sensor.MovingAverageFilterValue);
+                Assert.True(polling.IsInitialized);
+            }
+        }
+
+        // After HSPOLLH's P timeout the reopen fails, as the COM side left its RATE unreadable.
+        [Fact]
+        public void PollingSensor_StopsStreamingWhenTheReopenFails()
+        {
+            var sensor = (PX409HighSpeedUsbSensorD2xx)UsbSensorDetection.DetectSensors(true).Single(s => s.UsbSerialNumber == "HSPOLLH");
+            using (var port = new SerialPort("COM98", 115200) { NewLine = "\r\n" })
+            using (var polling = new PollingSensor(sensor))
+            {
+                port.Open();
+                sensor.Initialize();
+                polling.PollingInterval = TimeSpan.FromSeconds(10);
+
+                polling.StartStreaming();
+                port.WriteLine("RATE fast");
+                var deadline = DateTime.Now.AddSeconds(8);
+                while (polling.IsStreaming && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+                port.WriteLine("RATE 3");
+
+                Assert.False(polling.IsStreaming);
             }
         }
     }

@@ -103,6 +103,8 @@ namespace Peldenor.Tests.Wizard
         public void ReadCountsGivesTheUatodReading()
         {
             Assert.Equal(4000000, service.ReadCounts(detected["INF00001"]));
+            // USBIN1 puts '@' before the reading.
+            Assert.Equal(2000000, service.ReadCounts(detected["IN100001"]));
         }
 
         [Fact]
