@@ -177,7 +177,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                     serial.WriteLine("UATOD");
                     string response = serial.ReadTo("\r");
                     // Sometimes we need to do twice to get the right response
-                    response = serial.ReadTo("\r");
+                    response = serial.ReadTo("\r").Trim();
                     serial.ReadTo(">");
                     // Some replies begin with '@', which is removed before the number is parsed.
                     if (response.StartsWith("@"))

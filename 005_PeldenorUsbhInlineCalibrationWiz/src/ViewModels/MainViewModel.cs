@@ -69,9 +69,10 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
       {
         if (Set(() => CurrentPageIndex, ref currentPageIndex, value))
         {
-          // CurrentPage is computed from the index, so bindings to it are notified only when the
-          // index really changes.
+          // CurrentPage and Title are computed from the index, so bindings to them are notified
+          // only when the index really changes.
           RaisePropertyChanged(() => CurrentPage);
+          RaisePropertyChanged(() => Title);
         }
       }
     }
