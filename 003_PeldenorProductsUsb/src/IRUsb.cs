@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 
 namespace Peldenor.Products.Usb
@@ -39,7 +40,7 @@ namespace Peldenor.Products.Usb
             Port.ReadTo(UserPrompt);
 
             double value;
-            if (!double.TryParse(firstLine, out value))
+            if (!double.TryParse(firstLine, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to F query");
 
             return value;
@@ -55,7 +56,7 @@ namespace Peldenor.Products.Usb
             Port.ReadTo(UserPrompt);
 
             double value;
-            if (!double.TryParse(firstLine, out value))
+            if (!double.TryParse(firstLine, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to C query");
 
             return value;
@@ -72,7 +73,7 @@ namespace Peldenor.Products.Usb
 
             var parts = firstLine.Split(new char[] { ' ', ',' }, 2);
             double value;
-            if (parts.Length != 2 || !double.TryParse(parts[1], out value))
+            if (parts.Length != 2 || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to PA query");
 
             return value;
@@ -127,9 +128,7 @@ namespace Peldenor.Products.Usb
         {
             var parts = line.Split(new char[] { ' ' }, 3);
             double value;
-            // Parses with the current culture, so the device's decimal point must match the
-            // culture's decimal separator.
-            if (parts.Length != 3 || !double.TryParse(parts[2], out value))
+            if (parts.Length != 3 || !double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected E response");
             return value;
         }
@@ -199,10 +198,9 @@ namespace Peldenor.Products.Usb
             if (!IsInitialized)
                 throw MustBeInitializedException();
 
-            // Rounds to two decimals before sending, e.g. 0.956 is sent as "E 0.96". The format
-            // also uses the current culture's separator. The stored value is the device's reply,
-            // not the requested one.
-            Port.WriteLine("E " + value.ToString("0.00"));
+            // Rounds to two decimals before sending, e.g. 0.956 is sent as "E 0.96". The stored
+            // value is the device's reply, not the requested one.
+            Port.WriteLine("E " + value.ToString("0.00", CultureInfo.InvariantCulture));
             var firstLine = Port.ReadLine();
             Port.ReadTo(UserPrompt);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -85,7 +86,7 @@ namespace Peldenor.Products.Usb
 
             var parts = firstLine.Split(new char[] { ' ' }, 2);
             double load;
-            if (!double.TryParse(parts[0], out load))
+            if (!double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out load))
                 throw new FormatException("Unexpected response to P query");
 
             return load;
@@ -386,12 +387,18 @@ namespace Peldenor.Products.Usb
             Port.ReadLine();
             var oldTimeout = Port.ReadTimeout;
             // The normal port timeout is too short for calibration. The previous timeout is
-            // restored only if both reads succeed; if either throws, the 8000 ms timeout stays in
-            // effect.
+            // restored whether or not the reads succeed.
             Port.ReadTimeout = 8000; // calibrating can take a while
-            var firstLine = Port.ReadLine();
-            Port.ReadTo(UserPrompt);
-            Port.ReadTimeout = oldTimeout;
+            string firstLine;
+            try
+            {
+                firstLine = Port.ReadLine();
+                Port.ReadTo(UserPrompt);
+            }
+            finally
+            {
+                Port.ReadTimeout = oldTimeout;
+            }
 
             sampleRate = ParseSampleRateReponse(firstLine);
         }
@@ -431,17 +438,18 @@ namespace Peldenor.Products.Usb
                             continue;
                         }
 
-                        var rxCount = Port.BytesToRead;
-                        // The event is reset after BytesToRead is sampled. Bytes that arrive in
-                        // between raise a fresh event, so they are picked up on the next pass.
+                        // The event is reset before BytesToRead is sampled. Bytes that arrive
+                        // afterwards raise a fresh event, so they are picked up on the next pass.
                         dataReceivedEvent.Reset();
+                        var rxCount = Port.BytesToRead;
 
                         // Leftover bytes of a split packet from the previous batch are placed
                         // before the new bytes.
                         var buffer = new byte[rxCount + pendingCount];
 
                         Buffer.BlockCopy(pending, pendingOffset, buffer, 0, pendingCount);
-                        Port.Read(buffer, pendingCount, rxCount);
+                        var rxRead = Port.Read(buffer, pendingCount, rxCount);
+                        Array.Resize(ref buffer, pendingCount + rxRead);
                         timeouts = 0;
 
                         int offset = 0;

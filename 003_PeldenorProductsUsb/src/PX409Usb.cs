@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 
 namespace Peldenor.Products.Usb
@@ -109,7 +110,7 @@ namespace Peldenor.Products.Usb
       string[] words = line.Split(new char[] { ' ' }, 2);
       double result;
 
-      if (!double.TryParse(words[0], out result))
+      if (!double.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to P query");
       }

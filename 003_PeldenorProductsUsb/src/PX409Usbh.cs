@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading;
@@ -229,7 +230,7 @@ namespace Peldenor.Products.Usb
       string[] words = line.Split(new char[] { ' ' }, 2);
       double result;
 
-      if (!double.TryParse(words[0], out result))
+      if (!double.TryParse(words[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to P query");
       }
@@ -629,13 +630,18 @@ namespace Peldenor.Products.Usb
       // timeout is raised for this one read.
       this.Port.ReadTimeout = 8000;
 
-      string line = this.Port.ReadLine();
+      string line;
 
-      this.Port.ReadTo(UserPrompt);
+      try
+      {
+        line = this.Port.ReadLine();
 
-      // If the read above throws, this line is never reached and the 8000 ms timeout stays in
-      // place.
-      this.Port.ReadTimeout = savedTimeout;
+        this.Port.ReadTo(UserPrompt);
+      }
+      finally
+      {
+        this.Port.ReadTimeout = savedTimeout;
+      }
 
       this.sampleRate = ParseSampleRateReponse(line);
     }
@@ -701,18 +707,19 @@ namespace Peldenor.Products.Usb
               continue;
             }
 
-            int immediateBytesAvailable = this.Port.BytesToRead;
-
-            // The event is reset only after BytesToRead is sampled. Bytes that arrive in between
-            // set the event again and are picked up on the next pass.
+            // The event is reset before BytesToRead is sampled. Bytes that arrive afterwards set
+            // the event again and are picked up on the next pass.
             dataReceivedEvent.Reset();
+
+            int immediateBytesAvailable = this.Port.BytesToRead;
 
             // Bytes carried over from the last pass go first, so a packet split across two reads
             // comes back together here.
             byte[] buffer = new byte[immediateBytesAvailable + remainderByteCount];
 
             Buffer.BlockCopy(remainderBytes, remainderByteOffset, buffer, 0, remainderByteCount);
-            this.Port.Read(buffer, remainderByteCount, immediateBytesAvailable);
+            int bytesRead = this.Port.Read(buffer, remainderByteCount, immediateBytesAvailable);
+            Array.Resize(ref buffer, remainderByteCount + bytesRead);
 
             silentWaits = 0;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 
 namespace Peldenor.Products.Usb
@@ -67,7 +68,7 @@ namespace Peldenor.Products.Usb
       string[] fields = line.Split(new char[] { ' ' }, 2);
       double result;
 
-      if (fields.Length != 2 || !double.TryParse(fields[0], out result))
+      if (fields.Length != 2 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to H query");
       }
@@ -95,7 +96,7 @@ namespace Peldenor.Products.Usb
       string[] fields = line.Split(new char[] { ' ' }, 2);
       double result;
 
-      if (fields.Length != 2 || !double.TryParse(fields[0], out result))
+      if (fields.Length != 2 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to F query");
       }
@@ -123,7 +124,7 @@ namespace Peldenor.Products.Usb
       string[] fields = line.Split(new char[] { ' ' }, 2);
       double result;
 
-      if (fields.Length != 2 || !double.TryParse(fields[0], out result))
+      if (fields.Length != 2 || !double.TryParse(fields[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to C query");
       }

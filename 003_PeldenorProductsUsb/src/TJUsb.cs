@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 
 namespace Peldenor.Products.Usb
@@ -99,7 +100,7 @@ namespace Peldenor.Products.Usb
      
       // The whole reply line must parse as a number, unlike the RH-USB driver, which parses only
       // the first word.
-      if (!double.TryParse(line, out result))
+      if (!double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to F query");
       }
@@ -126,7 +127,7 @@ namespace Peldenor.Products.Usb
 
       double result;
 
-      if (!double.TryParse(line, out result))
+      if (!double.TryParse(line, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to C query");
       }
@@ -157,7 +158,7 @@ namespace Peldenor.Products.Usb
 
       double result;
 
-      if (words.Length != 2 || !double.TryParse(words[1], out result))
+      if (words.Length != 2 || !double.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
       {
         throw new FormatException("Unexpected response to PA query");
       }
@@ -189,10 +190,10 @@ namespace Peldenor.Products.Usb
       // On this device, ENQ returns the serial number as its second line, ahead of the firmware
       // version.
       this.firmwareName = this.Port.ReadLine();
-      // Unlike the other drivers, this one reads no prompt after the three ENQ lines. The IFILTER
-      // query that follows is sent while the prompt is still unread.
       this.serialNumber = this.Port.ReadLine();
       this.firmwareVersion = this.Port.ReadLine();
+
+      this.Port.ReadTo(UserPrompt);
 
       // Query current IIR filter value.
       this.iirFilter = this.ReadIirFilter();

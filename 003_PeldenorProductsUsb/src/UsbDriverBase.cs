@@ -58,8 +58,8 @@ namespace Peldenor.Products.Usb
     /// </value>
     public bool IsInitialized
     {
-      // This reports whether the port is open, not whether InitializeDevice finished. If a device
-      // query throws during Initialize, the port stays open and this still returns true.
+      // This reports whether the port is open. If a device query throws during Initialize, the
+      // port is closed again and this returns false.
       get { return this.port.IsOpen; }
     }
 
@@ -110,7 +110,15 @@ namespace Peldenor.Products.Usb
       // these three calls must stay in this order.
       this.SetupSerialPort();
       this.port.Open();
-      this.InitializeDevice();
+      try
+      {
+        this.InitializeDevice();
+      }
+      catch
+      {
+        this.port.Close();
+        throw;
+      }
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 
 namespace Peldenor.Products.Usb
@@ -40,7 +41,7 @@ namespace Peldenor.Products.Usb
 
             double value;
             // The whole reply line must parse as a number. Extra text makes this throw.
-            if (!double.TryParse(firstLine, out value))
+            if (!double.TryParse(firstLine, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to F query");
 
             return value;
@@ -56,7 +57,7 @@ namespace Peldenor.Products.Usb
             Port.ReadTo(UserPrompt);
 
             double value;
-            if (!double.TryParse(firstLine, out value))
+            if (!double.TryParse(firstLine, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to C query");
 
             return value;
@@ -75,7 +76,7 @@ namespace Peldenor.Products.Usb
             // so it must be a bare number.
             var parts = firstLine.Split(new char[] { ' ', ',' }, 2);
             double value;
-            if (parts.Length != 2 || !double.TryParse(parts[1], out value))
+            if (parts.Length != 2 || !double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 throw new FormatException("Unexpected response to PA query");
 
             return value;

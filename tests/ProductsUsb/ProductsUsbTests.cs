@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Peldenor.IO.D2xx;
 using Peldenor.Products.Usb;
@@ -194,6 +195,60 @@ namespace Peldenor.Tests.ProductsUsb
 
                 Assert.Equal(boxcar, (int)d.BoxcarFilter);
                 Assert.Equal(rate, (int)d.SampleRate);
+            }
+        }
+
+        // The devices answer with a decimal point, whatever the culture of the program.
+        [Fact]
+        public void RepliesAndSettingsUseTheDecimalPointUnderACommaCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var ir = Open(IRUsb.DetectDevices()))
+                using (var utc = Open(UtcUsb.DetectDevices()))
+                using (var tj = Open(TJUsb.DetectDevices()))
+                using (var rh = Open(RHUsb.DetectDevices()))
+                using (var px = Open(PX409Usb.DetectDevices()))
+                using (var pxh = Open(PX409Usbh.DetectDevices()))
+                using (var lc = Open(LC411Usbh.DetectDevices()))
+                {
+                    Assert.Equal(0.95, ir.Emissivity);
+                    Assert.Equal(25.5, ir.ReadTemperatureCelsius());
+                    Assert.Equal(662.9, utc.ReadTemperatureFahrenheit());
+                    Assert.Equal(70.2, utc.ReadAmbientTemperatureFahrenheit());
+                    Assert.Equal(71.6, tj.ReadAmbientTemperatureFahrenheit());
+                    Assert.Equal(45.2, rh.ReadRelativeHumidity());
+                    Assert.Equal(14.696, px.ReadPressure());
+                    Assert.Equal(250.5, pxh.ReadPressure());
+                    Assert.Equal(12.75, lc.ReadLoad());
+
+                    ir.Emissivity = 0.9;
+                    ir.Port.WriteLine("E");
+                    Assert.Equal("E = 0.90", ir.Port.ReadLine());
+                    ir.Port.ReadTo(">");
+                    ir.Emissivity = 0.95;
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        // A device query that times out during Initialize leaves the port closed, so the driver
+        // can be initialized again (here on the right port).
+        [Fact]
+        public void FailedInitializeClosesThePort()
+        {
+            using (var utc = new UtcUsb())
+            {
+                Assert.Throws<TimeoutException>(() => utc.Initialize("COM33"));   // the TJ-USB: no TCTYPE
+                Assert.False(utc.IsInitialized);
+
+                utc.Initialize("COM34");
+                Assert.Equal("UTC-USB", utc.FirmwareName);
             }
         }
     }
