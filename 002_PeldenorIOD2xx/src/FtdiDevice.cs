@@ -536,8 +536,8 @@ namespace Peldenor.IO.D2xx
         {
             get
             {
-                // Reads ftdiStream directly with no open check, so before the first Open this
-                // fails on a null stream.
+                if (!IsOpen) { throw ConnectionMustBeOpenException(); }
+
                 return ftdiStream.DriverVersion;
             }
         }

@@ -566,7 +566,6 @@ namespace Peldenor.IO.D2xx
 		public override void Write(byte[] buffer, int offset, int count)
 		{
 			// Copies the requested slice so the driver always receives data starting at index 0.
-			// Bytes the driver did not write are not reported to the caller.
 			byte[] databuffer = new byte[count];
 			Array.Copy(buffer, offset, databuffer, 0, count);
 
@@ -576,13 +575,19 @@ namespace Peldenor.IO.D2xx
 			{
 				throw UnexpectedStatusException(status);
 			}
+			// With no error status, fewer bytes written means the write timeout expired.
+			if (bytesWritten < count)
+			{
+				throw new TimeoutException();
+			}
         }
 
 		public void WaitForBytes()
 		{
 			// AutoReset means one waiter is released per signal. This replaces any notification
-			// registered earlier on the same handle, including the listener's.
-			using (EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, String.Empty))
+			// registered earlier on the same handle, so the listener's is registered again after
+			// the wait.
+			using (EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset))
 			{
 				FTStatus status = NativeMethods.FT_SetEventNotification(ftdiHandle, NativeMethods.FtdiEventStatus.FT_EVENT_RXCHAR, eventWaitHandle.SafeWaitHandle);
 				if (status != FTStatus.Ok)
@@ -591,12 +596,13 @@ namespace Peldenor.IO.D2xx
 				}
 
 				eventWaitHandle.WaitOne();
+				NativeMethods.FT_SetEventNotification(ftdiHandle, NativeMethods.FtdiEventStatus.FT_EVENT_RXCHAR, eventListener.notificationResetEvent.SafeWaitHandle);
 			}
 		}
 
 		public bool WaitForBytes(TimeSpan maxWait)
 		{
-			using (EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, String.Empty))
+			using (EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset))
 			{
 				FTStatus status = NativeMethods.FT_SetEventNotification(ftdiHandle, NativeMethods.FtdiEventStatus.FT_EVENT_RXCHAR, eventWaitHandle.SafeWaitHandle);
 				if (status != FTStatus.Ok)
@@ -605,7 +611,9 @@ namespace Peldenor.IO.D2xx
 				}
 
 				// Returns false if no byte arrived within maxWait.
-				return eventWaitHandle.WaitOne(maxWait);
+				bool received = eventWaitHandle.WaitOne(maxWait);
+				NativeMethods.FT_SetEventNotification(ftdiHandle, NativeMethods.FtdiEventStatus.FT_EVENT_RXCHAR, eventListener.notificationResetEvent.SafeWaitHandle);
+				return received;
 			}
 		}
 
@@ -917,7 +925,7 @@ namespace Peldenor.IO.D2xx
 			private SafeFtdiHandle ftdiHandle;
 
 			private Thread loopThread;
-			private ManualResetEvent notificationResetEvent;
+			internal ManualResetEvent notificationResetEvent;
 			private bool stopEventLoop;
 
 			public FtdiEventListener(FtdiStream stream)

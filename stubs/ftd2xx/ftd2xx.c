@@ -15,6 +15,9 @@
  *   baud 115200                   the device's baud rate; bytes written at another rate are
  *                                 dropped (absent or 0: any rate)
  *   type 5                        FT_DEVICE type (default 5, FT232R); id 0x04036001 likewise
+ *   txmax 64                      the device takes at most 64 bytes of a write, as when the write
+ *                                 timeout ends first: FT_Write reports only those written
+ *                                 (absent or 0: all)
  *   ENQ -> PX409\r\n2.0\r\n>      reply rule: command -> reply bytes
  *   PC => \xAA\x3B\0\0\x48\x41    stream rule: command => packet, sent every 10 ms until the
  *                                 next command
@@ -96,7 +99,7 @@ typedef struct {
 typedef struct handle handle_t;
 typedef struct {
   char desc[64], serial[16];
-  DWORD loc, com, baud, type, id;
+  DWORD loc, com, baud, type, id, txmax;
   rule_t rules[MAXRULE]; int nrules;
   set_t sets[MAXSET]; int nsets;
   handle_t *open;                    /* the D2XX handle while open */
@@ -196,6 +199,7 @@ static void load(void)
     else if (!strcmp(s, "baud")) d->baud = strtoul(val, NULL, 0);
     else if (!strcmp(s, "type")) d->type = strtoul(val, NULL, 0);
     else if (!strcmp(s, "id")) d->id = strtoul(val, NULL, 0);
+    else if (!strcmp(s, "txmax")) d->txmax = strtoul(val, NULL, 0);
   }
   fclose(f);
   for (int i = 0; i < ndev; i++) {
@@ -526,6 +530,7 @@ FT_STATUS FT_Write(void *h, const UCHAR *buf, DWORD n, DWORD *written)
 {
   HANDLE(h);
   void *ev = NULL;
+  if (d->txmax && n > d->txmax) n = d->txmax;
   pthread_mutex_lock(&mu);
   if (!d->baud || hd->baud == d->baud) ev = receive(d, 0, buf, n);
   /* Like the chip's latency timer, a reply's receive event comes after the latency time, so a

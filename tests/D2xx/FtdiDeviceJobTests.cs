@@ -52,6 +52,12 @@ namespace Peldenor.Tests.D2xx
                 device.WriteLine("ECHO 42");
                 Assert.Equal("ECHO = 42", device.ReadLine());
                 device.ReadTo(">");
+
+                // The default, infinite read timeout waits for the whole line.
+                device.ReadTimeout = Timeout.Infinite;
+                device.WriteLine("PING");
+                Assert.Equal("PONG", device.ReadLine());
+                device.ReadTo(">");
             }
         }
 
@@ -83,6 +89,13 @@ namespace Peldenor.Tests.D2xx
 
                 Assert.True(received.Wait(3000));
                 Assert.Equal("PONG", device.ReadLine());
+                device.ReadTo(">");
+
+                // Still fired after a wait of the stream's own.
+                ((FtdiStream)device.BaseStream).WaitForBytes(TimeSpan.FromMilliseconds(50));
+                received.Reset();
+                device.WriteLine("PING");
+                Assert.True(received.Wait(3000));
             }
         }
 
@@ -107,6 +120,18 @@ namespace Peldenor.Tests.D2xx
                 Assert.Equal(eeprom.InvertRequestToSend, again.InvertRequestToSend);
                 Assert.Equal(FT232RCBusOption.PowerOn, again.Cbus2MuxControl);
                 Assert.Equal(Serial, again.SerialNumber);
+            }
+        }
+
+        [Fact]
+        public void WriteTheDeviceTakesOnlyInPartTimesOut()
+        {
+            using (var device = OpenTestDevice())
+            {
+                // The device takes 64 bytes of a write (txmax in tests/devices.txt).
+                device.WriteTimeout = 100;
+                Assert.Throws<TimeoutException>(() => device.WriteLine(new string('A', 98)));
+                device.WriteLine();   // ends the part it took, which it does not answer
             }
         }
 
