@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Peldenor.Cake.Channels;
+using Peldenor.Cake.Measures;
 using Peldenor.Cake.Sensors.Usb;
 using Xunit;
 
@@ -14,6 +16,36 @@ namespace Peldenor.Tests.Cake
     /// </summary>
     public class LogChannelTests
     {
+        // A channel whose readings the test hands in.
+        class FedChannel : Channel
+        {
+            public void Feed(params double[] values)
+            {
+                OnMeasurementsAvailable(new MeasurementsAvailableEventArgs(values.Select(v => new Measurement(v, EngineeringUnit.Psi))));
+            }
+        }
+
+        [Fact]
+        public void StopLoggingWritesTheReadingsStillQueued()
+        {
+            var channel = new FedChannel();
+            channel.Configuration.Title = "FED0001";
+            channel.Configuration.ChannelUnit = EngineeringUnit.Psi;
+            var log = new LogChannel(channel);
+            // On one exclusive scheduler the write task of the readings waits until the stop is done.
+            Task.Factory.StartNew(() =>
+            {
+                log.StartLogging();
+                channel.Feed(1.5, 2.5, 0.5);
+                log.StopLogging();
+            }, CancellationToken.None, TaskCreationOptions.None, new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler).Wait();
+
+            Assert.Equal(3, log.LoggedMeasurementsCount);
+            Assert.Equal(new[] { 1.5, 2.5, 0.5 }, log.ReadLogEntries().Select(e => e.Value));
+            Assert.Equal(0.5, log.LowestMeasurement.Value);
+            log.Dispose();
+        }
+
         [Fact]
         public void StreamedLogReadsBackEvenlyFromStartToEnd()
         {

@@ -101,6 +101,10 @@ namespace Peldenor.Tests.Cake
                     Assert.Equal(15 * psiToBar, alarm.TriggerValue, 6);
                     Assert.Equal(1 * psiToBar, alarm.DeadbandValue, 6);
                     Assert.Equal((110 * (factor ?? 1) + (offset ?? 0)) * psiToBar, channel.Configuration.OverloadAlarmHigh.TriggerValue, 6);
+                    // A tare taken while not listening is processed like the readings.
+                    channel.ToggleTare();
+                    Assert.Equal(processed * psiToBar, channel.TareMeasurement.Value, 6);
+                    channel.ToggleTare();
 
                     channel.StartListening();
                     WaitForReadings(channel, 1);

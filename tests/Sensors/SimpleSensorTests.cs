@@ -110,5 +110,31 @@ namespace Peldenor.Tests.Sensors
                 Assert.False(polling.IsStreaming);
             }
         }
+
+        // A sensor whose read fails with an I/O error, as an unplugged device's does.
+        class UnpluggedSensor : ISensor
+        {
+            public string Identifier => "UNPLUGGED";
+            public bool IsInitialized => true;
+            public void Initialize() { }
+            public void Close() { }
+            public void Dispose() { }
+            public Measurement GetMeasurement() { throw new System.IO.IOException("device removed"); }
+        }
+
+        // Any other read error stops streaming; rethrown on the timer thread it would end the process.
+        [Fact]
+        public void PollingSensor_StopsStreamingWhenTheReadFailsOtherwise()
+        {
+            using (var polling = new PollingSensor(new UnpluggedSensor()))
+            {
+                polling.StartStreaming();
+                var deadline = DateTime.Now.AddSeconds(5);
+                while (polling.IsStreaming && DateTime.Now < deadline)
+                    Thread.Sleep(50);
+
+                Assert.False(polling.IsStreaming);
+            }
+        }
     }
 }

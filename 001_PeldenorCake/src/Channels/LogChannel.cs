@@ -129,6 +129,8 @@ namespace Peldenor.Cake.Channels
                 {
                     lock (this.logLock)
                     {
+                        // Readings still queued for a write task are written before the writer closes.
+                        this.WriteToLog();
                         SensorChannel sc = this.Channel as SensorChannel;
                         if (this.LoggedMeasurementsCount > 1 && sc != null && sc.Sensor is IStreamMeasurements)
                         {

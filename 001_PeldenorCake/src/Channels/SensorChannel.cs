@@ -280,7 +280,7 @@ namespace Peldenor.Cake.Channels
 				}
 				else
 				{
-					this.TareMeasurement = this.sensor.GetMeasurement();
+					this.TareMeasurement = this.ConvertSensorMeasurement(this.sensor.GetMeasurement());
 				}
 			}
 			else
@@ -444,21 +444,21 @@ namespace Peldenor.Cake.Channels
 						}
 					}
 				}
-			}
 
-			if(this.LowestMeasurement == null || (lowest != null && lowest.Value < this.LowestMeasurement.Value))
-			{
-				this.LowestMeasurement = lowest;
-			}
+				if(this.LowestMeasurement == null || (lowest != null && lowest.Value < this.LowestMeasurement.Value))
+				{
+					this.LowestMeasurement = lowest;
+				}
 
-			if(this.HighestMeasurement == null || (highest != null && highest.Value > this.HighestMeasurement.Value))
-			{
-				this.HighestMeasurement = highest;
-			}
+				if(this.HighestMeasurement == null || (highest != null && highest.Value > this.HighestMeasurement.Value))
+				{
+					this.HighestMeasurement = highest;
+				}
 
-			// ignore the undone tare here. the next regular measurement will adjust the displayed
-			// measurement units again.
-			this.LastMeasurement = measurements.LastOrDefault();
+				// ignore the undone tare here. the next regular measurement will adjust the displayed
+				// measurement units again.
+				this.LastMeasurement = measurements.LastOrDefault();
+			}
 
 			// Report new measurements
 			this.OnMeasurementsAvailable(new MeasurementsAvailableEventArgs(measurements));

@@ -184,10 +184,10 @@ namespace Peldenor.Cake.Measures
             string abbreviation = unit.ToString();
 
             // GetField needs the member name, so a value with no named enum member gives a null
-            // field here.
+            // field here, and no attribute: the name is kept.
             FieldInfo fi = typeof(EngineeringUnit).GetField(unit.ToString());
 
-            LocalizedAbbreviationNameAttribute attr = fi.GetCustomAttributes(typeof(LocalizedAbbreviationNameAttribute), true)
+            LocalizedAbbreviationNameAttribute attr = fi?.GetCustomAttributes(typeof(LocalizedAbbreviationNameAttribute), true)
                                                             .Cast<LocalizedAbbreviationNameAttribute>()
                                                             .FirstOrDefault();
 

@@ -65,7 +65,7 @@ namespace Peldenor.Cake.Measures
 
             FieldInfo fi = typeof(PressureReferenceType).GetField(referenceType.ToString());
 
-            LocalizedAbbreviationNameAttribute attr = fi.GetCustomAttributes(typeof(LocalizedAbbreviationNameAttribute), true)
+            LocalizedAbbreviationNameAttribute attr = fi?.GetCustomAttributes(typeof(LocalizedAbbreviationNameAttribute), true)
                                                             .Cast<LocalizedAbbreviationNameAttribute>()
                                                             .FirstOrDefault();
 

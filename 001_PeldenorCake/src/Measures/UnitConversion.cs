@@ -77,7 +77,7 @@ namespace Peldenor.Cake.Measures
                 newStart = StartUnit;
                 newGoal = other.StartUnit;
             }
-            else if (StartUnit == other.GoalUnit)
+            else if (StartUnit == other.StartUnit)
             {
                 return Reverse().Chain(other);
             }

@@ -140,7 +140,8 @@ namespace Peldenor.Cake.Sensors {
             }
             catch (Exception ex) {
                 // Only sensor, timeout and invalid-operation errors are treated as recoverable;
-                // anything else stops streaming and is rethrown on the timer thread.
+                // anything else stops streaming and is traced, since an exception rethrown on the
+                // timer thread would end the process.
                 if (ex is SensorException || ex is TimeoutException || ex is InvalidOperationException) {
                     SensorDiagnostics.SensorSource.TraceException(TraceEventType.Error, 0, "{1:O} Error polling sensor {2}: {0}", ex, DateTime.Now, this.sensor.Identifier);
                     if (this.sensor.IsInitialized) {
@@ -160,7 +161,7 @@ namespace Peldenor.Cake.Sensors {
                 }
                 else {
                     this.IsStreaming = false;
-                    throw;
+                    SensorDiagnostics.SensorSource.TraceException(TraceEventType.Error, 0, "{1:O} Error polling sensor {2}: {0}", ex, DateTime.Now, this.sensor.Identifier);
                 }
             }
         }
