@@ -68,6 +68,16 @@ namespace Peldenor.UsbhInlineCalibrationWizard
                             }
                         };
                 }
+
+                // a closed window lets go of its commands and of its place in the map
+                this.window.Closed +=
+                    (s, e) =>
+                    {
+                        this.hwndSource = null;
+                        this.CloseCommand = null;
+                        this.WindowHelpCommand = null;
+                        associations.Remove(this.window);
+                    };
             }
             #endregion
 
@@ -257,7 +267,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard
             /// changes the context help button state to match the CanExecute state of the help commnd
             private void UpdateHelpButtonFromCommand()
             {
-                if (this.WindowHelpCommand != null &&
+                // When no command is set there is no help button.
+                if (this.WindowHelpCommand == null ||
                     !this.WindowHelpCommand.CanExecute(null))
                     this.DisableHelp();
                 else

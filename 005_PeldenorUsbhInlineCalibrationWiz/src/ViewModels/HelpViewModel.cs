@@ -199,7 +199,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
               string exportedLicenseFullPath = null;
               // The stream is null when no resource matches; the check below then leaves the
               // export path null and nothing is opened.
-              using (Stream s = containingAssembly.GetManifestResourceStream(resourceName))
+              using (Stream s = resourceName == null ? null : containingAssembly.GetManifestResourceStream(resourceName))
               {
                 if (s != null)
                 {
@@ -226,7 +226,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                 var proc = Process.Start(renamedExportedLicenseFullName);
 
                 // lame hack to wait for notepad to get over the finicky single-instance thing waiting for the standalone exe filename to be released until next app launch or input idle
-                proc.WaitForInputIdle();
+                // No process is returned when the shell hands the file to an editor already running.
+                if (proc != null)
+                  proc.WaitForInputIdle();
                 // Deleted once the editor is idle. Deleting it sooner could remove it before the
                 // editor has read it.
                 File.Delete(renamedExportedLicenseFullName);

@@ -267,8 +267,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
 
         #region Methods
         /// <summary>
-        /// Requires at least one measured count, so a page filled only from the datasheet with no
-        /// reading stays invalid.
+        /// Requires at least one output count; outputs typed from the datasheet are stored as
+        /// counts too, so they make the page valid as a reading does.
         /// </summary>
         public override bool IsValid()
         {
@@ -330,8 +330,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
             finally
             {
                 // The device's original configuration is always written back, including the gain,
-                // because the gain search changes the device. Any failure in this restore is
-                // swallowed so IsBusy is still cleared.
+                // because the gain search changes the device. A failure in this restore is shown,
+                // and IsBusy is still cleared.
                 try
                 {
 					if (originalConfiguration != null)
@@ -339,7 +339,10 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
 						inlineService.WriteInlineSensorConfiguration(SelectedInlineSensor, originalConfiguration, null, false).Wait();
 					}
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(UsbhInlineCalibrationWizard.Resources.Strings.ProgrammingErrorMessage + ": " + ex.GetBaseException().Message, UsbhInlineCalibrationWizard.Resources.Strings.ReadingOutputAccessErrorPopupTitle, MessageBoxButton.OK, MessageBoxImage.Stop);
+                }
                 IsBusy = false;
             }
         }
@@ -400,7 +403,10 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                         inlineService.WriteInlineSensorConfiguration(SelectedInlineSensor, originalConfiguration, null, false).Wait();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(UsbhInlineCalibrationWizard.Resources.Strings.ProgrammingErrorMessage + ": " + ex.GetBaseException().Message, UsbhInlineCalibrationWizard.Resources.Strings.ReadingOutputAccessErrorPopupTitle, MessageBoxButton.OK, MessageBoxImage.Stop);
+                }
                 IsBusy = false;
             }
         }

@@ -108,8 +108,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
             {
                 if (Set(() => SelectedUnitOfMeasure, ref selectedUnitOfMeasure, value))
                 {
-                    // Comparison is case-sensitive and exact, unlike the prefix match used when
-                    // loading.
+                    // Comparison is case-sensitive and exact; loading sets the listed name.
                     IsPressureUnit = pressureUnits.Any(p => p.DisplayName.Equals(value));
                     UpdateConfigurationUnits();
                 }

@@ -131,6 +131,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                             // Read the configuration and store it in SensorConfiguration
                             ReadSelectedSensorConfiguration().ContinueWith(tt =>
                                 {
+                                    // A read that ends after another sensor was chosen is dropped.
+                                    if (!Equals(SelectedInlineSensor, sensor))
+                                        return;
                                     // This continuation runs on the pool with no scheduler, so a
                                     // failed read only clears the selection and shows no dialog.
                                     if (tt.Exception != null)
@@ -169,6 +172,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                         // Read the configuration of the new sensor on the UI thread's context
                         ReadSelectedSensorConfiguration().ContinueWith(tt =>
                             {
+                                // A read that ends after another sensor was chosen is dropped.
+                                if (!Equals(SelectedInlineSensor, value))
+                                    return;
                                 if (tt.Exception != null)
                                 {
                                     // InnerException holds the service's error, because the task
@@ -287,6 +293,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
         private Task<InlineSensorConfiguration>
             ReadSelectedSensorConfiguration()
         {
+            // Taken now, so the task reads the sensor selected when the read was asked for.
+            var sensor = SelectedInlineSensor;
             return Task.Factory.StartNew(() =>
             {
                 // Reading marks the page busy too, which disables refresh until it ends.
@@ -295,7 +303,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                     new Action(() => CommandManager.InvalidateRequerySuggested()));
                 try
                 {
-                    return inlineService.ReadInlineSensorConfiguration(SelectedInlineSensor);
+                    return inlineService.ReadInlineSensorConfiguration(sensor);
                 }
                 finally
                 {
