@@ -15,6 +15,7 @@ namespace Peldenor.Tests.Sensors
         [InlineData("HSPX2", 12.345, EngineeringUnit.Psi, "PX2-0001")]
         [InlineData("HSPX3", 3.25, EngineeringUnit.Bar, "PX3-0001")]
         [InlineData("HSLC1", 25.5, EngineeringUnit.Pound, "LC1-0001")]
+        [InlineData("HTLC1", 2.5, EngineeringUnit.MetricTonne, "LC1-0002")]
         [InlineData("HSINF", 20.25, EngineeringUnit.Pound, "INF-0001")]
         [InlineData("HSIN1", 8.5, EngineeringUnit.Kilogram, "IN1-0001")]
         [InlineData("HSIN2", 101.5, EngineeringUnit.Kilopascal, "IN2-0001")]
@@ -80,6 +81,25 @@ namespace Peldenor.Tests.Sensors
                 float value = sensor is UsbInlineSensorD2xx ? d.GetFullPrecisionMeasurement() : d.GetFullPrecisionPressure();
                 Assert.Equal(85.0f, value);
             }
+        }
+
+        // Their B packet ends in a doubled AA: its value bytes are 00 00 00 AA.
+        [Theory]
+        [InlineData("HSFT2")]
+        [InlineData("HSFT3")]
+        [InlineData("HTLC2")]
+        public void FullPrecisionReading_ParsesAPacketEndingInADoubledAA(string serial)
+        {
+            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
+                Assert.Equal(BitConverter.ToSingle(new byte[] { 0, 0, 0, 0xAA }, 0), (float)((dynamic)sensor).GetFullPrecisionPressure());
+        }
+
+        // HTLC1's B reply stops one byte short of its packet (AA 3B AA AA 00 00): no reading.
+        [Fact]
+        public void FullPrecisionReading_WaitsForTheWholePacket()
+        {
+            using (var sensor = SensorDevices.Open<LC411HighSpeedUsbSensorD2xx>("HTLC1"))
+                Assert.Throws<SensorException>(() => sensor.GetFullPrecisionPressure());
         }
     }
 }

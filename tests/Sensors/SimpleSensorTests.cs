@@ -41,6 +41,17 @@ namespace Peldenor.Tests.Sensors
             }
         }
 
+        // HTRH follows its idle prompt with a line end, which is not taken for the ENQ reply.
+        [Fact]
+        public void RH_ReadsItsFirmwareAfterTheIdlePrompt()
+        {
+            using (var sensor = SensorDevices.Open<RHUsbSensorD2xx>("HTRH"))
+            {
+                Assert.Equal("2.20", sensor.FirmwareVersion);
+                Assert.Equal("RH-USB", sensor.FirmwareName);
+            }
+        }
+
         [Theory]
         [InlineData("HSPX409", 12.34, true)]
         [InlineData("HSTJ", 72.5, false)]

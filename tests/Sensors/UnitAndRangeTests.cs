@@ -42,17 +42,17 @@ namespace Peldenor.Tests.Sensors
         }
 
         [Theory]
-        [InlineData("HSFT2")]
-        [InlineData("HSFT3")]
-        [InlineData("HSFTI")]
-        [InlineData("HSFTP")]
-        public void FeetOfWaterReadingsCarryFeetOfWater(string serial)
+        [InlineData("HSFT2", PressureReferenceType.Gauge)]
+        [InlineData("HSFT3", PressureReferenceType.Absolute)]
+        [InlineData("HSFTI", PressureReferenceType.Gauge)]
+        [InlineData("HSFTP", PressureReferenceType.Gauge)]
+        public void FeetOfWaterReadingsCarryFeetOfWater(string serial, PressureReferenceType reference)
         {
             using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
             {
                 var m = (PressureMeasurement)sensor.GetMeasurement();
                 Assert.Equal(EngineeringUnit.FeetOfWaterAt4C, m.UnitOfMeasure);
-                Assert.Equal(PressureReferenceType.Gauge, m.PressureReferenceType);
+                Assert.Equal(reference, m.PressureReferenceType);
             }
         }
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -244,10 +245,10 @@ namespace Peldenor.Cake.Sensors.Usb
 
             try
             {
-                // The device switches to 115200 baud from 38400 after it receives "3". After that
-                // the host matches the new speed.
+                // ESC is sent at 38400 baud to put the device in transparent mode. After that the
+                // host switches to 115200.
                 this.Device.BaudRate = 38400;
-                this.Device.Write("3");
+                this.Device.Write("\u001b");
 
                 this.Device.BaudRate = 115200;
 
@@ -480,9 +481,9 @@ namespace Peldenor.Cake.Sensors.Usb
                             }
 
                             int bytesToRead = this.Device.GetBytesToRead();
-                            // The read appends after the bytes already received. readBuffer holds
-                            // 10 bytes, so the reply is expected to fit in that.
-                            totalBytesRead += this.Device.Read(readBuffer, totalBytesRead, bytesToRead);
+                            // The read appends after the bytes already received, at most what
+                            // still fits in the 10 bytes of readBuffer.
+                            totalBytesRead += this.Device.Read(readBuffer, totalBytesRead, Math.Min(bytesToRead, readBuffer.Length - totalBytesRead));
 
                             // Waits until at least six bytes have arrived and the first is the
                             // header byte. Until then the loop goes back and waits for more data.
@@ -491,14 +492,11 @@ namespace Peldenor.Cake.Sensors.Usb
                                 continue;
                             }
 
-                            // A buffer that ends in 0xAA may be cut off in the middle of a doubled
-                            // byte, so it is parsed only after more data arrives.
-                            if (totalBytesRead < 1 || readBuffer[totalBytesRead - 1] != LC411HighSpeedUsbSensorD2xx.ControlByte)
+                            // Only the bytes received are parsed. A packet cut off, also in the
+                            // middle of a doubled 0xAA, gives zero consumed and more data is awaited.
+                            if (readBuffer[1] == 0x3B)
                             {
-                                if (readBuffer[1] == 0x3B)
-                                {
-                                    reading = LC411HighSpeedUsbSensorD2xx.Parse3BPacket(readBuffer, 0, out bytesConsumed);
-                                }
+                                reading = LC411HighSpeedUsbSensorD2xx.Parse3BPacket(readBuffer.Take(totalBytesRead).ToArray(), 0, out bytesConsumed);
                             }
                         }
 
@@ -1254,11 +1252,11 @@ namespace Peldenor.Cake.Sensors.Usb
                             continue;
                         }
                         
-                        int currentBytesToRead = this.Device.GetBytesToRead();
-
-                        // The event is reset after the byte count is taken. Data that arrives
+                        // The event is reset before the byte count is taken. Data that arrives
                         // after this point sets the event again and is read on the next pass.
                         dataReceivedEvent.Reset();
+
+                        int currentBytesToRead = this.Device.GetBytesToRead();
 
                         int streamBufferLength = currentBytesToRead + partialMeasurementCount;
                         byte[] streamBuffer = new byte[streamBufferLength];
@@ -1288,18 +1286,19 @@ namespace Peldenor.Cake.Sensors.Usb
                         }
 
                         bool unexpectedData = false;
+                        int packetEnd = offset;
 
                         // Scans for packets of 0xAA, 0x3B and four value bytes. A 0xAA right after
                         // another 0xAA is a doubled data byte, not a header, so it cannot start a
-                        // packet. Bytes that match no header are skipped one at a time and flagged
-                        // for the hex dump below.
-                        while (offset < streamBuffer.Length - 6)
+                        // packet unless the packet before ended there. Bytes that match no header
+                        // are skipped one at a time and flagged for the hex dump below.
+                        while (offset <= streamBuffer.Length - 6)
                         {
                             // A packet needs at least six bytes (0xAA, 0x3B and four value bytes).
                             // More may follow when value bytes are doubled 0xAA.
                             if (streamBuffer.Length - offset >= 6 &&
                                 streamBuffer[offset] == LC411HighSpeedUsbSensorD2xx.ControlByte &&
-                                (offset < 1 || streamBuffer[offset - 1] != LC411HighSpeedUsbSensorD2xx.ControlByte) &&
+                                (offset < 1 || offset == packetEnd || streamBuffer[offset - 1] != LC411HighSpeedUsbSensorD2xx.ControlByte) &&
                                 streamBuffer[offset + 1] == 0x3B)
                             {
                                 int consumed = 0;
@@ -1313,6 +1312,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                 }
 
                                 offset += consumed;
+                                packetEnd = offset;
                                 capturedValues.Add(value);
                             }
                             else
@@ -1384,7 +1384,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     Thread.Sleep(200);
                     this.Device.ReadExisting();
                 }
-                catch (FtdiException ex)
+                catch (Exception ex) when (ex is FtdiException || ex is TimeoutException || ex is ArgumentException)
                 {
                     SensorDiagnostics.SensorSource.TraceException(TraceEventType.Error, 0,
                         "{1:O}: FTDI error while streaming binary readings {2}: {0}", ex, DateTime.Now, this.Identifier);
@@ -1417,7 +1417,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                    {"kN", EngineeringUnit.Kilonewton},
                                    {"g", EngineeringUnit.Gram},
                                    {"kg", EngineeringUnit.Kilogram},
-                                   {"MT", EngineeringUnit.Pound} // incorrectly reported from firmware
+                                   {"MT", EngineeringUnit.MetricTonne}
                                };
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Peldenor.Cake.Measures;
@@ -322,7 +323,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.BaudRate = 38400;
 
                 // Send ESC to put us in transparent mode (works on 2.xx firmware)
-                Device.Write("3");
+                Device.Write("\u001b");
 
                 // Set to high speed baud rate
                 Device.BaudRate = 115200;
@@ -560,19 +561,16 @@ namespace Peldenor.Cake.Sensors.Usb
                             }
 
                             int bytesToRead = Device.GetBytesToRead();
-                            bufferPos += Device.Read(buffer, bufferPos, bytesToRead);
+                            bufferPos += Device.Read(buffer, bufferPos, Math.Min(bytesToRead, buffer.Length - bufferPos));
 
                             // check for valid packet header
                             if (bufferPos >= 6 && buffer[0] == 0xAA)
                             {
-                                // A buffer that ends in 0xAA may end in the middle of an escape,
-                                // so parsing waits for the next byte.
-                                if (bufferPos < 1 || buffer[bufferPos - 1] != 0xAA)
+                                // Only the bytes received are parsed. A packet that ends in the
+                                // middle of an escape gives offset 0, so parsing waits for more.
+                                if (buffer[1] == 0x3b)
                                 {
-                                    if (buffer[1] == 0x3b)
-                                    {
-                                        result = Parse3BPacket(buffer, 0, out offset);
-                                    }
+                                    result = Parse3BPacket(buffer.Take(bufferPos).ToArray(), 0, out offset);
                                 }
                             }
                         }
@@ -1300,11 +1298,11 @@ namespace Peldenor.Cake.Sensors.Usb
                         }
                         else
                         {
-                            int bytesRead = Device.GetBytesToRead();
-
                             // The event is reset before reading, so bytes that arrive during this
                             // pass set it again and are not missed.
                             dataReceivedEvent.Reset();
+
+                            int bytesRead = Device.GetBytesToRead();
 
                             // The new buffer holds the carried-over bytes first, then the new
                             // ones, so a packet split across two reads is joined back together.
@@ -1335,15 +1333,16 @@ namespace Peldenor.Cake.Sensors.Usb
                             }
 
                             // Scans for 0xAA 0x3B packet starts and skips any other byte one at a
-                            // time. The loop stops with fewer than 7 bytes left, so a short tail
+                            // time. The loop stops with fewer than 6 bytes left, so a short tail
                             // is carried into the next read instead of being parsed half-received.
-                            while (offset < buffer.Length - 6)
+                            var packetEnd = offset;
+                            while (offset <= buffer.Length - 6)
                             {
                                 if (buffer.Length - offset >= 6 && buffer[offset] == 0xaa)
                                 {
                                     // An 0xAA right after another 0xAA is escaped data, not a
-                                    // header, so it is never treated as the start of a packet.
-                                    if (offset < 1 || buffer[offset - 1] != 0xaa)
+                                    // header, unless the packet before ended there.
+                                    if (offset < 1 || offset == packetEnd || buffer[offset - 1] != 0xaa)
                                     {
                                         if (buffer[offset + 1] == 0x3b)
                                         {
@@ -1359,6 +1358,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                             }
 
                                             offset += consumedBytes;
+                                            packetEnd = offset;
                                             values.Add(value);
                                             continue;
                                         }
@@ -1419,7 +1419,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     Thread.Sleep(200);
                     Device.ReadExisting();
                 }
-                catch (FtdiException e)
+                catch (Exception e) when (e is FtdiException || e is TimeoutException || e is ArgumentException)
                 {
                     SensorDiagnostics.SensorSource.TraceException(TraceEventType.Error, 0, "{1:O}: FTDI error while streaming binary readings {2}: {0}", e, DateTime.Now, Identifier);
                 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Ports;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -67,9 +68,9 @@ namespace Peldenor.Cake.Sensors.Usb
             { "mmHg V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Vacuum) },
             { "mmHg D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Differential) },
             { "ft-H2O G", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-            { "ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-            { "ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-            { "ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
+            { "ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Absolute) },
+            { "ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Vacuum) },
+            { "ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Differential) },
         };
 
         private string firmwareName, firmwareVersion, calibratedRange;
@@ -306,10 +307,10 @@ namespace Peldenor.Cake.Sensors.Usb
             base.Initialize();
             try
             {
-                // The byte "3" is sent at 38400 baud, and the port is then switched to 115200.
-                // Both rates appear here, so this order has to stay.
+                // ESC is sent at 38400 baud to put the device in transparent mode, and the port is
+                // then switched to 115200. Both rates appear here, so this order has to stay.
                 Device.BaudRate = 38400;
-                Device.Write("3");
+                Device.Write("\u001b");
                 Device.BaudRate = 115200;
 
                 // Prompts up to five times, 150 ms apart, for the device to answer with a ">"
@@ -530,21 +531,18 @@ namespace Peldenor.Cake.Sensors.Usb
                             var readBytes = Device.GetBytesToRead();
                             // Bytes accumulate in a 10-byte buffer across DataReceived signals
                             // until at least six bytes, a full packet without escapes, are
-                            // present.
-                            count += Device.Read(buffer, count, readBytes);
+                            // present. No more is read than the buffer still holds.
+                            count += Device.Read(buffer, count, Math.Min(readBytes, buffer.Length - count));
                             if (count >= 6)
                             {
                                 if (buffer[0] == 0xAA)
                                 {
-                                    // The count < 1 test can never be true here because count is
-                                    // at least 6.
-                                    if (count < 1 || buffer[count - 1] != 0xAA)
+                                    // Only the bytes received are parsed. A packet cut off, also
+                                    // in the middle of an escape, gives zero consumed.
+                                    if (buffer[1] == ';')
                                     {
-                                        if (buffer[1] == ';')
-                                        {
-                                            // First two bytes are B query response
-                                            pressure = Parse3BPacket(buffer, 0, out consumed);
-                                        }
+                                        // First two bytes are B query response
+                                        pressure = Parse3BPacket(buffer.Take(count).ToArray(), 0, out consumed);
                                     }
                                 }
                             }
@@ -1220,10 +1218,10 @@ namespace Peldenor.Cake.Sensors.Usb
                             continue;
                         }
 
-                        var bytesAvailable = Device.GetBytesToRead();
-                        // The event is reset after the byte count is read. Data that arrives
+                        // The event is reset before the byte count is read. Data that arrives
                         // during the read raises the event again, so the next pass still wakes up.
                         dataReceivedEvent.Reset();
+                        var bytesAvailable = Device.GetBytesToRead();
 
                         var buffer2 = new byte[bytesAvailable + bufferCount];
                         Buffer.BlockCopy(buffer, bufferOffset, buffer2, 0, bufferCount);
@@ -1250,17 +1248,18 @@ namespace Peldenor.Cake.Sensors.Usb
                             index = 2;
                         }
 
-                        // The scan stops while fewer than seven bytes remain unscanned. Those
+                        // The scan stops while fewer than six bytes remain unscanned. Those
                         // trailing bytes are carried into the next read, so a packet split across
                         // reads is completed later.
-                        while (index < buffer2.Length - 6)
+                        var packetEnd = index;
+                        while (index <= buffer2.Length - 6)
                         {
                             // detect packet header
                             if (buffer2.Length - index >= 6 && buffer2[index] == 0xAA)
                             {
                                 // A 0xAA right after another 0xAA is payload escaping, not the
-                                // start of a packet, so it is not parsed as a header.
-                                if (index < 1 || buffer2[index - 1] != 0xAA)
+                                // start of a packet, unless the packet before ended there.
+                                if (index < 1 || index == packetEnd || buffer2[index - 1] != 0xAA)
                                 {
                                     if (buffer2[index + 1] == ';')
                                     {
@@ -1275,6 +1274,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                         }
 
                                         index += bytesAvailable;
+                                        packetEnd = index;
 
                                         pressures.Add(pressure);
                                         continue;
@@ -1336,7 +1336,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     Thread.Sleep(200);                    
                     Device.ReadExisting();
                 }
-                catch (FtdiException ex)
+                catch (Exception ex) when (ex is FtdiException || ex is TimeoutException || ex is ArgumentException)
                 {
                     SensorDiagnostics.SensorSource.TraceException(TraceEventType.Error, 0,
                         "{1:O}: FTDI error while streaming binary readings {2}: {0}",

@@ -204,10 +204,10 @@ namespace Peldenor.Cake.Sensors.Usb
             // The device returns ">" to an empty command when idle
             Device.WriteLine(" ");
             Device.ReadTo(UserPrompt);
-            // ENQ is sent right after the idle prompt. Any bytes still buffered after that are
-            // discarded.
-            this.ReadEnq();
+            // Any bytes still buffered after the idle prompt are discarded, so the ENQ reply is
+            // read cleanly.
             Device.ReadExisting();
+            this.ReadEnq();
         }
 
         protected override void SetupDevice()
