@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -13,10 +13,10 @@ namespace Peldenor.Cake.Desktop
             DependencyProperty.RegisterAttached("AlwaysScrollToEnd", typeof(bool), typeof(AutoScrollTextBox), new FrameworkPropertyMetadata(AlwaysScrollToEnd_Changed));
 
         /// <summary>
-        /// One capture per text box. An entry keeps its text box referenced until the property is
-        /// set to false.
+        /// One capture per text box. An entry does not keep its text box alive; setting the
+        /// property to false drops it.
         /// </summary>
-        static Dictionary<TextBox, CaptureTextBox> associations = new Dictionary<TextBox, CaptureTextBox>();
+        static ConditionalWeakTable<TextBox, CaptureTextBox> associations = new ConditionalWeakTable<TextBox, CaptureTextBox>();
 
         public static bool GetAlwaysScrollToEnd(TextBox target)
         {
@@ -61,6 +61,7 @@ namespace Peldenor.Cake.Desktop
             {
                 TextBox = textBox;
                 TextBox.TextChanged += TextBox_TextChanged;
+                TextBox.Loaded += TextBox_Loaded;
                 TextBox.Unloaded += TextBox_Unloaded;
             }
 
@@ -69,6 +70,7 @@ namespace Peldenor.Cake.Desktop
             public void Cleanup()
             {
                 TextBox.TextChanged -= TextBox_TextChanged;
+                TextBox.Loaded -= TextBox_Loaded;
                 TextBox.Unloaded -= TextBox_Unloaded;
             }
 
@@ -78,11 +80,20 @@ namespace Peldenor.Cake.Desktop
             }
 
             /// <summary>
-            /// Unloading detaches the handlers so the text box no longer scrolls itself.
+            /// Loading again, e.g. on returning to its tab, lets the text box scroll itself again.
+            /// </summary>
+            private void TextBox_Loaded(object sender, RoutedEventArgs e)
+            {
+                TextBox.TextChanged -= TextBox_TextChanged;
+                TextBox.TextChanged += TextBox_TextChanged;
+            }
+
+            /// <summary>
+            /// Unloading detaches the text handler so the text box no longer scrolls itself.
             /// </summary>
             private void TextBox_Unloaded(object sender, RoutedEventArgs e)
             {
-                Cleanup();
+                TextBox.TextChanged -= TextBox_TextChanged;
             }
         }
     }

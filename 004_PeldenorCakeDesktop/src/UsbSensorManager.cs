@@ -71,7 +71,10 @@ namespace Peldenor.Cake.Desktop
                 throw new ArgumentException("sensor must be a USB sensor");
             }
 
-            AddSensorToCollection(usbSensor);
+            lock (updatelock)
+            {
+                AddSensorToCollection(usbSensor);
+            }
         }
 
         /// <summary>
@@ -88,7 +91,10 @@ namespace Peldenor.Cake.Desktop
             // removed.
             if (usbSensor != null && this.Sensors.Contains(sensor))
             {
-                RemoveSensorsFromCollection(new List<IUsbSensor> { usbSensor });
+                lock (updatelock)
+                {
+                    RemoveSensorsFromCollection(new List<IUsbSensor> { usbSensor });
+                }
                 removed = true;
             }
 
@@ -105,24 +111,27 @@ namespace Peldenor.Cake.Desktop
             // A device is identified by its description and serial number joined with a bar, for
             // example "X|123", so two sensors that share a serial number but differ in description
             // count as different devices.
-            var detectedSrNumbersWithDevices = detectedDevices.Select(s => new { Device = s, SrNumber = s.UsbDescription + "|" + s.UsbSerialNumber }).ToList();
-            var currSrNumersWithDevices = usbSensors.Select(s => new { Device = s, SrNumber = s.UsbDescription + "|" + s.UsbSerialNumber }).ToList();
+            lock (updatelock)
+            {
+                var detectedSrNumbersWithDevices = detectedDevices.Select(s => new { Device = s, SrNumber = s.UsbDescription + "|" + s.UsbSerialNumber }).ToList();
+                var currSrNumersWithDevices = usbSensors.Select(s => new { Device = s, SrNumber = s.UsbDescription + "|" + s.UsbSerialNumber }).ToList();
 
-            var currentDetectedIDs = detectedSrNumbersWithDevices.Select(s => s.SrNumber);
-            var currentIDs = currSrNumersWithDevices.Select(s => s.SrNumber);
+                var currentDetectedIDs = detectedSrNumbersWithDevices.Select(s => s.SrNumber);
+                var currentIDs = currSrNumersWithDevices.Select(s => s.SrNumber);
 
-            // Keys seen now but not already tracked mark the newly plugged-in sensors; tracked
-            // sensors that are no longer present are not caught here.
-            var newSensorIds = currentDetectedIDs.Except(currentIDs).ToList();
+                // Keys seen now but not already tracked mark the newly plugged-in sensors; tracked
+                // sensors that are no longer present are not caught here.
+                var newSensorIds = currentDetectedIDs.Except(currentIDs).ToList();
 
-            // Tracked sensors that are no longer initialized are dropped before the new ones are
-            // added.
-            var stopedSensors = currSrNumersWithDevices.Where(s => !s.Device.IsInitialized).Select(s => s.Device).ToList();
-            var alreadyOpenedDevices = detectedSrNumbersWithDevices.Where(s => newSensorIds.Contains(s.SrNumber)).Select(s => s.Device).ToList();
+                // Tracked sensors that are no longer initialized are dropped before the new ones are
+                // added.
+                var stopedSensors = currSrNumersWithDevices.Where(s => !s.Device.IsInitialized).Select(s => s.Device).ToList();
+                var alreadyOpenedDevices = detectedSrNumbersWithDevices.Where(s => newSensorIds.Contains(s.SrNumber)).Select(s => s.Device).ToList();
 
-            RemoveSensorsFromCollection(stopedSensors);
+                RemoveSensorsFromCollection(stopedSensors);
 
-            AddSensorsToCollection(alreadyOpenedDevices);
+                AddSensorsToCollection(alreadyOpenedDevices);
+            }
         }
 
         /// <summary>
@@ -187,13 +196,18 @@ namespace Peldenor.Cake.Desktop
             // Only device IDs in this USB form are queued, and the parser below accepts this form.
             if (e.DeviceId.StartsWith(@"USB\VID_0403&PID_6001\"))
             {
-                if (e.IsCreation)
+                // The sets are shared with the update and with DetectSensors, which hold the
+                // same lock.
+                lock (updatelock)
                 {
-                    deviceIdsToAdd.Add(e.DeviceId);
-                }
-                else
-                {
-                    deviceIdsToRemove.Add(e.DeviceId);
+                    if (e.IsCreation)
+                    {
+                        deviceIdsToAdd.Add(e.DeviceId);
+                    }
+                    else
+                    {
+                        deviceIdsToRemove.Add(e.DeviceId);
+                    }
                 }
 
                 // Each new event pushes the one-shot timer back by a second, so a burst of events
@@ -213,9 +227,13 @@ namespace Peldenor.Cake.Desktop
         private void UpdateSensors()
         {
             // Removals run before additions, so a device that was unplugged and plugged back in is
-            // first disposed and then opened again.
-            RemoveSensorsByDeviceId(deviceIdsToRemove);
-            AddSensorsByDeviceId(deviceIdsToAdd);
+            // first disposed and then opened again. Both run under one lock, so an update started
+            // by a later event waits for this one.
+            lock (updatelock)
+            {
+                RemoveSensorsByDeviceId(deviceIdsToRemove);
+                AddSensorsByDeviceId(deviceIdsToAdd);
+            }
         }
 
         private void AddSensorToCollection(IUsbSensor sensor)

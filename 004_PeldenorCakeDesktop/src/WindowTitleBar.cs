@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -14,9 +14,9 @@ namespace Peldenor.Cake.Desktop
 		#region Member Vriables
 
 		/// <summary>
-		/// Static map holding one hook per window; entries are never removed here.
+		/// Static map holding one hook per window; an entry does not keep its window alive.
 		/// </summary>
-		static Dictionary<Window, WindowHook> associations = new Dictionary<Window, WindowHook>();
+		static ConditionalWeakTable<Window, WindowHook> associations = new ConditionalWeakTable<Window, WindowHook>();
 
 		/// <summary>
 		/// Default true, so windows close normally until the property is set false.
@@ -45,12 +45,16 @@ namespace Peldenor.Cake.Desktop
             public WindowHook(Window window)
             {
                 this.window = window;
-                // Null when the window has no HWND yet; every hook action then does nothing.
+                // Null when the window has no HWND yet; the hook is then made once it has one.
                 this.hwndSource = PresentationSource.FromVisual(window) as HwndSource;
 
                 if (hwndSource != null)
                 {
                     hwndSource.AddHook(HWndSource_Hook);
+                }
+                else
+                {
+                    window.SourceInitialized += Window_SourceInitialized;
                 }
             }
 
@@ -98,6 +102,21 @@ namespace Peldenor.Cake.Desktop
             #region Private Methods
 
             /// <summary>
+            /// Hooks the new HWND and greys Close if the property was set false before it existed.
+            /// </summary>
+            private void Window_SourceInitialized(object sender, EventArgs e)
+            {
+                window.SourceInitialized -= Window_SourceInitialized;
+                hwndSource = PresentationSource.FromVisual(window) as HwndSource;
+                hwndSource.AddHook(HWndSource_Hook);
+
+                if (!GetCanCloseWindow(window))
+                {
+                    DisableClose();
+                }
+            }
+
+            /// <summary>
             /// Marking WM_CLOSE handled stops the default processing that would close the window.
             /// </summary>
             private IntPtr HWndSource_Hook(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref bool handled)
@@ -135,8 +154,8 @@ namespace Peldenor.Cake.Desktop
 			{
 				WindowHook hook;
 
-				// A hook is made on the first change only; its HWND is read at that point and
-				// kept.
+				// A hook is made on the first change only; its HWND is read at that point, or
+				// when the window gets one.
 				if (!associations.TryGetValue(window, out hook))
 				{
 					hook = new WindowHook(window);

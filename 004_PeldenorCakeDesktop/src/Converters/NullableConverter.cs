@@ -45,7 +45,7 @@ namespace Peldenor.Cake.Desktop.Converters
                 return null;
 
             Double param;
-            if (!Double.TryParse(str, out param))
+            if (!Double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, culture, out param))
                 return DependencyProperty.UnsetValue;
 
             // Narrowed from double; for example "0.1" becomes 0.1f.

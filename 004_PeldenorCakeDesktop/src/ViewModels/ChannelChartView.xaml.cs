@@ -276,7 +276,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             private Color lineColor;
             private string yAxisKey;
             private int realtimeCapacity = 20000;
-            private object dataLock = new object();
+            internal object dataLock = new object();
             private bool markDataPoints;
 
             public ChannelChartItemViewModel(Channel channel)
@@ -411,10 +411,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 set
                 {
                     // While charting, marker settings are left alone because AddDataPoints
-                    // overwrites them on every batch. StopCharting applies them when charting
-                    // pauses.
+                    // overwrites them on every batch, and a channel out of the chart has no
+                    // series in the plot. StopCharting applies them when charting pauses.
                     if (Set(() => MarkDataPoints, ref markDataPoints, value)
-                        && !ChartChannel.IsCharting
+                        && ChartChannel != null && !ChartChannel.IsCharting
                         && LineSeries != null)
                     {
                         this.LineSeries.MarkerType = value ? MarkerType.Square : MarkerType.None;
@@ -493,7 +493,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
                     this.AddDataPoints(new List<IDataPoint>() { new MeasurementDataPoint(this.ChartChannel.LastMeasurement) });
                 }
 
-                this.LineSeries.ItemsSource = this.RealtimeDataPoints;
+                lock (dataLock)
+                {
+                    this.LineSeries.ItemsSource = this.RealtimeDataPoints.ToList();
+                }
             }
 
             public void StopCharting()
@@ -1045,7 +1048,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             foreach (ChannelChartItemViewModel ch in IncludedChannels)
             {
-                ch.DataPoints.Clear();
+                lock (ch.dataLock)
+                {
+                    ch.DataPoints.Clear();
+                }
                 ch.LineSeries.Points.Clear();
             }
 

@@ -446,6 +446,21 @@ namespace Peldenor.Cake.Desktop.ViewModels
                                         return;
                                     }
                                 }
+
+                                var usbInlineVM = this.SensorConfigurationVM as UsbInlineConfigurationViewModel;
+                                if (usbInlineVM != null)
+                                {
+                                    var lastSampleRateValue = usbInlineVM.Configuration.SampleRate;
+                                    usbInlineVM.Configuration.SampleRate = 0;
+                                    usbInlineVM.ApplySensorSettingsCommand.Execute(null);
+                                    if (usbInlineVM.ApplySensorSettingsCommand.CanExecute(null))
+                                    {
+                                        usbInlineVM.Configuration.SampleRate = lastSampleRateValue;
+                                        this.channelRate = curRate;
+                                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
+                                        return;
+                                    }
+                                }
                             }
                         }
                         else if (value is PX409HighSpeedSampleRate)

@@ -45,8 +45,9 @@ namespace Peldenor.Cake.Desktop.ViewModels {
       rowCount = 1;
 
       Channels = new ObservableCollection<ChannelGridItemViewModel>();
+      // Channels made before this view model are laid out as if each had just been added.
       foreach (var ch in this.channelManager.Channels) {
-        Channels.Add(new ChannelGridItemViewModel(ch));
+        Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ch));
       }
 
       ((INotifyCollectionChanged)this.channelManager.Channels).CollectionChanged += Channels_CollectionChanged;
@@ -137,8 +138,13 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               rowCount++;
               RaisePropertyChanged(() => RowCount);
             }
-            // After growing there is always at least one free slot, so the result is not checked.
-            FindEmptyGridLocation(out c, out r);
+            // A new column makes ResetLocations drop rows until the placed channels fill the
+            // last one, so the grid can be full again; it then gains a row too.
+            if (!FindEmptyGridLocation(out c, out r)) {
+              rowCount++;
+              RaisePropertyChanged(() => RowCount);
+              FindEmptyGridLocation(out c, out r);
+            }
             vm.GridRow = r;
             vm.GridColumn = c;
           }
@@ -461,7 +467,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               }
             }
           } else {
-            lock (displayAlarms) {
+            lock (displayAlarmLock) {
               displayAlarms.Remove(alarm);
               if (!displayAlarms.Any()) {
                 RaisePropertyChanged(() => IsVisible);
@@ -483,7 +489,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
           } else if (e.OldItems != null) {
             foreach (ChannelAlarm a in e.OldItems) {
               a.PropertyChanged -= ChannelAlarm_PropertyChanged;
-              lock (displayAlarms) { displayAlarms.Remove(a); }
+              lock (displayAlarmLock) { displayAlarms.Remove(a); }
             }
           }
         }
@@ -499,7 +505,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               var alarm = vmCh.Configuration.OverloadAlarmHigh;
               if (alarm != null) {
                 alarm.PropertyChanged -= ChannelAlarm_PropertyChanged;
-                lock (displayAlarms) { displayAlarms.Remove(alarm); }
+                lock (displayAlarmLock) { displayAlarms.Remove(alarm); }
               }
             }
           } else if (e.PropertyName == "OverloadAlarmLow") {
@@ -508,7 +514,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               var alarm = vmCh.Configuration.OverloadAlarmLow;
               if (alarm != null) {
                 alarm.PropertyChanged -= ChannelAlarm_PropertyChanged;
-                lock (displayAlarms) { displayAlarms.Remove(alarm); }
+                lock (displayAlarmLock) { displayAlarms.Remove(alarm); }
               }
             }
           }
@@ -557,7 +563,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
           get {
             ChannelAlarm alarm = null;
             if (displayAlarms.Count > 0) {
-              lock (displayAlarms) {
+              lock (displayAlarmLock) {
                 // The colour comes from the most extreme alarm: the lowest-triggered low alarm or
                 // the highest-triggered high alarm.
                 var lowAlarm = displayAlarms.Where(a => a.IsLowAlarm).OrderBy(a => a.TriggerValue).FirstOrDefault();

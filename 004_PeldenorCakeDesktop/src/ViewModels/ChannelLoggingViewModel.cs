@@ -150,6 +150,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
 					this.Channels.Where(vm => vm.Channel == ch).ToList().ForEach(vm =>
 					{
 						vm.PropertyChanged -= this.ItemVM_PropertyChanged;
+						// Disposes its log channel, which stops listening to the departed channel.
+						vm.IncludeInLog = false;
 						this.Channels.Remove(vm);
 						this.IncludedChannels.Remove(vm);
 					});
@@ -294,8 +296,18 @@ namespace Peldenor.Cake.Desktop.ViewModels
 			{
 				exporter.Channels.Add(itemVM.LogChannel);
 			}
-			// Unlike the Excel export, file errors here are not caught and reach the caller.
-			exporter.Export();
+			try
+			{
+				exporter.Export();
+			}
+			catch (IOException)
+			{
+				MessageBox.Show("There was an error saving the csv file. Please make sure you can write to the selected file location", "File Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
+			catch (UnauthorizedAccessException)
+			{
+				MessageBox.Show("There was an error saving the csv file. Please make sure you can write to the selected file location", "File Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
 		}
 
 		public bool ExportToCsvCommand_CanExecute()

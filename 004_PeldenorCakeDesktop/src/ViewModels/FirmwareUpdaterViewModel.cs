@@ -28,6 +28,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 		private ProgrammableUsbSensorViewModel selectedSensor;
 		private string firmwareFilePath;
 		private string programmerOutput;
+		private object programmerOutputLock = new object();
 		private bool? isFirmwareFileValid;
 		private string programmerStatus;
 		private int progressPercentage;
@@ -244,7 +245,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
 		{
 			if ( !string.IsNullOrWhiteSpace( e.Data ) )
 			{
-				ProgrammerOutput += Environment.NewLine + e.Data;
+				lock ( this.programmerOutputLock )
+				{
+					ProgrammerOutput += Environment.NewLine + e.Data;
+				}
 				var p = e.Data.Split( ':' );
 				if ( e.Data.EndsWith( "%" ) )
 				{
@@ -271,7 +275,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
 		{
 			if ( !string.IsNullOrWhiteSpace( e.Data ) )
 			{
-				ProgrammerOutput += Environment.NewLine + "ERR: " + e.Data;
+				lock ( this.programmerOutputLock )
+				{
+					ProgrammerOutput += Environment.NewLine + "ERR: " + e.Data;
+				}
 			}
 		}
 
@@ -291,6 +298,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
 				sensorManager.AddSensor( this.SelectedSensor.UsbSensor );
 			}
 			CanQuit = true;
+			// Waits for the last output lines, then releases the process and its streams.
+			programmerProcess.WaitForExit();
+			programmerProcess.Dispose();
 			programmerProcess = null;
 		}
 

@@ -26,9 +26,10 @@ namespace Peldenor.Cake.Desktop.ViewModels
     {
         private const double temporaryInlineProvidedExcitation = 4.096;
         /// <summary>
-        /// Signalled only after the wizard process has really started. The continuation polls it
-        /// with WaitOne(0), which consumes the signal, so the sensor is reloaded only when a wizard
-        /// ran. It is Reset again in the finally block so a later run starts unsignalled.
+        /// Signalled only after the wizard process has really started, or failed to start. The
+        /// continuation polls it with WaitOne(0), which consumes the signal, so the sensor is
+        /// reloaded only when a wizard ran or was tried. It is Reset again in the finally block so
+        /// a later run starts unsignalled.
         /// </summary>
         private readonly AutoResetEvent shouldReloadAfterWizard = new AutoResetEvent(false);
         private UsbInlineSensorD2xx sensor;
@@ -178,15 +179,26 @@ namespace Peldenor.Cake.Desktop.ViewModels
                         FileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "USBH_Wizard.exe"),
                         Arguments = sensor.UsbSerialNumber
                     };
-                    var wizardProcess = new Process { EnableRaisingEvents = true, StartInfo = wizardProcessInfo };
-                    if (wizardProcess.Start())
+                    using (var wizardProcess = new Process { EnableRaisingEvents = true, StartInfo = wizardProcessInfo })
                     {
-                        isRunningUsbhWizard = true;
-                        shouldReloadAfterWizard.Set();
-                        wizardProcess.WaitForExit();
+                        if (wizardProcess.Start())
+                        {
+                            isRunningUsbhWizard = true;
+                            shouldReloadAfterWizard.Set();
+                            wizardProcess.WaitForExit();
+                        }
                     }
                 }).ContinueWith(tt =>
                 {
+                    // A wizard that could not be started is reported, and the sensor is reopened
+                    // below as after a run that changed nothing.
+                    if (tt.IsFaulted)
+                    {
+                        MessageBox.Show("The calibration wizard could not be started: " + tt.Exception.InnerException.Message,
+                            "Calibration Wizard", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        shouldReloadAfterWizard.Set();
+                    }
+
                     // Cleared whether or not the wizard started. InvalidateRequerySuggested makes
                     // WPF re-query CalibrateInlineCommand_CanExecute, so the button becomes
                     // enabled again.

@@ -113,29 +113,34 @@ namespace Peldenor.Cake.Desktop.ViewModels
                     }
                 }
 
-                // Write/Read to/from Sensor
-                this.Configuration.ApplyChangesToSensor(this.originalConfiguration, this.sensor);
-
-                // NOTE: We assigned something from the sensor to itself, since we know what it was originally set too. However, there is a chance that the value that was truncated invalidates our original configuration.
-                // To remidy this we will read all the values back from the sensor and attempt to reassign them to our configuration.
-                this.originalConfiguration = UsbInlinePressureSensorConfiguration.ReadFromSensor(this.sensor);
-                // The edited copy is replaced with a fresh copy of what the sensor reports, so the
-                // view shows the stored values and CanExecute turns false again.
-                this.Configuration = this.originalConfiguration.Copy();
-
-                // Streaming resumes only after the read-back, so the read never competes with
-                // channel traffic.
-                if (channel != null)
+                try
                 {
-                    // Restart communication
-                    channel.StartListening();
+                    // Write/Read to/from Sensor
+                    this.Configuration.ApplyChangesToSensor(this.originalConfiguration, this.sensor);
 
-                    // Start charting again if we stopped it
-                    if (ccvm != null)
+                    // NOTE: We assigned something from the sensor to itself, since we know what it was originally set too. However, there is a chance that the value that was truncated invalidates our original configuration.
+                    // To remidy this we will read all the values back from the sensor and attempt to reassign them to our configuration.
+                    this.originalConfiguration = UsbInlinePressureSensorConfiguration.ReadFromSensor(this.sensor);
+                    // The edited copy is replaced with a fresh copy of what the sensor reports, so the
+                    // view shows the stored values and CanExecute turns false again.
+                    this.Configuration = this.originalConfiguration.Copy();
+                }
+                finally
+                {
+                    // Streaming resumes only after the read-back, so the read never competes with
+                    // channel traffic, and also when the write or read fails.
+                    if (channel != null)
                     {
-                        if (wasCharting)
+                        // Restart communication
+                        channel.StartListening();
+
+                        // Start charting again if we stopped it
+                        if (ccvm != null)
                         {
-                            ccvm.StartChartingCommand.Execute(null);
+                            if (wasCharting)
+                            {
+                                ccvm.StartChartingCommand.Execute(null);
+                            }
                         }
                     }
                 }

@@ -55,9 +55,14 @@ namespace Peldenor.Cake.Desktop.Views
 			// One-shot timer: a period of -1 ms means it fires once after the hold time and never
 			// repeats.
 			Timer clearTareTrigger = new Timer(new TimerCallback(TareButtonTimer_Callback), sender, clearTareHoldTime, TimeSpan.FromMilliseconds(-1.0));
-			// Add throws if the same button already has a pending timer, e.g. a second down
-			// without an up.
-			tareButtonTimers.Add(sender, clearTareTrigger);
+			Timer staleTrigger;
+			// A press whose release never came (e.g. the button lost the mouse capture) leaves its
+			// timer behind; it is disposed and replaced.
+			if (tareButtonTimers.TryGetValue(sender, out staleTrigger))
+			{
+				staleTrigger.Dispose();
+			}
+			tareButtonTimers[sender] = clearTareTrigger;
 		}
 
 		private void TareButton_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
@@ -106,7 +111,9 @@ namespace Peldenor.Cake.Desktop.Views
 				{
 					ChannelGridItemViewModel channelVM = fe.DataContext as ChannelGridItemViewModel;
 
-					if (channelVM != null)
+					// A release handled while this was queued has removed the timer and already
+					// acted on the press.
+					if (channelVM != null && tareButtonTimers.ContainsKey(fe))
 					{
 						if (channelVM.ClearTareCommand.CanExecute(null))
 						{
