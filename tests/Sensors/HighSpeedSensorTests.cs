@@ -81,5 +81,21 @@ namespace Peldenor.Tests.Sensors
                 Assert.Equal(85.0f, value);
             }
         }
+
+        // B answers AA 3B and four escaped AA bytes, then CR LF ">": 13 bytes, more than the
+        // 10-byte buffer, the first 10 ending in the last escaped AA.
+        [Theory]
+        [InlineData("HUINF")]
+        [InlineData("HUIN1")]
+        [InlineData("HUIN2")]
+        public void FullPrecisionReading_ParsesAPacketEndingInAnEscapedAA(string serial)
+        {
+            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
+            {
+                dynamic d = sensor;
+                float value = sensor is UsbInlineSensorD2xx ? d.GetFullPrecisionMeasurement() : d.GetFullPrecisionPressure();
+                Assert.Equal(BitConverter.ToSingle(new byte[] { 0xAA, 0xAA, 0xAA, 0xAA }, 0), value);
+            }
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Peldenor.Cake.Measures;
 using Peldenor.Cake.Sensors;
 using Peldenor.Cake.Sensors.Usb;
@@ -62,6 +63,32 @@ namespace Peldenor.Tests.Sensors
             }
         }
 
+        // A filter is refused while streaming, as the sample rate is, so its command and reply
+        // never meet the stream on the port.
+        [Theory]
+        [InlineData("HSINF")]
+        [InlineData("HSIN1")]
+        [InlineData("HSIN2")]
+        public void Inline_FiltersAreRefusedWhileStreaming(string serial)
+        {
+            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
+            {
+                dynamic s = sensor;
+                var stream = (IStreamMeasurements)sensor;
+                stream.StartStreaming();
+                try
+                {
+                    Assert.Throws<InvalidOperationException>((Action)(() => s.MovingAverageFilterValue = 6));
+                    Assert.Throws<InvalidOperationException>((Action)(() => s.IirFilterValue = 9));
+                    Assert.Throws<InvalidOperationException>((Action)(() => s.BoxcarFilterValue = 8));
+                }
+                finally
+                {
+                    stream.StopStreaming();
+                }
+            }
+        }
+
         [Fact]
         public void Emissivity()
         {
@@ -114,6 +141,39 @@ namespace Peldenor.Tests.Sensors
                 Assert.Equal(1300000, sensor.UserFullScaleOutputCounts);
                 Assert.Equal(1.5, sensor.UserSensorLowOutputScaleValue);
                 Assert.Equal(48.5, sensor.UserSensorHighOutputScaleValue);
+            }
+        }
+
+        // HSINF: factory zero 100000 and full scale 1384800 counts, gain 128, which is also the
+        // gain these outputs call for. The counts written read back as the outputs given.
+        [Fact]
+        public void Inline_UserCalibrationReadsBackAsItsRatiometricOutputs()
+        {
+            using (var sensor = SensorDevices.Open<UsbInlineSensorD2xx>("HSINF"))
+            {
+                sensor.ConfigureUserSensorCalibration(0.001, 0.006);
+                Assert.Equal(0.001, sensor.UserSensorZeroScaleRatiometricOutput, 5);
+                Assert.Equal(0.006, sensor.UserSensorFullScaleRatiometricOutput, 5);
+            }
+        }
+
+        // The device answers with a decimal point whatever the machine's culture.
+        [Fact]
+        public void Inline_UserScaleReadsBackInACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var sensor = SensorDevices.Open<UsbInlineSensorD2xx>("HSINF"))
+                {
+                    sensor.UserSensorHighOutputScaleValue = 48.5;
+                    Assert.Equal(48.5, sensor.UserSensorHighOutputScaleValue);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
     }

@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Peldenor.Tests.Sensors
 {
-    // The inline sensor's user range, overload alarm and torque unit, and feet-of-water readings.
+    // The inline sensor's user range, overload alarm and torque unit, feet-of-water readings and
+    // metric tonnes.
     public class UnitAndRangeTests
     {
         [Fact]
@@ -42,17 +43,31 @@ namespace Peldenor.Tests.Sensors
         }
 
         [Theory]
-        [InlineData("HSFT2")]
-        [InlineData("HSFT3")]
-        [InlineData("HSFTI")]
-        [InlineData("HSFTP")]
-        public void FeetOfWaterReadingsCarryFeetOfWater(string serial)
+        [InlineData("HSFT2", PressureReferenceType.Gauge)]
+        [InlineData("HSFT3", PressureReferenceType.Gauge)]
+        [InlineData("HSFTI", PressureReferenceType.Gauge)]
+        [InlineData("HSFTP", PressureReferenceType.Gauge)]
+        [InlineData("HUIN2", PressureReferenceType.Absolute)]
+        public void FeetOfWaterReadingsCarryFeetOfWater(string serial, PressureReferenceType reference)
         {
             using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
             {
                 var m = (PressureMeasurement)sensor.GetMeasurement();
                 Assert.Equal(EngineeringUnit.FeetOfWaterAt4C, m.UnitOfMeasure);
-                Assert.Equal(PressureReferenceType.Gauge, m.PressureReferenceType);
+                Assert.Equal(reference, m.PressureReferenceType);
+            }
+        }
+
+        // MT is the metric tonne, in the range ENQ gives and in the P reading.
+        [Theory]
+        [InlineData("HUINF")]
+        [InlineData("HUIN1")]
+        public void Inline_MetricTonneReadingsCarryMetricTonnes(string serial)
+        {
+            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
+            {
+                Assert.Equal(EngineeringUnit.MetricTonne, ((ICalibratedRange)sensor).UnitOfMeasure);
+                Assert.Equal(EngineeringUnit.MetricTonne, sensor.GetMeasurement().UnitOfMeasure);
             }
         }
     }

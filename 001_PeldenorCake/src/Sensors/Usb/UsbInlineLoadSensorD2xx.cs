@@ -30,7 +30,7 @@ namespace Peldenor.Cake.Sensors.Usb
             { "kN", EngineeringUnit.Kilonewton },
             { "g", EngineeringUnit.Gram },
             { "kg", EngineeringUnit.Kilogram },
-            { "MT", EngineeringUnit.Pound },
+            { "MT", EngineeringUnit.MetricTonne },
         };
 
         string firmwareName;
@@ -501,21 +501,22 @@ namespace Peldenor.Cake.Sensors.Usb
                                 throw new SensorException("Timeout waiting for B query response.", new TimeoutException());
                             }
 
-                            int bytesToRead = Device.GetBytesToRead();
+                            // The buffer holds the longest packet; bytes past it are left unread.
+                            int bytesToRead = Math.Min(Device.GetBytesToRead(), response.Length - responseCount);
                             responseCount += Device.Read(response, responseCount, bytesToRead);
 
                             // Six bytes is the smallest complete packet: a 2-byte header and a
-                            // 4-byte float with no escapes.
+                            // 4-byte float with no escapes. Only the bytes received are parsed, so
+                            // an escape 0xAA whose data byte has not arrived reads as incomplete.
                             if (responseCount >= 6)
                             {
                                 if (response[0] == 0xAA)
                                 {
-                                    if (responseCount < 1 || response[responseCount - 1] != 0xAA)
+                                    if (response[1] == (byte)';')
                                     {
-                                        if (response[1] == (byte)';')
-                                        {
-                                            result = Parse3BPacket(response, 0, out bytesConsumed);
-                                        }
+                                        byte[] received = new byte[responseCount];
+                                        Buffer.BlockCopy(response, 0, received, 0, responseCount);
+                                        result = Parse3BPacket(received, 0, out bytesConsumed);
                                     }
                                 }
                             }
@@ -920,14 +921,20 @@ namespace Peldenor.Cake.Sensors.Usb
             {
                 int oldReadTimeout = Device.ReadTimeout;
                 Device.ReadTimeout = 5000;
-                Device.ReadExisting();
-                Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
-                Device.ReadLine();
-                string line = Device.ReadLine();
-                Device.ReadTo(UserPrompt);
-                // On a timeout or parse error the earlier line throws, so this restore is skipped
-                // and the 5 s timeout stays in place.
-                Device.ReadTimeout = oldReadTimeout;
+                string line;
+                try
+                {
+                    Device.ReadExisting();
+                    Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
+                    Device.ReadLine();
+                    line = Device.ReadLine();
+                    Device.ReadTo(UserPrompt);
+                }
+                finally
+                {
+                    // Restored on a timeout as well, so later commands keep their timeout.
+                    Device.ReadTimeout = oldReadTimeout;
+                }
                 string[] tokens = line.Split(new[] { ' ' }, 3);
 
                 if (tokens.Length != 3 || tokens[0] != "RATE" || tokens[1] != "=")
@@ -992,6 +999,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 throw MustBeInitializedException();
             }
 
+            if (IsStreaming)
+            {
+                throw MustNotBeStreamingException();
+            }
+
             try
             {
                 Device.ReadExisting();
@@ -1051,6 +1063,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 throw MustBeInitializedException();
             }
 
+            if (IsStreaming)
+            {
+                throw MustNotBeStreamingException();
+            }
+
             try
             {
                 Device.ReadExisting();
@@ -1108,6 +1125,11 @@ namespace Peldenor.Cake.Sensors.Usb
             if (!IsInitialized)
             {
                 throw MustBeInitializedException();
+            }
+
+            if (IsStreaming)
+            {
+                throw MustNotBeStreamingException();
             }
 
             try
@@ -1231,7 +1253,7 @@ namespace Peldenor.Cake.Sensors.Usb
                             // remain past index. The leftover tail goes to extra and is prepended
                             // to the next read, so a packet split across two reads is still
                             // parsed.
-                            while (index < buffer.Length - (sizeof(byte) * 2 + sizeof(float)))
+                            while (index <= buffer.Length - (sizeof(byte) * 2 + sizeof(float)))
                             {
                                 if (buffer.Length - index >= (sizeof(byte) * 2 + sizeof(float)))
                                 {

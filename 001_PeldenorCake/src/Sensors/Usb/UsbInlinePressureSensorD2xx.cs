@@ -74,9 +74,9 @@ namespace Peldenor.Cake.Sensors.Usb
                 { "mmHg V", Tuple.Create( EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Vacuum) },
                 { "mmHg D", Tuple.Create( EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Differential) },
                 { "ft-H2O G", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-                { "ft-H2O A", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-                { "ft-H2O V", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
-                { "ft-H2O D", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge) },
+                { "ft-H2O A", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Absolute) },
+                { "ft-H2O V", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Vacuum) },
+                { "ft-H2O D", Tuple.Create( EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Differential) },
             };
 
         private string firmwareName;
@@ -570,8 +570,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.ReadExisting();
                 Device.WriteLine( "B" );
 
-                // The buffer holds 10 bytes. A reply longer than that before a packet is found
-                // makes Read overrun it.
+                // The buffer holds 10 bytes, the longest packet; bytes past it are left unread.
                 byte[] buffer = new byte[10];
                 int bytesRead = 0;
                 var resetTime = DateTime.Now;
@@ -610,19 +609,20 @@ namespace Peldenor.Cake.Sensors.Usb
                             }
                             else
                             {
-                                int bytesToRead = Device.GetBytesToRead();
+                                int bytesToRead = Math.Min( Device.GetBytesToRead(), buffer.Length - bytesRead );
 
                                 bytesRead += Device.Read( buffer, bytesRead, bytesToRead );
 
-                                // The same header checks as the streaming parser are used. The
-                                // read continues until a whole packet has been decoded or the
-                                // timeout passes.
+                                // Only the bytes received are parsed, so an escape 0xAA whose data
+                                // byte has not arrived reads as incomplete. The read continues
+                                // until a whole packet has been decoded or the timeout passes.
                                 if ( bytesRead >= 3 + 3 &&
                                     buffer[0] == 0xAA &&
-                                    !( bytesRead >= 1 && buffer[bytesRead - 1] == 0xAA ) &&
                                     buffer[1] == ';' )
                                 {
-                                    result = Parse3BPacket( buffer, 0, out bytesConsumed );
+                                    var received = new byte[bytesRead];
+                                    Buffer.BlockCopy( buffer, 0, received, 0, bytesRead );
+                                    result = Parse3BPacket( received, 0, out bytesConsumed );
                                 }
                             }
                         }
@@ -1019,21 +1019,27 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.ReadExisting();
 
                 // Changing the rate can take longer to answer, so the timeout is raised to 5 s. It
-                // is restored only on success; a failed read leaves it at 5000.
+                // is restored however the reply ends.
                 int originalTimeout = Device.ReadTimeout;
                 Device.ReadTimeout = 5000;
+                string result;
 
-                Device.WriteLine( "RATE " + ( (int)rate ).ToString( CultureInfo.InvariantCulture ) );
+                try
+                {
+                    Device.WriteLine( "RATE " + ( (int)rate ).ToString( CultureInfo.InvariantCulture ) );
 
-                // Ignore echo response
-                Device.ReadLine();
+                    // Ignore echo response
+                    Device.ReadLine();
 
-                // Check response
-                string result = Device.ReadLine();
-                Device.ReadTo( UserPrompt );
-
-                // Restore the timeout
-                Device.ReadTimeout = originalTimeout;
+                    // Check response
+                    result = Device.ReadLine();
+                    Device.ReadTo( UserPrompt );
+                }
+                finally
+                {
+                    // Restore the timeout
+                    Device.ReadTimeout = originalTimeout;
+                }
 
                 // Parse the sample rate. (e.g. "RATE = 1152")
                 string[] tokens = result.Split( new[] { ' ' }, 3 );
@@ -1098,6 +1104,11 @@ namespace Peldenor.Cake.Sensors.Usb
             if ( !IsInitialized )
             {
                 throw MustBeInitializedException();
+            }
+
+            if ( IsStreaming )
+            {
+                throw MustNotBeStreamingException();
             }
 
             try
@@ -1166,6 +1177,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 throw MustBeInitializedException();
             }
 
+            if ( IsStreaming )
+            {
+                throw MustNotBeStreamingException();
+            }
+
             try
             {
                 Device.ReadExisting();
@@ -1230,6 +1246,11 @@ namespace Peldenor.Cake.Sensors.Usb
             if ( !IsInitialized )
             {
                 throw MustBeInitializedException();
+            }
+
+            if ( IsStreaming )
+            {
+                throw MustNotBeStreamingException();
             }
 
             try
@@ -1382,11 +1403,11 @@ namespace Peldenor.Cake.Sensors.Usb
                                 bufferOffset += 2;
                             }
 
-                            // Scanning stops while fewer than 7 bytes remain past bufferOffset, so
-                            // a tail of up to 6 bytes is carried into the next read. For example,
-                            // 15 bytes with the packets ending at 9 leaves 6 bytes, which are kept
-                            // and not parsed.
-                            while ( bufferOffset < tempBuffer.Length - 6 )
+                            // Scanning stops once fewer than 6 bytes remain past bufferOffset, so
+                            // a tail of up to 5 bytes, or a packet not yet complete, is carried
+                            // into the next read. For example, 15 bytes with the packets ending at
+                            // 9 leaves 6 bytes, which are parsed as one more packet.
+                            while ( bufferOffset <= tempBuffer.Length - 6 )
                             {
                                 // A packet needs at least six bytes: the 0xAA ';' header plus four
                                 // float bytes. An 0xAA that directly follows another 0xAA is not

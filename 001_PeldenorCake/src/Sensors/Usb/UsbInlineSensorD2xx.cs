@@ -35,7 +35,7 @@ namespace Peldenor.Cake.Sensors.Usb
 			{ "kN", EngineeringUnit.Kilonewton},
 			{ "g", EngineeringUnit.Gram},
 			{ "kg", EngineeringUnit.Kilogram},
-			{ "MT", EngineeringUnit.Pound},
+			{ "MT", EngineeringUnit.MetricTonne},
 		};
 
 		private static readonly Dictionary<string, EngineeringUnit> torqueUnitsMapping = new Dictionary<string, EngineeringUnit> 
@@ -85,17 +85,17 @@ namespace Peldenor.Cake.Sensors.Usb
 			{"kPa V", Tuple.Create(EngineeringUnit.Kilopascal, PressureReferenceType.Vacuum)},
 			{"kPa D", Tuple.Create(EngineeringUnit.Kilopascal, PressureReferenceType.Differential)},
 			{"torr G", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Gauge)},
-			{"torr A", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Gauge)},
-			{"torr V", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Gauge)},
-			{"torr D", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Gauge)},
+			{"torr A", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Absolute)},
+			{"torr V", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Vacuum)},
+			{"torr D", Tuple.Create(EngineeringUnit.Torr, PressureReferenceType.Differential)},
 			{"mmHg G", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"mmHg A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"mmHg V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
-			{"mmHg D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Gauge)},
+			{"mmHg A", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Absolute)},
+			{"mmHg V", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Vacuum)},
+			{"mmHg D", Tuple.Create(EngineeringUnit.MilimetersOfMercury, PressureReferenceType.Differential)},
 			{"ft-H2O G", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
-			{"ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
-			{"ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)},
-			{"ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Gauge)}
+			{"ft-H2O A", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Absolute)},
+			{"ft-H2O V", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Vacuum)},
+			{"ft-H2O D", Tuple.Create(EngineeringUnit.FeetOfWaterAt4C, PressureReferenceType.Differential)}
 		};
 
 		private static Dictionary<string, int> unitToCodeMapping = new Dictionary<string, int>
@@ -1030,21 +1030,22 @@ namespace Peldenor.Cake.Sensors.Usb
 									new TimeoutException());
 							}
 
-							var bytesToRead = device.GetBytesToRead();
+							var bytesToRead = Math.Min(device.GetBytesToRead(), buffer.Length - bufferLength);
 							// The 10-byte buffer holds one packet of at most 10 bytes: header,
 							// format and four value bytes, each of which may carry an escape byte.
+							// Bytes past it are left unread.
 							bufferLength += device.Read(buffer, bufferLength, bytesToRead);
 
-							// Parsing is held off while the last byte received is 0xAA, because
-							// that may be an escape byte whose value byte has not arrived yet. An
-							// incomplete packet leaves bytesConsumed at 0 and the loop waits
-							// again.
+							// Only the bytes received are parsed, so an escape byte whose value
+							// byte has not arrived yet reads as incomplete. An incomplete packet
+							// leaves bytesConsumed at 0 and the loop waits again.
 							if (bufferLength >= 6
 								&& buffer[0] == PacketHeader
-								&& (bufferLength > 1 && buffer[bufferLength - 1] != PacketHeader)
 								&& buffer[1] == PacketFormat)
 							{
-								measurementValue = Parse3BPacket(buffer, 0, out bytesConsumed);
+								var received = new byte[bufferLength];
+								Buffer.BlockCopy(buffer, 0, received, 0, bufferLength);
+								measurementValue = Parse3BPacket(received, 0, out bytesConsumed);
 							}
 						}
 
@@ -1140,7 +1141,7 @@ namespace Peldenor.Cake.Sensors.Usb
 			double scaleZeroScaleOutputMv = userSensorZeroScaleOutput * 4.096;
 			double scaleFullScaleOutputMv = (userSensorFullScaleOutput - userSensorZeroScaleOutput) * 4.096;
 
-			double targetFullScaleOutputMv = (scaleFullScaleOutputMv - scaleZeroScaleOutputMv);
+			double targetFullScaleOutputMv = (scaleFullScaleOutputMv + scaleZeroScaleOutputMv);
 
 			// Find the minimum gain that allows usage in the expected output range.
 			int desiredGain = ValidGainValues.Where(kv => kv.Value < scaleFullScaleOutputMv * 1.2)
@@ -1161,7 +1162,7 @@ namespace Peldenor.Cake.Sensors.Usb
 							 + this.FactoryZeroScaleRaw;
 
 			double fullScaleCounts = factoryFullScaleSlopeMvPerV * targetFullScaleSlopeMvPerV * targetFullScaleOutputMv
-				- zeroScaleCounts;
+				+ this.FactoryZeroScaleRaw;
 
 
 			// Each assignment goes through the property setters, so it sends UZRAW or UFSRAW to
@@ -1555,16 +1556,23 @@ namespace Peldenor.Cake.Sensors.Usb
 				// RATE is given 5 s instead of the usual 2.5 s. Its reply begins with an echo
 				// line, which is read and discarded before the "RATE = n" line.
 				this.Device.ReadTimeout = 5000;
+				string unparsedSampleRate;
 
-				this.Device.ReadExisting();
-				this.Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
+				try
+				{
+					this.Device.ReadExisting();
+					this.Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
 
-				// Consume the command echo line.
-				this.Device.ReadLine();
-				var unparsedSampleRate = this.Device.ReadLine();
-				this.Device.ReadTo(UserPrompt);
-
-				this.Device.ReadTimeout = oldDeviceTimeout;
+					// Consume the command echo line.
+					this.Device.ReadLine();
+					unparsedSampleRate = this.Device.ReadLine();
+					this.Device.ReadTo(UserPrompt);
+				}
+				finally
+				{
+					// Restored on a timeout as well, so later commands keep their timeout.
+					this.Device.ReadTimeout = oldDeviceTimeout;
+				}
 
 				var split = unparsedSampleRate.Split(new char[] { ' ' }, 3);
 				if (split.Length != 3 || split[0] != "RATE" || split[1] != "=")
@@ -1625,6 +1633,11 @@ namespace Peldenor.Cake.Sensors.Usb
 			if (!this.IsInitialized)
 			{
 				throw MustBeInitializedException();
+			}
+
+			if (this.IsStreaming)
+			{
+				throw MustNotBeStreamingException();
 			}
 
 			try
@@ -1691,6 +1704,11 @@ namespace Peldenor.Cake.Sensors.Usb
 				throw MustBeInitializedException();
 			}
 
+			if (this.IsStreaming)
+			{
+				throw MustNotBeStreamingException();
+			}
+
 			try
 			{
 				this.Device.ReadExisting();
@@ -1755,6 +1773,11 @@ namespace Peldenor.Cake.Sensors.Usb
 				throw MustBeInitializedException();
 			}
 
+			if (this.IsStreaming)
+			{
+				throw MustNotBeStreamingException();
+			}
+
 			try
 			{
 				this.Device.ReadExisting();
@@ -1815,7 +1838,7 @@ namespace Peldenor.Cake.Sensors.Usb
 				}
 
 				// NOTE: Return and record local in engineering unit coordinates.
-				var result = double.Parse(split[2].Trim());
+				var result = double.Parse(split[2].Trim(), CultureInfo.InvariantCulture);
 
 				this.userSensorZeroScale = result;
 				return result;
@@ -1848,7 +1871,7 @@ namespace Peldenor.Cake.Sensors.Usb
 				}
 				
 				// NOTE: Return and record local in engineering unit coordinates.
-				var result = double.Parse(split[2]);
+				var result = double.Parse(split[2], CultureInfo.InvariantCulture);
 
 				this.userSensorZeroScale = result;
 			}
@@ -1880,7 +1903,7 @@ namespace Peldenor.Cake.Sensors.Usb
 				}
 
 				// NOTE: Return and record local in engineering unit coordinates.
-				var result = double.Parse(split[2].Trim());
+				var result = double.Parse(split[2].Trim(), CultureInfo.InvariantCulture);
 
 				this.userSensorFullScale = result;
 				return result;
@@ -1909,11 +1932,11 @@ namespace Peldenor.Cake.Sensors.Usb
 				var split = unparsed.Split(new char[] { ' ' }, 4);
 				if (split.Length != 4 || split[0] != "URNGH" || split[1] != "=")
 				{
-					throw new SensorException("Unexpected response to UCALFS command");
+					throw new SensorException("Unexpected response to URNGH command");
 				}
 
 				// NOTE Record in engineering units local to this object.
-				var result = double.Parse(split[2]);
+				var result = double.Parse(split[2], CultureInfo.InvariantCulture);
 
 				this.userSensorFullScale = result;
 			}
@@ -1950,7 +1973,7 @@ namespace Peldenor.Cake.Sensors.Usb
 						throw new SensorException("Unexpected response to OVRALRM command");
 					}
 
-					var result = double.Parse(split[2].Trim());
+					var result = double.Parse(split[2].Trim(), CultureInfo.InvariantCulture);
 
 					this.overloadAlarmValue = result;
 					return result;
@@ -1993,7 +2016,7 @@ namespace Peldenor.Cake.Sensors.Usb
 						throw new SensorException("Unexpected response to OVRALRM command");
 					}
 
-					double result = double.Parse(split[2]);
+					double result = double.Parse(split[2], CultureInfo.InvariantCulture);
 
 					this.overloadAlarmValue = result;
 				}
@@ -2438,7 +2461,7 @@ namespace Peldenor.Cake.Sensors.Usb
 					throw new SensorException("Unexpected response to UCAL0 command");
 				}
 
-				var result = double.Parse(split[2].Trim());
+				var result = double.Parse(split[2].Trim(), CultureInfo.InvariantCulture);
 
 				this.userLowOutputScaleValue = result;
 				return result;
@@ -2470,7 +2493,7 @@ namespace Peldenor.Cake.Sensors.Usb
 					throw new SensorException("Unexpected response to UCAL0 command");
 				}
 
-				var result = double.Parse(split[2]);
+				var result = double.Parse(split[2], CultureInfo.InvariantCulture);
 
 				this.userLowOutputScaleValue = result;
 			}
@@ -2501,7 +2524,7 @@ namespace Peldenor.Cake.Sensors.Usb
 					throw new SensorException("Unexpected response to UCALFS command");
 				}
 
-				var result = double.Parse(split[2].Trim());
+				var result = double.Parse(split[2].Trim(), CultureInfo.InvariantCulture);
 
 				this.userHighOutputScaleValue = result;
 				return result;
@@ -2533,7 +2556,7 @@ namespace Peldenor.Cake.Sensors.Usb
 					throw new SensorException("Unexpected response to UCALFS command");
 				}
 
-				var result = double.Parse(split[2]);
+				var result = double.Parse(split[2], CultureInfo.InvariantCulture);
 
 				this.userHighOutputScaleValue = result;
 			}
@@ -2660,10 +2683,10 @@ namespace Peldenor.Cake.Sensors.Usb
 								pos = 2;
 							}
 
-						    // Scanning stops with up to six bytes left. Those, plus any incomplete
+						    // Scanning stops with fewer than six bytes left. Those, or an incomplete
 						    // packet, are carried over to the next batch by the copy at the
 						    // bottom.
-						    while (pos < (dataBytes.Length - 6))
+						    while (pos <= (dataBytes.Length - 6))
 							{
 							    // An 0xAA counts as a header only if the byte before it is not
 							    // also 0xAA. Otherwise it is the value half of an escaped pair and
