@@ -930,16 +930,22 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 // playback live response has a timing error that takes 5 seconds to resolve
                 this.Device.ReadTimeout = 5000;
+                string response;
 
-                this.Device.ReadExisting();
-                this.Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
-                // The first reply line is discarded. The second line holds "RATE = n".
-                this.Device.ReadLine();
+                try
+                {
+                    this.Device.ReadExisting();
+                    this.Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
+                    // The first reply line is discarded. The second line holds "RATE = n".
+                    this.Device.ReadLine();
 
-                string response = this.Device.ReadLine();
-                this.Device.ReadTo(LC411HighSpeedUsbSensorD2xx.UserPrompt);
-
-                this.Device.ReadTimeout = originalReadTimeout;
+                    response = this.Device.ReadLine();
+                    this.Device.ReadTo(LC411HighSpeedUsbSensorD2xx.UserPrompt);
+                }
+                finally
+                {
+                    this.Device.ReadTimeout = originalReadTimeout;
+                }
 
                 const int expectedAnswerParts = 3;
                 string[] answerPieces = response.Split(new[] { ' ' }, expectedAnswerParts);

@@ -991,17 +991,22 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.ReadExisting();
 
                 var oldTimeout = Device.ReadTimeout;
-                // The timeout is restored only when the reads succeed. On a timeout the 5000 ms
-                // value stays in place.
+                // The timeout is restored however the reads end.
                 Device.ReadTimeout = 5000; // this command can take a while to read back
+                string line;
 
-                Device.WriteLine(@"RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
-                // The first reply line is skipped. Only the second line is parsed as "RATE = n".
-                Device.ReadLine();
-                var line = Device.ReadLine();
-                Device.ReadTo(UserPrompt);
-
-                Device.ReadTimeout = oldTimeout;
+                try
+                {
+                    Device.WriteLine(@"RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
+                    // The first reply line is skipped. Only the second line is parsed as "RATE = n".
+                    Device.ReadLine();
+                    line = Device.ReadLine();
+                    Device.ReadTo(UserPrompt);
+                }
+                finally
+                {
+                    Device.ReadTimeout = oldTimeout;
+                }
 
                 var splitted = line.Split(new[] {' '}, 3);
 

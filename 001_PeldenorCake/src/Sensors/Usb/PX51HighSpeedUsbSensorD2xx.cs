@@ -932,17 +932,24 @@ namespace Peldenor.Cake.Sensors.Usb
             {
                 Device.ReadExisting();
 
-                // RATE changes get a 5 s read timeout. The old timeout is restored only when all
-                // three reads succeed.
+                // RATE changes get a 5 s read timeout. The old timeout is restored however the
+                // three reads end.
                 var timeout = Device.ReadTimeout;
                 Device.ReadTimeout = 5000;
-                Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
-                // The first line after RATE <n> is discarded. The second line carries the
-                // confirmed "RATE = <n>".
-                Device.ReadLine();
-                var line = Device.ReadLine();
-                Device.ReadTo(">");
-                Device.ReadTimeout = timeout;
+                string line;
+                try
+                {
+                    Device.WriteLine("RATE " + ((int)rate).ToString(CultureInfo.InvariantCulture));
+                    // The first line after RATE <n> is discarded. The second line carries the
+                    // confirmed "RATE = <n>".
+                    Device.ReadLine();
+                    line = Device.ReadLine();
+                    Device.ReadTo(">");
+                }
+                finally
+                {
+                    Device.ReadTimeout = timeout;
+                }
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "RATE" || values[1] != "=")
                 {

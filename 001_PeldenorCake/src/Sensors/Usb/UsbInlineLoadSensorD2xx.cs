@@ -1214,11 +1214,11 @@ namespace Peldenor.Cake.Sensors.Usb
                         }
                         else
                         {
-                            int count = Device.GetBytesToRead();
-                            // The event is reset only after the byte count has been taken. Bytes
-                            // that arrive afterwards raise the event again and are picked up on
-                            // the next pass.
+                            // The event is reset before the byte count is taken. Bytes that
+                            // arrive afterwards raise the event again and are picked up on the
+                            // next pass.
                             dataReceivedEvent.Reset();
+                            int count = Device.GetBytesToRead();
 
                             byte[] buffer = new byte[count + extraCount];
 
@@ -1253,6 +1253,7 @@ namespace Peldenor.Cake.Sensors.Usb
                             // remain past index. The leftover tail goes to extra and is prepended
                             // to the next read, so a packet split across two reads is still
                             // parsed.
+                            var packetEnd = index;
                             while (index <= buffer.Length - (sizeof(byte) * 2 + sizeof(float)))
                             {
                                 if (buffer.Length - index >= (sizeof(byte) * 2 + sizeof(float)))
@@ -1260,8 +1261,9 @@ namespace Peldenor.Cake.Sensors.Usb
                                     if (buffer[index] == 0xAA)
                                     {
                                         // A 0xAA preceded by another 0xAA is treated as an escaped
-                                        // data byte, not as the start of a packet.
-                                        if (index < 1 || buffer[index - 1] != 0xAA)
+                                        // data byte, not as the start of a packet, unless the
+                                        // packet before ended there.
+                                        if (index < 1 || index == packetEnd || buffer[index - 1] != 0xAA)
                                         {
                                             if (buffer[index + 1] == (byte)';')
                                             {
@@ -1277,6 +1279,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                                 }
 
                                                 index += bytesConsumed;
+                                                packetEnd = index;
                                                 list.Add(value);
                                                 continue;
                                             }
@@ -1359,7 +1362,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     Thread.Sleep(200);
                     Device.ReadExisting();
                 }
-                catch (FtdiException ex)
+                catch (Exception ex) when (ex is FtdiException || ex is TimeoutException || ex is ArgumentException)
                 {
                     SensorDiagnostics.SensorSource.TraceException(
                         TraceEventType.Error,

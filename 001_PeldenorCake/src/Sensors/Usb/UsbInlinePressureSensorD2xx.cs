@@ -1358,12 +1358,12 @@ namespace Peldenor.Cake.Sensors.Usb
                         }
                         else
                         {
-                            int bytesToRead = Device.GetBytesToRead();
-
-                            // The event is reset only after the byte count has been taken. Data
-                            // that arrives during the read sets it again, so that data still gets
-                            // a pass.
+                            // The event is reset before the byte count is taken. Data that
+                            // arrives during the read sets it again, so that data still gets a
+                            // pass.
                             dataReceivedEvent.Reset();
+
+                            int bytesToRead = Device.GetBytesToRead();
 
                             byte[] tempBuffer = new byte[bytesToRead + bufferDataUnconsumedLength];
                             Buffer.BlockCopy(
@@ -1407,15 +1407,16 @@ namespace Peldenor.Cake.Sensors.Usb
                             // a tail of up to 5 bytes, or a packet not yet complete, is carried
                             // into the next read. For example, 15 bytes with the packets ending at
                             // 9 leaves 6 bytes, which are parsed as one more packet.
+                            var packetEnd = bufferOffset;
                             while ( bufferOffset <= tempBuffer.Length - 6 )
                             {
                                 // A packet needs at least six bytes: the 0xAA ';' header plus four
                                 // float bytes. An 0xAA that directly follows another 0xAA is not
-                                // taken as a header, so stuffed payload bytes are not read as the
-                                // start of a packet.
+                                // taken as a header, unless the packet before ended there, so
+                                // stuffed payload bytes are not read as the start of a packet.
                                 if ( tempBuffer.Length - bufferOffset >= 3 + 3 &&
                                     tempBuffer[bufferOffset] == 0xAA &&
-                                    !( bufferOffset >= 1 && tempBuffer[bufferOffset - 1] == 0xAA ) &&
+                                    !( bufferOffset >= 1 && bufferOffset != packetEnd && tempBuffer[bufferOffset - 1] == 0xAA ) &&
                                     tempBuffer[bufferOffset + 1] == ';' )
                                 {
                                     int bytesConsumed;
@@ -1433,6 +1434,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                     }
 
                                     bufferOffset += bytesConsumed;
+                                    packetEnd = bufferOffset;
                                     values.Add( result );
                                 }
                                 else
@@ -1515,7 +1517,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                     Device.ReadExisting();
                 }
-                catch ( FtdiException e )
+                catch ( Exception e ) when ( e is FtdiException || e is TimeoutException || e is ArgumentException )
                 {
                     SensorDiagnostics.SensorSource.TraceException(
                         TraceEventType.Error,

@@ -2647,10 +2647,10 @@ namespace Peldenor.Cake.Sensors.Usb
 						}
 						else
 						{
-							var bytesToRead = this.Device.GetBytesToRead();
-							// The event is reset after GetBytesToRead, so data arriving between
-							// those two calls sets it again and is picked up on the next pass.
+							// The event is reset before GetBytesToRead, so data arriving after
+							// the count sets it again and is picked up on the next pass.
 							dataReceivedEvent.Reset();
+							var bytesToRead = this.Device.GetBytesToRead();
 
 							// Take any remaining bytes that were not processed from a previous
 							// iteration and slap them on to the newly read bytes...
@@ -2686,15 +2686,17 @@ namespace Peldenor.Cake.Sensors.Usb
 						    // Scanning stops with fewer than six bytes left. Those, or an incomplete
 						    // packet, are carried over to the next batch by the copy at the
 						    // bottom.
+						    var packetEnd = pos;
 						    while (pos <= (dataBytes.Length - 6))
 							{
 							    // An 0xAA counts as a header only if the byte before it is not
-							    // also 0xAA. Otherwise it is the value half of an escaped pair and
-							    // is stepped over as an unexpected byte.
+							    // also 0xAA, or the packet before ended there. Otherwise it is the
+							    // value half of an escaped pair and is stepped over as an
+							    // unexpected byte.
 							    if ((dataBytes.Length - pos) >= 6 &&
 							        dataBytes[pos] == 0xAA &&
 							        (
-							            pos < 1 || dataBytes[pos - 1] != 0xAA
+							            pos < 1 || pos == packetEnd || dataBytes[pos - 1] != 0xAA
 							            ) &&
 							        dataBytes[pos + 1] == 0x3B
 							        )
@@ -2707,6 +2709,7 @@ namespace Peldenor.Cake.Sensors.Usb
 							        }
 
 							        pos += bytesConsumed;
+							        packetEnd = pos;
 
 							        valueList.Add(value);
 							        continue;
@@ -2809,7 +2812,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
 					this.Device.ReadExisting();
 				}
-				catch (FtdiException ex)
+				catch (Exception ex) when (ex is FtdiException || ex is TimeoutException || ex is ArgumentException)
 				{
 					SensorDiagnostics.SensorSource.TraceException(
 						TraceEventType.Error,
