@@ -83,15 +83,23 @@ namespace Peldenor.Tests.Sensors
             }
         }
 
-        // Their B packet ends in a doubled AA: its value bytes are 00 00 00 AA.
+        // Their B packet ends in a doubled AA: the value bytes are 00 00 00 AA, or on the inline
+        // ones four escaped AA bytes, then CR LF ">": 13 bytes, more than the 10-byte buffer.
         [Theory]
-        [InlineData("HSFT2")]
-        [InlineData("HSFT3")]
-        [InlineData("HTLC2")]
-        public void FullPrecisionReading_ParsesAPacketEndingInADoubledAA(string serial)
+        [InlineData("HSFT2", (byte)0x00)]
+        [InlineData("HSFT3", (byte)0x00)]
+        [InlineData("HTLC2", (byte)0x00)]
+        [InlineData("HUINF", (byte)0xAA)]
+        [InlineData("HUIN1", (byte)0xAA)]
+        [InlineData("HUIN2", (byte)0xAA)]
+        public void FullPrecisionReading_ParsesAPacketEndingInADoubledAA(string serial, byte lead)
         {
             using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
-                Assert.Equal(BitConverter.ToSingle(new byte[] { 0, 0, 0, 0xAA }, 0), (float)((dynamic)sensor).GetFullPrecisionPressure());
+            {
+                dynamic d = sensor;
+                float value = sensor is UsbInlineSensorD2xx ? d.GetFullPrecisionMeasurement() : d.GetFullPrecisionPressure();
+                Assert.Equal(BitConverter.ToSingle(new byte[] { lead, lead, lead, 0xAA }, 0), value);
+            }
         }
 
         // HTLC1's B reply stops one byte short of its packet (AA 3B AA AA 00 00): no reading.
@@ -100,22 +108,6 @@ namespace Peldenor.Tests.Sensors
         {
             using (var sensor = SensorDevices.Open<LC411HighSpeedUsbSensorD2xx>("HTLC1"))
                 Assert.Throws<SensorException>(() => sensor.GetFullPrecisionPressure());
-        }
-
-        // B answers AA 3B and four escaped AA bytes, then CR LF ">": 13 bytes, more than the
-        // 10-byte buffer, the first 10 ending in the last escaped AA.
-        [Theory]
-        [InlineData("HUINF")]
-        [InlineData("HUIN1")]
-        [InlineData("HUIN2")]
-        public void FullPrecisionReading_ParsesAPacketEndingInAnEscapedAA(string serial)
-        {
-            using (var sensor = SensorDevices.Open<IUsbSensor>(serial))
-            {
-                dynamic d = sensor;
-                float value = sensor is UsbInlineSensorD2xx ? d.GetFullPrecisionMeasurement() : d.GetFullPrecisionPressure();
-                Assert.Equal(BitConverter.ToSingle(new byte[] { 0xAA, 0xAA, 0xAA, 0xAA }, 0), value);
-            }
         }
     }
 }
