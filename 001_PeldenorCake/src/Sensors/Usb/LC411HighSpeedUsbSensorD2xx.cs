@@ -245,10 +245,10 @@ namespace Peldenor.Cake.Sensors.Usb
 
             try
             {
-                // ESC is sent at 38400 baud to put the device in transparent mode. After that the
-                // host switches to 115200.
+                // The device switches to 115200 baud from 38400 after it receives "3". After that
+                // the host matches the new speed.
                 this.Device.BaudRate = 38400;
-                this.Device.Write("\u001b");
+                this.Device.Write("3");
 
                 this.Device.BaudRate = 115200;
 

@@ -307,10 +307,10 @@ namespace Peldenor.Cake.Sensors.Usb
             base.Initialize();
             try
             {
-                // ESC is sent at 38400 baud to put the device in transparent mode, and the port is
-                // then switched to 115200. Both rates appear here, so this order has to stay.
+                // The byte "3" is sent at 38400 baud, and the port is then switched to 115200.
+                // Both rates appear here, so this order has to stay.
                 Device.BaudRate = 38400;
-                Device.Write("\u001b");
+                Device.Write("3");
                 Device.BaudRate = 115200;
 
                 // Prompts up to five times, 150 ms apart, for the device to answer with a ">"
