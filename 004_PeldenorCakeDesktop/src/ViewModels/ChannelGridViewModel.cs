@@ -420,7 +420,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
           this.vm.Channel.Configuration.Alarms.CollectionChanged += ChannelAlarms_CollectionChanged;
           foreach (var a in this.vm.Channel.Configuration.Alarms) {
             a.PropertyChanged += ChannelAlarm_PropertyChanged;
-            if (a.IsTriggered || a.IsLatched) { displayAlarms.Add(a); }
+            if (a.IsTriggered || a.IsLatched) { lock (displayAlarmLock) { displayAlarms.Add(a); } }
           }
 
           var vmCh = this.vm.Channel as SensorChannel;
@@ -431,14 +431,14 @@ namespace Peldenor.Cake.Desktop.ViewModels {
             if (vmCh.Configuration.OverloadAlarmHigh != null) {
               vmCh.Configuration.OverloadAlarmHigh.PropertyChanged += ChannelAlarm_PropertyChanged;
               if (vmCh.Configuration.OverloadAlarmHigh.IsTriggered || vmCh.Configuration.OverloadAlarmHigh.IsLatched) {
-                displayAlarms.Add(vmCh.Configuration.OverloadAlarmHigh);
+                lock (displayAlarmLock) { displayAlarms.Add(vmCh.Configuration.OverloadAlarmHigh); }
               }
             }
 
             if (vmCh.Configuration.OverloadAlarmLow != null) {
               vmCh.Configuration.OverloadAlarmLow.PropertyChanged += ChannelAlarm_PropertyChanged;
               if (vmCh.Configuration.OverloadAlarmLow.IsTriggered || vmCh.Configuration.OverloadAlarmLow.IsLatched) {
-                displayAlarms.Add(vmCh.Configuration.OverloadAlarmLow);
+                lock (displayAlarmLock) { displayAlarms.Add(vmCh.Configuration.OverloadAlarmLow); }
               }
             }
           }
@@ -527,7 +527,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               var alarm = vmCh.Configuration.OverloadAlarmHigh;
               if (alarm != null) {
                 alarm.PropertyChanged += ChannelAlarm_PropertyChanged;
-                  if (alarm.IsTriggered || alarm.IsLatched) { displayAlarms.Add(alarm); }
+                  if (alarm.IsTriggered || alarm.IsLatched) { lock (displayAlarmLock) { displayAlarms.Add(alarm); } }
               }
             }
           } else if (e.PropertyName == "OverloadAlarmLow") {
@@ -536,7 +536,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
               var alarm = vmCh.Configuration.OverloadAlarmLow;
               if (alarm != null) {
                 alarm.PropertyChanged += ChannelAlarm_PropertyChanged;
-                if (alarm.IsTriggered || alarm.IsLatched) { displayAlarms.Add(alarm); }
+                if (alarm.IsTriggered || alarm.IsLatched) { lock (displayAlarmLock) { displayAlarms.Add(alarm); } }
               }
             }
           }

@@ -438,6 +438,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 							this.LogChannel = null;
 							if (channel != null)
 							{
+								channel.PropertyChanged -= this.LogChannel_PropertyChanged;
 								channel.Dispose();
 							}
 						}

@@ -1490,8 +1490,8 @@ namespace Peldenor.Cake.Sensors.Usb
                             if ( bufferOffset < tempBuffer.Length )
                             {
                                 // The leftover bytes are copied into the fixed 10-byte buffer. A
-                                // leftover longer than 10 bytes makes BlockCopy throw, and only
-                                // FtdiException and ThreadAbortException are caught here.
+                                // leftover longer than 10 bytes makes BlockCopy throw an
+                                // ArgumentException, which ends the stream like an FTDI error.
                                 bufferDataUnconsumedIndex = 0;
                                 bufferDataUnconsumedLength = tempBuffer.Length - bufferOffset;
                                 Buffer.BlockCopy(
