@@ -58,12 +58,14 @@ namespace Peldenor.Tests.Sensors
         public void PollingSensor_PollsAtItsInterval(string serial, double value, bool pressure)
         {
             var measurements = new List<Measurement>();
+            DateTime start;
             using (var polling = new PollingSensor(SensorDevices.Open<IUsbSensor>(serial)))
             using (var three = new CountdownEvent(3))
             {
                 polling.PollingInterval = TimeSpan.FromMilliseconds(200);
                 polling.MeasurementsAvailable += (s, e) => { lock (measurements) { measurements.AddRange(e.Measurements); if (!three.IsSet) three.Signal(); } };
 
+                start = DateTime.Now;
                 polling.StartStreaming();
                 Assert.True(three.Wait(TimeSpan.FromSeconds(5)));
                 polling.StopStreaming();
@@ -73,7 +75,9 @@ namespace Peldenor.Tests.Sensors
             {
                 Assert.All(measurements, m => Assert.Equal(value, m.Value));
                 Assert.All(measurements, m => Assert.Equal(pressure, m is PressureMeasurement));
-                Assert.InRange((measurements[2].TimeTaken - measurements[0].TimeTaken).TotalMilliseconds, 300, 2500);
+                // Ticks that a busy pool runs late come bunched, but none runs before it is due:
+                // of the first three readings, one is the tick at 400 ms or a later one.
+                Assert.InRange((measurements.Take(3).Max(m => m.TimeTaken) - start).TotalMilliseconds, 300, 1500);
             }
         }
 
