@@ -1,4 +1,4 @@
-// Stand-in for OxyPlot.Wpf's ShapesRenderContext, the render context 004's SVG export is given
+// Stand-in for OxyPlot.Wpf's ShapesRenderContext, the render context the desktop program's SVG export is given
 // (as text measurer): it draws nothing and measures every text as empty.
 using System.Collections.Generic;
 using System.Windows.Controls;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for FTDI's D2XX driver (ftd2xx.dll / libftd2xx) and for the sensors behind it.
  * Built with gcc as libftd2xx.dll.so, the name .NET probes for DllImport("ftd2xx.dll") on Linux.
- * It exports the FT_* calls that 002 (Peldenor.IO.D2xx), 003 and 005 import, with D2XX semantics,
+ * It exports the FT_* calls that Peldenor.IO.D2xx, Peldenor.Products.Usb and the wizard (USBH_Wizard) import, with D2XX semantics,
  * and serves each device's COM port on a pseudo-terminal linked as COM<n> in the current directory.
  *
  * Device file, named by the environment variable FTD2XX_DEVICES (plain text, one item a line;

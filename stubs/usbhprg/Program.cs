@@ -1,4 +1,4 @@
-// Stand-in for the maker's firmware programmer usbhprg.exe, started by 004's firmware updater as
+// Stand-in for the maker's firmware programmer usbhprg.exe, started by the desktop program's firmware updater as
 // usbhprg.exe COM3!d 38400 "file.s19". It reads the S19 file named last, prints "Programming N%"
 // lines as it goes through the S-records and exits 0; it programs nothing. A file that is missing
 // or holds no S-records gives an error line and exit code 1.

@@ -13,7 +13,7 @@ namespace Peldenor.Tests.Cake
         [Fact]
         public void LoadBringsBackTheSensorChannelConfigurationsSaveWrote()
         {
-            // What 004's ChannelManager saves to channels.json: one SensorChannelConfiguration per sensor.
+            // What the desktop program's ChannelManager saves to channels.json: one SensorChannelConfiguration per sensor.
             var saved = new SensorChannelConfiguration { AssignedSensorId = "FT1234", Title = "PX409-USB - FT1234", ChannelUnit = EngineeringUnit.Bar, PollingRate = TimeSpan.FromSeconds(2) };
             saved.SensorOverloadAlarmHigh = new ChannelAlarm { Title = "Overload High", AlarmUnit = EngineeringUnit.Bar, TriggerValue = 11, IsLatchingAlarm = true, IsEnabled = true };
             saved.Alarms.Add(new ChannelAlarm { Title = "High", AlarmUnit = EngineeringUnit.Bar, TriggerValue = 8, DeadbandValue = 0.5, IsEnabled = true });

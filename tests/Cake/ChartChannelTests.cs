@@ -14,7 +14,7 @@ namespace Peldenor.Tests.Cake
         [Fact]
         public void ChartChannelFeedsTheChannelsReadingsWhileCharting()
         {
-            // As 004's chart item does it, over the streamed PX409-USBH "CAKE0002" (12.5 psi).
+            // As the desktop program's chart item does it, over the streamed PX409-USBH "CAKE0002" (12.5 psi).
             using (var sensor = SensorChannelTests.OpenSensor<PX409HighSpeedUsbSensorD2xx>("CAKE0002"))
             {
                 var channel = new SensorChannel(sensor);

@@ -11,7 +11,7 @@ using Xunit;
 namespace Peldenor.Tests.Cake
 {
     /// <summary>
-    /// Logging as 004's ChannelLoggingViewModel does it: a LogChannel per included channel,
+    /// Logging as the desktop program's ChannelLoggingViewModel does it: a LogChannel per included channel,
     /// StartLogging, StopLogging, then the log read back for export.
     /// </summary>
     public class LogChannelTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace Peldenor.Tests.Cake
 {
     /// <summary>
-    /// 004's CSV and Excel exports of two logged channels: the PX409-USB "CAKE0001" (10 psi, polled)
+    /// The desktop program's CSV and Excel exports of two logged channels: the PX409-USB "CAKE0001" (10 psi, polled)
     /// and the PX409-USBH "CAKE0002" (12.5 psi, streamed) with a process factor of 2.
     /// </summary>
     public class LogExportTests : IDisposable

@@ -11,7 +11,7 @@ namespace Peldenor.Tests.Cake
 {
     /// <summary>
     /// Channels over the PX409-USB "CAKE0001" of tests/devices.txt (polled once a second, reads
-    /// 10.00 PSIG, range 0 to 100 PSIG), as 004's UsbSensorManager and ChannelManager open them.
+    /// 10.00 PSIG, range 0 to 100 PSIG), as the desktop program's UsbSensorManager and ChannelManager open them.
     /// </summary>
     public class SensorChannelTests
     {
@@ -84,7 +84,7 @@ namespace Peldenor.Tests.Cake
                 var channel = new SensorChannel(sensor);
                 try
                 {
-                    // As 004's channel configuration dialog sets them.
+                    // As the desktop program's channel configuration dialog sets them.
                     channel.Configuration.ProcessFactor = factor;
                     channel.Configuration.ProcessOffset = offset;
                     var alarm = new ChannelAlarm { Title = "High", AlarmUnit = channel.Configuration.ChannelUnit, TriggerValue = 15, DeadbandValue = 1, IsEnabled = true };

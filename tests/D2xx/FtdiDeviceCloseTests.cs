@@ -8,7 +8,7 @@ namespace Peldenor.Tests.D2xx
 {
     public class FtdiDeviceCloseTests
     {
-        // 001's detection opens and closes every device on each scan: a close that comes at any
+        // Peldenor.Cake's detection opens and closes every device on each scan: a close that comes at any
         // point of the receive-event thread's loop ends it.
         [Fact]
         public void CloseRightAfterOpenNeverHangs()

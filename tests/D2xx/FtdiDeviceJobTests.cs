@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Peldenor.Tests.D2xx
 {
-    // 002's device jobs through the ftd2xx stand-in: "D2XX Test Device" in tests/devices.txt
+    // Peldenor.IO.D2xx's device jobs through the ftd2xx stand-in: "D2XX Test Device" in tests/devices.txt
     // (115200 baud: bytes written at another rate are dropped).
     public class FtdiDeviceJobTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Peldenor.Tests.ProductsUsb
 {
-    // 003's jobs through the ftd2xx stand-in: the devices are in tests/devices.txt.
+    // Peldenor.Products.Usb's jobs through the ftd2xx stand-in: the devices are in tests/devices.txt.
     public class ProductsUsbTests
     {
         private static IEnumerable<UsbDriverBase> Detect(Type product)

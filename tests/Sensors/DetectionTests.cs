@@ -24,7 +24,7 @@ namespace Peldenor.Tests.Sensors
             { "HSIN2", typeof(UsbInlinePressureSensorD2xx) },
         };
 
-        // As in 004, MvvmLight is loaded when sensors are detected; here its WPF types cannot load.
+        // As in the desktop program, MvvmLight is loaded when sensors are detected; here its WPF types cannot load.
         [Fact]
         public void DetectSensors_GivesTheDriverOfEachDescription()
         {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Peldenor.Tests.Sensors
 {
-    // Each setting is read from the device on Initialize, then written as 004's configuration
+    // Each setting is read from the device on Initialize, then written as the desktop program's configuration
     // dialogs apply it and read back from the device's answer.
     public class SettingsTests
     {
