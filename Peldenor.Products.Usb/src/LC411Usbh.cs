@@ -253,8 +253,7 @@ namespace Peldenor.Products.Usb
             bytesConsumed = index - offset;
             // BitConverter uses the host byte order, which is little-endian on the platform this
             // targets.
-            var value = BitConverter.ToSingle(raw, 0);
-            return value;
+            return BitConverter.ToSingle(raw, 0);
         }
 
         string ReadSerialNumber()

@@ -493,9 +493,7 @@ namespace Peldenor.Products.Usb
 
       // The four bytes are read with the machine's byte order, which matches the low-byte-first
       // packet format on a little-endian host.
-      float result = BitConverter.ToSingle(data, 0);
-
-      return result;
+      return BitConverter.ToSingle(data, 0);
     }
     #endregion
 
