@@ -295,7 +295,7 @@ namespace Peldenor.IO.D2xx
             }
             set 
             {
-                FTFlowControl newFlowControl = flowControl;                
+                FTFlowControl oldFlowControl = flowControl;                
                 // Built from None so the new Handshake fully replaces RTS/CTS and XON/XOFF rather
                 // than adding to the old value.
                 FTFlowControl mergedFlowControl = FTFlowControl.None;
@@ -309,7 +309,7 @@ namespace Peldenor.IO.D2xx
                 }
 
                 //Keep DTR flow as it is. All other flag details are set by Handshake parameter
-                if (newFlowControl.HasFlag(FTFlowControl.DtrDsr))
+                if (oldFlowControl.HasFlag(FTFlowControl.DtrDsr))
                 {
                     mergedFlowControl |= FTFlowControl.DtrDsr;
                 }
@@ -1152,7 +1152,7 @@ namespace Peldenor.IO.D2xx
 
                 try
                 {
-                    DateTime start2 = DateTime.Now;
+                    DateTime readStart = DateTime.Now;
                     while (true)
                     {
                         charRead = Read(input, 0, 1);
@@ -1185,7 +1185,7 @@ namespace Peldenor.IO.D2xx
 
                         // An infinite ReadTimeout (the default -1) never times out here; each
                         // Read then waits for the driver.
-                        if (stream.ReadTimeout != Timeout.Infinite && (DateTime.Now - start2).TotalMilliseconds > stream.ReadTimeout)
+                        if (stream.ReadTimeout != Timeout.Infinite && (DateTime.Now - readStart).TotalMilliseconds > stream.ReadTimeout)
                         {
                             throw new TimeoutException("Timeout reading to end of line character(s).");
                         }
@@ -1238,13 +1238,13 @@ namespace Peldenor.IO.D2xx
                 if (encoding.IsSingleByte && encoding.GetMaxCharCount(bytesToRead) == bytesToRead && streamDecoderFallback != null
                     && streamDecoderFallback.MaxCharCount == 1)
                 {
-                    int count1 = decoder.GetChars(readCache, readPosition, bytesToRead, buffer, offset);
+                    int charsDecoded = decoder.GetChars(readCache, readPosition, bytesToRead, buffer, offset);
                     readPosition += bytesToRead;
                     if (CachedReadBytes == 0)
                     {
                         ResetCache();
                     }
-                    return count1;
+                    return charsDecoded;
                 }
 
                 int charsAdded;
