@@ -1029,17 +1029,15 @@ namespace Peldenor.IO.D2xx
                     }
                 }
 
-                int bytesReadFromStream = count - bytesRead;
                 // The stream read may block up to the read timeout and may return fewer bytes than
                 // asked.
-                bytesRead += stream.Read(buffer, offset + bytesRead, bytesReadFromStream);
+                bytesRead += stream.Read(buffer, offset + bytesRead, count - bytesRead);
                 return bytesRead;
             }
 
             public string ReadExisting()
             {
-                int bytesRead = GetBytesToRead();
-                byte[] bytes = new byte[bytesRead];
+                byte[] bytes = new byte[GetBytesToRead()];
 
                 if (CachedReadBytes > 0)
                 {
