@@ -46,8 +46,8 @@ namespace Peldenor.IO.D2xx
         private FTWordLength ftdiWordLength = FTWordLength.EightBits;
         private FTStopBits ftdiStopBits = FTStopBits.OneBit;
         private FTFlowControl flowControl = FTFlowControl.None;
-        private int readTimeout = -1;
-        private int writeTimeout = -1;
+        private int readTimeout = Timeout.Infinite;
+        private int writeTimeout = Timeout.Infinite;
         private byte latencyTimer = 16;
         private int receiveBufferSize = 4096;
         private int transmitBufferSize = 4096;

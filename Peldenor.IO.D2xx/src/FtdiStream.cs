@@ -15,8 +15,8 @@ namespace Peldenor.IO.D2xx
 		private FtdiEventListener eventListener;
         private EventHandler byteReceivedHandler;
 
-        private int readTimeout = -1;
-		private int writeTimeout = -1;
+        private int readTimeout = Timeout.Infinite;
+		private int writeTimeout = Timeout.Infinite;
 		private byte latencyTimer = 16;			// default value that FTDI writes to devices, checked with G2232C
 		private int receiveBufferSize = 4096;	// default value that FTDI writes to devices, checked with G2232C
 		private int transmitBufferSize = 4096;	// default value that FTDI writes to devices, checked with G2232C
@@ -294,8 +294,8 @@ namespace Peldenor.IO.D2xx
 			// -1 is the Stream convention for an infinite timeout and is sent to the driver as
 			// UInt32.MaxValue; any other negative value makes Convert.ToUInt32 throw
 			// OverflowException.
-			FTStatus status = NativeMethods.FT_SetTimeouts(ftdiHandle, readTimeout == -1 ? UInt32.MaxValue : Convert.ToUInt32(readTimeout),
-																	   writeTimeout == -1 ? UInt32.MaxValue : Convert.ToUInt32(writeTimeout));
+			FTStatus status = NativeMethods.FT_SetTimeouts(ftdiHandle, readTimeout == Timeout.Infinite ? UInt32.MaxValue : Convert.ToUInt32(readTimeout),
+																	   writeTimeout == Timeout.Infinite ? UInt32.MaxValue : Convert.ToUInt32(writeTimeout));
 			if (status != FTStatus.Ok)
 			{
 				throw UnexpectedStatusException(status);
