@@ -79,8 +79,7 @@ namespace Peldenor.Cake.Channels
             // Apply the processing values to the converted measurement
             if (Configuration.ProcessFactor != null || Configuration.ProcessOffset != null)
             {
-                var pconv = new UnitConversion(Configuration.ChannelUnit, Configuration.ChannelUnit, Configuration.ProcessFactor ?? 1, Configuration.ProcessOffset ?? 0);
-                m = m.Convert(pconv);
+                m = m.Convert(new UnitConversion(Configuration.ChannelUnit, Configuration.ChannelUnit, Configuration.ProcessFactor ?? 1, Configuration.ProcessOffset ?? 0));
             }
 
             return m;

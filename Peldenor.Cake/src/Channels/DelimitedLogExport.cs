@@ -53,8 +53,7 @@ namespace Peldenor.Cake.Channels
                 {
                     // ChannelUnitAbbreviation already gives the process unit name, or the "*",
                     // when a scale or offset applies.
-                    string units = channel.ChannelUnitAbbreviation;
-                    lineBuilder.AppendFormat("Units:{0}{1}{0}", this.Delimiter, units);
+                    lineBuilder.AppendFormat("Units:{0}{1}{0}", this.Delimiter, channel.ChannelUnitAbbreviation);
                 }
 
                 this.RemoveTrailingDelimiterWriteLineAndClearBuilder(lineBuilder, writer);

@@ -275,12 +275,11 @@ namespace Peldenor.Cake.Channels
 
             // 1st convert from unprocessed measurement (in device's implicit units)
             // with channel factors back to device's implicit units then convert to channel unit
-            UnitConversion ci = new UnitConversion(
+            result = result.Convert(new UnitConversion(
                 this.Channel.Configuration.ChannelUnit,
                 this.Channel.Configuration.ChannelUnit,
                 this.Channel.Configuration.ProcessFactor == null ? 1.0 : (double)this.Channel.Configuration.ProcessFactor,
-                this.Channel.Configuration.ProcessOffset == null ? 0.0 : (double)this.Channel.Configuration.ProcessOffset).Reverse();
-            result = result.Convert(ci);
+                this.Channel.Configuration.ProcessOffset == null ? 0.0 : (double)this.Channel.Configuration.ProcessOffset).Reverse());
             // This compares against the unit of the original measurement, not the reversed result.
             if (this.Configuration.ChannelUnit != channelMeasurement.UnitOfMeasure &&
                 graph.TryFindConversion(result.UnitOfMeasure, this.Configuration.ChannelUnit, out c))
@@ -291,12 +290,11 @@ namespace Peldenor.Cake.Channels
             // then do the log factors
             if (this.Configuration.ProcessFactor != null || this.Configuration.ProcessOffset != null)
             {
-                UnitConversion lc = new UnitConversion(
+                result = result.Convert(new UnitConversion(
                         this.Configuration.ChannelUnit,
                         this.Configuration.ChannelUnit,
                         this.Configuration.ProcessFactor == null ? 1.0 : (double)this.Configuration.ProcessFactor,
-                        this.Configuration.ProcessOffset == null ? 0.0 : (double)this.Configuration.ProcessOffset);
-                result = result.Convert(lc);
+                        this.Configuration.ProcessOffset == null ? 0.0 : (double)this.Configuration.ProcessOffset));
             }
 
             return result;

@@ -139,9 +139,8 @@ namespace Peldenor.Cake.Channels
         {
             get
             {
-                var triggeredOnly = Alarms.Concat(new ChannelAlarm[] { OverloadAlarmHigh, OverloadAlarmLow })
+                return Alarms.Concat(new ChannelAlarm[] { OverloadAlarmHigh, OverloadAlarmLow })
                                         .Where((ChannelAlarm a) => { return a != null && a.IsTriggered; });
-                return triggeredOnly;
             }
         }
 
@@ -149,9 +148,8 @@ namespace Peldenor.Cake.Channels
         {
             get
             {
-                var latchedOnly = Alarms.Concat(new ChannelAlarm[] { OverloadAlarmHigh, OverloadAlarmLow })
+                return Alarms.Concat(new ChannelAlarm[] { OverloadAlarmHigh, OverloadAlarmLow })
                                         .Where((ChannelAlarm a) => { return a != null && a.IsLatched; });
-                return latchedOnly;
             }
         }
 

@@ -31,8 +31,7 @@ namespace Peldenor.Cake.Measures
 
         public double Convert(double value)
         {
-            double converted = (value * Factor) + Offset;
-            return converted;
+            return (value * Factor) + Offset;
         }
 
         /// <summary>
@@ -47,8 +46,7 @@ namespace Peldenor.Cake.Measures
         {
             // Inverse of y = a*x + b is x = y/a - b/a; e.g. Celsius to Kelvin (1, 273.15) reverses
             // to (1, -273.15).
-            UnitConversion reverse = new UnitConversion(goalUnit, startUnit, 1 / factor, -offset/factor);
-            return reverse;
+            return new UnitConversion(goalUnit, startUnit, 1 / factor, -offset/factor);
         }
 
         public UnitConversion Chain(UnitConversion other)
@@ -86,8 +84,7 @@ namespace Peldenor.Cake.Measures
                 throw new System.ArgumentException("other must share units with the current conversion", "other");
             }
 
-            UnitConversion chained = new UnitConversion(newStart, newGoal, newFactor, newOffset);
-            return chained;
+            return new UnitConversion(newStart, newGoal, newFactor, newOffset);
         }
     }
 }

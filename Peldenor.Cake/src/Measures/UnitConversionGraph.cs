@@ -41,7 +41,7 @@ namespace Peldenor.Cake.Measures
         private static UnitConversionGraph CreateDefaultUnitConversionGraph()
         {
             // Each base unit maps to itself so a unit can be converted to its own base directly.
-            UnitConversionGraph def = new UnitConversionGraph()
+            return new UnitConversionGraph()
             {
                 new UnitConversion(EngineeringUnit.Kelvin),
                 new UnitConversion(EngineeringUnit.DegreeCelsius, EngineeringUnit.Kelvin, 1, 273.15),
@@ -68,8 +68,6 @@ namespace Peldenor.Cake.Measures
                 new UnitConversion(EngineeringUnit.OunceInch, EngineeringUnit.NewtonMeter, 0.00706155183333),
                 new UnitConversion(EngineeringUnit.PoundInch, EngineeringUnit.NewtonMeter, 0.112984829333),
             };
-
-            return def;
         }
 
         /// <summary>

@@ -78,8 +78,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
             if (remainingSerialNumbers.Count > 0)
             {
-                var msg = "Could not find sensors with serial numbers " + string.Join(",", remainingSerialNumbers);
-                SensorDiagnostics.SensorSource.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, msg);
+                SensorDiagnostics.SensorSource.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, "Could not find sensors with serial numbers " + string.Join(",", remainingSerialNumbers));
             }
         }
 
