@@ -600,10 +600,10 @@ namespace Peldenor.Cake.Channels
 					{
 						double slope = ((usbInline.UserSensorHighOutputScaleValue - usbInline.UserSensorLowOutputScaleValue) /
 							(usbInline.UserFullScaleOutputCounts - usbInline.UserZeroScaleOutputCounts));
-						double offset = usbInline.UserSensorLowOutputScaleValue - (slope * (double)usbInline.UserZeroScaleOutputCounts);
+						double offset = usbInline.UserSensorLowOutputScaleValue - (slope * usbInline.UserZeroScaleOutputCounts);
 
-						double highAlarm = slope * (double)UsbInlineSensorD2xx.SaturationAlarmCounts + offset;
-						double lowAlarm = slope * (double)UsbInlineSensorD2xx.SaturationAlarmCounts * -1 + offset;
+						double highAlarm = slope * UsbInlineSensorD2xx.SaturationAlarmCounts + offset;
+						double lowAlarm = slope * UsbInlineSensorD2xx.SaturationAlarmCounts * -1 + offset;
 
 						Configuration.SensorOverloadAlarmHigh = new ChannelAlarm()
 						{
