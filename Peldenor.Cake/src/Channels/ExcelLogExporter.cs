@@ -96,9 +96,9 @@ namespace Peldenor.Cake.Channels
                 foreach (var channel in this.Channels)
                 {
                     ws.Cells[row, col++].Value = "Start:";
-                    var y = ws.Cells[row, col++];
-                    y.Style.Numberformat.Format = "mm/dd/yyyy hh:mm:ss.000";
-                    y.Value = channel.StartTime;
+                    var timeCell = ws.Cells[row, col++];
+                    timeCell.Style.Numberformat.Format = "mm/dd/yyyy hh:mm:ss.000";
+                    timeCell.Value = channel.StartTime;
                 }
 
                 row++;
@@ -106,9 +106,9 @@ namespace Peldenor.Cake.Channels
                 foreach (var channel in this.Channels)
                 {
                     ws.Cells[row, col++].Value = "End:";
-                    var y = ws.Cells[row, col++];
-                    y.Style.Numberformat.Format = "mm/dd/yyyy hh:mm:ss.000";
-                    y.Value = channel.EndTime;
+                    var timeCell = ws.Cells[row, col++];
+                    timeCell.Style.Numberformat.Format = "mm/dd/yyyy hh:mm:ss.000";
+                    timeCell.Value = channel.EndTime;
                 }
 
                 row++;

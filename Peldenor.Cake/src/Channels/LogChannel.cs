@@ -204,9 +204,9 @@ namespace Peldenor.Cake.Channels
                 {
                     // The limit of 2 keeps any further tabs inside the value field, and
                     // double.Parse then fails on them.
-                    string[] f = line.Split(new[] { '\t' }, 2); // max 2 string fields
-                    DateTime time = shouldSmooth ? smoothedTime : DateTime.Parse(f[0]);
-                    double value = double.Parse(f[1]);
+                    string[] fields = line.Split(new[] { '\t' }, 2); // max 2 string fields
+                    DateTime time = shouldSmooth ? smoothedTime : DateTime.Parse(fields[0]);
+                    double value = double.Parse(fields[1]);
                     yield return new TimeValuePair(time, value);
 
                     line = log.ReadLine();
@@ -271,7 +271,7 @@ namespace Peldenor.Cake.Channels
         {
             var result = channelMeasurement;
             UnitConversionGraph graph = UnitConversionGraph.Default;
-            UnitConversion c = null;
+            UnitConversion conversion = null;
 
             // 1st convert from unprocessed measurement (in device's implicit units)
             // with channel factors back to device's implicit units then convert to channel unit
@@ -282,9 +282,9 @@ namespace Peldenor.Cake.Channels
                 this.Channel.Configuration.ProcessOffset == null ? 0.0 : (double)this.Channel.Configuration.ProcessOffset).Reverse());
             // This compares against the unit of the original measurement, not the reversed result.
             if (this.Configuration.ChannelUnit != channelMeasurement.UnitOfMeasure &&
-                graph.TryFindConversion(result.UnitOfMeasure, this.Configuration.ChannelUnit, out c))
+                graph.TryFindConversion(result.UnitOfMeasure, this.Configuration.ChannelUnit, out conversion))
             {
-                result = result.Convert(c);
+                result = result.Convert(conversion);
             }
 
             // then do the log factors
