@@ -687,12 +687,12 @@ namespace Peldenor.Cake.Channels
 				
 				UnitConversion reverseProcessConversion = processConversion.Reverse();
 
-				Measurement tempMaxMeasurement = this.LastMeasurement.Convert(processConversion);
+				Measurement convertedMeasurement = this.LastMeasurement.Convert(processConversion);
 
 				UnitConversion temp;
 				if(UnitConversionGraph.Default.TryFindConversion(this.LastMeasurement.UnitOfMeasure, goalUnit, out temp))
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(temp);
+					convertedMeasurement = convertedMeasurement.Convert(temp);
 
 					reverseProcessConversion = reverseProcessConversion.Chain(temp);
 					reverseProcessConversion = new UnitConversion(
@@ -704,16 +704,16 @@ namespace Peldenor.Cake.Channels
 
 				if(factor != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(reverseProcessConversion);
+					convertedMeasurement = convertedMeasurement.Convert(reverseProcessConversion);
 				}
 				else if(offset != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
-						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
+					convertedMeasurement = convertedMeasurement.Convert(new UnitConversion(
+						convertedMeasurement.UnitOfMeasure, convertedMeasurement.UnitOfMeasure,
 						1, reverseProcessConversion.Offset));
 				}
 
-				this.LastMeasurement = tempMaxMeasurement;
+				this.LastMeasurement = convertedMeasurement;
 			}
 
 			if(this.HighestMeasurement != null)
@@ -726,12 +726,12 @@ namespace Peldenor.Cake.Channels
 
 				UnitConversion reverseProcessConversion = processConversion.Reverse();
 
-				Measurement tempMaxMeasurement = this.HighestMeasurement.Convert(processConversion);
+				Measurement convertedMeasurement = this.HighestMeasurement.Convert(processConversion);
 
 				UnitConversion temp;
 				if(UnitConversionGraph.Default.TryFindConversion(this.HighestMeasurement.UnitOfMeasure, goalUnit, out temp))
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(temp);
+					convertedMeasurement = convertedMeasurement.Convert(temp);
 
 					reverseProcessConversion = reverseProcessConversion.Chain(temp);
 					reverseProcessConversion = new UnitConversion(
@@ -743,16 +743,16 @@ namespace Peldenor.Cake.Channels
 
 				if(factor != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(reverseProcessConversion);
+					convertedMeasurement = convertedMeasurement.Convert(reverseProcessConversion);
 				}
 				else if(offset != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
-						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
+					convertedMeasurement = convertedMeasurement.Convert(new UnitConversion(
+						convertedMeasurement.UnitOfMeasure, convertedMeasurement.UnitOfMeasure,
 						1, reverseProcessConversion.Offset));
 				}
 
-				this.HighestMeasurement = tempMaxMeasurement;
+				this.HighestMeasurement = convertedMeasurement;
 			}
 
 			if(this.LowestMeasurement != null)
@@ -765,12 +765,12 @@ namespace Peldenor.Cake.Channels
 
 				UnitConversion reverseProcessConversion = processConversion.Reverse();
 
-				Measurement tempMaxMeasurement = this.LowestMeasurement.Convert(processConversion);
+				Measurement convertedMeasurement = this.LowestMeasurement.Convert(processConversion);
 
 				UnitConversion temp;
 				if(UnitConversionGraph.Default.TryFindConversion(this.LowestMeasurement.UnitOfMeasure, goalUnit, out temp))
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(temp);
+					convertedMeasurement = convertedMeasurement.Convert(temp);
 
 					reverseProcessConversion = reverseProcessConversion.Chain(temp);
 					reverseProcessConversion = new UnitConversion(
@@ -782,16 +782,16 @@ namespace Peldenor.Cake.Channels
 
 				if(factor != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(reverseProcessConversion);
+					convertedMeasurement = convertedMeasurement.Convert(reverseProcessConversion);
 				}
 				else if(offset != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
-						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
+					convertedMeasurement = convertedMeasurement.Convert(new UnitConversion(
+						convertedMeasurement.UnitOfMeasure, convertedMeasurement.UnitOfMeasure,
 						1, reverseProcessConversion.Offset));
 				}
 
-				this.LowestMeasurement = tempMaxMeasurement;
+				this.LowestMeasurement = convertedMeasurement;
 			}
 
 			if(this.TareMeasurement != null)
@@ -804,12 +804,12 @@ namespace Peldenor.Cake.Channels
 
 				UnitConversion reverseProcessConversion = processConversion.Reverse();
 
-				Measurement tempMaxMeasurement = this.TareMeasurement.Convert(processConversion);
+				Measurement convertedMeasurement = this.TareMeasurement.Convert(processConversion);
 
 				UnitConversion temp;
 				if(UnitConversionGraph.Default.TryFindConversion(this.TareMeasurement.UnitOfMeasure, goalUnit, out temp))
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(temp);
+					convertedMeasurement = convertedMeasurement.Convert(temp);
 
 					reverseProcessConversion = reverseProcessConversion.Chain(temp);
 					reverseProcessConversion = new UnitConversion(
@@ -821,16 +821,16 @@ namespace Peldenor.Cake.Channels
 				
 				if(factor != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(reverseProcessConversion);
+					convertedMeasurement = convertedMeasurement.Convert(reverseProcessConversion);
 				}
 				else if(offset != null)
 				{
-					tempMaxMeasurement = tempMaxMeasurement.Convert(new UnitConversion(
-						tempMaxMeasurement.UnitOfMeasure, tempMaxMeasurement.UnitOfMeasure,
+					convertedMeasurement = convertedMeasurement.Convert(new UnitConversion(
+						convertedMeasurement.UnitOfMeasure, convertedMeasurement.UnitOfMeasure,
 						1, reverseProcessConversion.Offset));
 				}
 
-				this.TareMeasurement = tempMaxMeasurement;
+				this.TareMeasurement = convertedMeasurement;
 			}
 		}
 
