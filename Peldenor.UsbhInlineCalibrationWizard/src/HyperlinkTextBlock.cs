@@ -45,8 +45,8 @@ namespace Peldenor.UsbhInlineCalibrationWizard
         { target.SetValue(TextProperty, text); }
         public static string GetText(TextBlock target)
         { return (string)target.GetValue(TextProperty); }
-        public static void SetCommand(TextBlock target, ICommand title)
-        { target.SetValue(CommandProperty, title); }
+        public static void SetCommand(TextBlock target, ICommand command)
+        { target.SetValue(CommandProperty, command); }
         public static ICommand GetCommand(TextBlock target)
         { return (ICommand)target.GetValue(CommandProperty); }
         public static void SetTitle(TextBlock target, string title)

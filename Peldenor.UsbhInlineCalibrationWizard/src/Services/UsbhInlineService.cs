@@ -82,7 +82,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                                         out NativeMethods.DeviceInfoFlags flags,
                                         out NativeMethods.FTDeviceType deviceType,
                                         out uint deviceId,
-                                        out uint uniqueId,
+                                        out uint locationId,
                                         serialNumber,
                                         description,
                                         out SafeFtdiHandle _);
@@ -93,7 +93,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                     continue;
                 }
                 // Open sensor at LocID
-                status = NativeMethods.FT_OpenEx(uniqueId, NativeMethods.FtdiOpenExFlags.FT_OPEN_BY_LOCATION, out SafeFtdiHandle ftHandle);
+                status = NativeMethods.FT_OpenEx(locationId, NativeMethods.FtdiOpenExFlags.FT_OPEN_BY_LOCATION, out SafeFtdiHandle ftHandle);
                 if (status != 0)
                 {
                     continue;

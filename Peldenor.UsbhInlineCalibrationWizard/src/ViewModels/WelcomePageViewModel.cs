@@ -69,20 +69,20 @@ namespace Peldenor.UsbhInlineCalibrationWizard.ViewModels
                     return Strings.SelectSensorPrompt;
 
                 var msg = Strings.SensorsDetectedFormat;
-                var msg2 = Strings.SelectSensorPrompt;
+                var prompt = Strings.SelectSensorPrompt;
 
                 if (DetectedInlineSensors.Count == 1)
                     msg = Strings.OneSensorDetectedFormat;
                 else if (DetectedInlineSensors.Count == 0)
                 {
                     msg = Strings.NoSensorsDetectedFormat;
-                    msg2 = Strings.AttachSensorPrompt;
+                    prompt = Strings.AttachSensorPrompt;
                 }
 
                 // The chosen format string takes the sensor count as its first placeholder; with
                 // zero sensors the second line asks the user to attach one.
                 return string.Format(
-                    msg + Environment.NewLine + msg2,
+                    msg + Environment.NewLine + prompt,
                     DetectedInlineSensors.Count);
             }
         }
