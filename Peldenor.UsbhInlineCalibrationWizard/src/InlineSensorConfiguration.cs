@@ -72,7 +72,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard
         {
             // Example: zero 100000, high 1100000 and 20 mV give 50000 counts/mV. Gain 64 halves
             // that to 25000. 600000 counts is 20 mV net, and at 5 V that is 4.
-            var factory_counts_per_millivolt = (FactoryHighCounts - FactoryZeroCounts)/(double) FactoryMillivolts;
+            var factory_counts_per_millivolt = (FactoryHighCounts - FactoryZeroCounts)/FactoryMillivolts;
             // Gain is taken relative to 128, so GainApplied 128 keeps the factory slope.
             // FactoryMillivolts, GainApplied or SensorAppliedVolts of zero give infinite or NaN
             // results.
@@ -84,7 +84,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard
 
         public int ConvertRatiometricToCounts(double ratiometric)
         {
-            var factory_counts_per_millivolt = (FactoryHighCounts - FactoryZeroCounts) / (double) FactoryMillivolts;
+            var factory_counts_per_millivolt = (FactoryHighCounts - FactoryZeroCounts) / FactoryMillivolts;
             var gain_applied_counts_per_millivolt = factory_counts_per_millivolt*GainApplied/128.0f;
             var net_sensor_millivolts = ratiometric*SensorAppliedVolts;
             var counts_over_zero = net_sensor_millivolts*gain_applied_counts_per_millivolt;

@@ -204,16 +204,14 @@ namespace Peldenor.UsbhInlineCalibrationWizard
             {
                 if (this.hwndSource != null)
                 {
-                    // The GetWindowLong result is cast to unsigned so the bit operations below act
-                    // on the raw extended style bits.
                     UInt32 style =
-                        (UInt32)NativeMethods.
+                        NativeMethods.
                                     GetWindowLong(this.hwndSource.Handle,
                                                   NativeMethods.GWL_EXSTYLE);
 
                     // Clears only the context-help bit and leaves every other extended style
                     // unchanged.
-                    style &= (UInt32)(~NativeMethods.WS_EX_CONTEXTHELP);
+                    style &= ~NativeMethods.WS_EX_CONTEXTHELP;
 
                     NativeMethods.SetWindowLong
                         (this.hwndSource.Handle, NativeMethods.GWL_EXSTYLE,
@@ -227,13 +225,13 @@ namespace Peldenor.UsbhInlineCalibrationWizard
                 if (this.hwndSource != null)
                 {
                     UInt32 style =
-                        (UInt32)NativeMethods.
+                        NativeMethods.
                                     GetWindowLong(this.hwndSource.Handle,
                                                   NativeMethods.GWL_EXSTYLE);
 
                     // Windows shows the help button only when the window has no minimize or
                     // maximize box.
-                    style |= (UInt32)NativeMethods.WS_EX_CONTEXTHELP;
+                    style |= NativeMethods.WS_EX_CONTEXTHELP;
 
                     NativeMethods.SetWindowLong
                         (this.hwndSource.Handle, NativeMethods.GWL_EXSTYLE,

@@ -185,7 +185,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                         response = response.Substring(1);
                     }
                     int reading = int.Parse(response, sensorCulture);
-                    result += ((double)reading - result) / (double)i;
+                    result += (reading - result) / i;
                 }
             }
             return System.Convert.ToInt32(Math.Round(result));
@@ -506,7 +506,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             }
             int intValue = int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
             // The sensor stores the gain as a power of two, so a reply of 7 means a gain of 128.
-            return (int)Math.Round(Math.Pow(2.0, (double)intValue));
+            return (int)Math.Round(Math.Pow(2.0, intValue));
         }
 
         private static int WriteGainValue(SerialPort serial, int gainValue)
@@ -514,7 +514,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             // The inverse conversion: a gain of 128 is sent as 7. A gain that is not a power of
             // two is rounded to the nearest exponent, so 100 becomes 7, which is 128. A gain of 0
             // or below gives no valid exponent here.
-            int intValue = (int)Math.Round(Math.Log((double)gainValue, 2.0));
+            int intValue = (int)Math.Round(Math.Log(gainValue, 2.0));
             var delimiter = new char[] { ' ' };
             serial.WriteLine(String.Format(sensorCulture, "UGAIN {0}", intValue));
             string response = serial.ReadLine();
@@ -524,7 +524,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 throw new Exception("Unexpected response from sensor");
             }
             intValue = int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
-            return (int)Math.Round(Math.Pow(2.0, (double)intValue));
+            return (int)Math.Round(Math.Pow(2.0, intValue));
         }
 
         private static int ReadUserSensorZeroOutputCounts(SerialPort serial)
