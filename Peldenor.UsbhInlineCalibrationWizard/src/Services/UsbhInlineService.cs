@@ -94,7 +94,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 }
                 // Open sensor at LocID
                 status = NativeMethods.FT_OpenEx(locationId, NativeMethods.FtdiOpenExFlags.FT_OPEN_BY_LOCATION, out SafeFtdiHandle ftHandle);
-                if (status != 0)
+                if (status != FTStatus.Ok)
                 {
                     continue;
                 }
@@ -103,7 +103,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 {
                     status = NativeMethods.FT_GetComPortNumber(ftHandle, out comPort);
                 }
-                if (status != 0)
+                if (status != FTStatus.Ok)
                 {
                     continue;
                 }
