@@ -122,10 +122,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard
             GainApplied = 128;
             UserSensorLowOutputCounts = ConvertRatiometricToCounts(targetLowRatiometric);
             UserSensorHighOutputCounts = ConvertRatiometricToCounts(targetHighRatiometric);
-            int counts;
             // Gain starts at 128 and halves (64, 32 … 1) until the high scale's counts fit. At
             // gain 1 it stops even if they still exceed the ceiling.
-            while ((counts = EstimateCountsFromScale(UserSensorHighScale)) > target_saturation_h && GainApplied != 1)
+            while (EstimateCountsFromScale(UserSensorHighScale) > target_saturation_h && GainApplied != 1)
             {
                 GainApplied = GainApplied/2;
                 UserSensorLowOutputCounts = ConvertRatiometricToCounts(targetLowRatiometric);

@@ -409,11 +409,9 @@ namespace Peldenor.UsbhInlineCalibrationWizard
                     associations.Add(window, hook);
                 }
 
-                ICommand command = e.NewValue as ICommand;
-
                 // A null or non-command value clears the command, and the close button is then
                 // enabled again.
-                hook.CloseCommand = command;
+                hook.CloseCommand = e.NewValue as ICommand;
             }
         }
 
@@ -434,9 +432,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard
                     associations.Add(window, hook);
                 }
 
-                ICommand command = e.NewValue as ICommand;
-
-                hook.WindowHelpCommand = command;
+                hook.WindowHelpCommand = e.NewValue as ICommand;
             }
         }
         #endregion

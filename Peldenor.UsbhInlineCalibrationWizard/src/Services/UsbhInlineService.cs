@@ -300,7 +300,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
         {
             // 115200 baud, 8N1, no handshake. Reads time out after 4 s and throw TimeoutException,
             // which callers treat as "not a sensor" or as a failed write.
-            var serial = new SerialPort
+            return new SerialPort
             {
                 PortName = info.PortName,
                 BaudRate = 115200,
@@ -312,7 +312,6 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
                 ReadTimeout = 4000,
                 WriteTimeout = 1000
             };
-            return serial;
         }
 
         /// <summary>
@@ -347,8 +346,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double value = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return value;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double WriteUserSensorZeroScale(SerialPort serial, double value)
@@ -364,8 +362,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double writtenValue = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double ReadUserSensorFullScale(SerialPort serial)
@@ -379,8 +376,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double value = double.Parse(responseParts[2], sensorCulture);
-            return value;
+            return double.Parse(responseParts[2], sensorCulture);
         }
 
         private static double WriteUserSensorFullScale(SerialPort serial, double value)
@@ -394,8 +390,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double writtenValue = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double ReadSensorAlarmValue(SerialPort serial)
@@ -409,8 +404,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double value = double.Parse(responseParts[2], sensorCulture);
-            return value;
+            return double.Parse(responseParts[2], sensorCulture);
         }
 
         private static double WriteSensorAlarmValue(SerialPort serial, double value)
@@ -424,8 +418,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double writtenValue = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         /// <summary>
@@ -476,8 +469,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int value = int.Parse(responseParts[2].Trim(), sensorCulture);
-            return value;
+            return int.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static int ReadFactoryFullCounts(SerialPort serial)
@@ -490,8 +482,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int value = int.Parse(responseParts[2].Trim(), sensorCulture);
-            return value;
+            return int.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static int ReadGainValue(SerialPort serial)
@@ -539,8 +530,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int value = int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
-            return value;
+            return int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static int WriteUserSensorZeroOutputCounts(SerialPort serial, int value)
@@ -553,8 +543,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int writtenValue = int.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return int.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double ReadUserSensorZeroOutputScaleValue(SerialPort serial)
@@ -567,8 +556,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double value = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return value;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double WriteUserSensorZeroOutputScaleValue(SerialPort serial, double value)
@@ -581,8 +569,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double writtenValue = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static int ReadUserSensorFullOutputCounts(SerialPort serial)
@@ -595,8 +582,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int value = int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
-            return value;
+            return int.Parse(responseParts[2].Trim(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static int WriteUserSensorFullOutputCounts(SerialPort serial, int value)
@@ -609,8 +595,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            int writtenValue = int.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return int.Parse(responseParts[2].Trim(), sensorCulture);
         }
 
         private static double ReadUserSensorFullOutputScaleValue(SerialPort serial)
@@ -623,8 +608,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double value = double.Parse(responseParts[2], sensorCulture);
-            return value;
+            return double.Parse(responseParts[2], sensorCulture);
         }
 
         private static double WriteUserSensorFullOutputScaleValue(SerialPort serial, double value)
@@ -637,8 +621,7 @@ namespace Peldenor.UsbhInlineCalibrationWizard.Services
             {
                 throw new Exception("Unexpected response from sensor");
             }
-            double writtenValue = double.Parse(responseParts[2].Trim(), sensorCulture);
-            return writtenValue;
+            return double.Parse(responseParts[2].Trim(), sensorCulture);
         }
     }
 }
