@@ -204,7 +204,7 @@ namespace Peldenor.Cake.Sensors.Usb
 				string line = Device.ReadLine();
 				// The device ends every reply with a prompt; consuming it here keeps it from being
 				// read as the first line of the next query's response.
-				Device.ReadTo(">");
+				Device.ReadTo(UserPrompt);
 
 				// Split into at most two parts so a unit with a space, such as "bar G", stays
 				// whole as the lookup key.

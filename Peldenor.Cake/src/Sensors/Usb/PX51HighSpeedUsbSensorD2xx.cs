@@ -322,7 +322,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     {
                         Thread.Sleep(150);
                         Device.WriteLine(" ");
-                        var line = Device.ReadTo(">");
+                        var line = Device.ReadTo(UserPrompt);
                         if (line.StartsWith("@command unsupported"))
                         {
                             break;
@@ -343,13 +343,13 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.Write("PS\r");
 
                 Device.WriteLine(" ");
-                var response = Device.ReadTo(">");
+                var response = Device.ReadTo(UserPrompt);
                 if (response.Length > 40)
                 {
                     Device.Write("PS\r");
                     Device.ReadExisting();
                     Device.WriteLine(" ");
-                    Device.ReadTo(">");
+                    Device.ReadTo(UserPrompt);
                 }
 
                 // ENQ is retried up to five times with a 150 ms pause and a drain each time. Only
@@ -426,7 +426,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 // The reply line is read first, then everything up to the prompt, so the next
                 // command does not see the stale ">".
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 // The P reply has the form "<value> <unit>". It is split on the first space only,
                 // so units that contain spaces, such as "PSI G", stay whole.
                 var values = line.Split(new[] { ' ' }, 2);
@@ -770,7 +770,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 firmwareName = Device.ReadLine();
                 firmwareVersion = Device.ReadLine();
                 calibratedRange = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
 
                 // The range line must have the form "<low> to <high> <unit>". The split stops at
                 // four parts, so a unit that contains spaces stays in values[3].
@@ -822,7 +822,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 serialNumber = values[3];
 
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
             }
             catch (FtdiException ex)
             {
@@ -848,7 +848,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 
                 Device.WriteLine("P");
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 2);
                 if (values.Length != 2)
                 {
@@ -892,7 +892,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("RATE");
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "RATE" || values[1] != "=")
                 {
@@ -944,7 +944,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     // confirmed "RATE = <n>".
                     Device.ReadLine();
                     line = Device.ReadLine();
-                    Device.ReadTo(">");
+                    Device.ReadTo(UserPrompt);
                 }
                 finally
                 {
@@ -989,7 +989,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("MFILTER");
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "M" || values[1] != "=")
                 {
@@ -1021,7 +1021,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("MFILTER " + value.ToString(CultureInfo.InvariantCulture));
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "M" || values[1] != "=")
                 {
@@ -1052,7 +1052,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("IFILTER");
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "I" || values[1] != "=")
                 {
@@ -1082,7 +1082,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("IFILTER " + value.ToString(CultureInfo.InvariantCulture));
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "I" || values[1] != "=")
                 {
@@ -1111,7 +1111,7 @@ namespace Peldenor.Cake.Sensors.Usb
                 
                 Device.WriteLine("AVG");
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "AVG" || values[1] != "=")
                 {
@@ -1141,7 +1141,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 Device.WriteLine("AVG " + value.ToString(CultureInfo.InvariantCulture));
                 var line = Device.ReadLine();
-                Device.ReadTo(">");
+                Device.ReadTo(UserPrompt);
                 var values = line.Split(new[] { ' ' }, 3);
                 if (values.Length != 3 || values[0] != "AVG" || values[1] != "=")
                 {

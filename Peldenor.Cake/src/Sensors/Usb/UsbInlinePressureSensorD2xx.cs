@@ -374,7 +374,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     {
                         Thread.Sleep( 150 );
                         Device.WriteLine( " " );
-                        response = Device.ReadTo( ">" );
+                        response = Device.ReadTo( UserPrompt );
 
                         if ( response.StartsWith( "@command unsupported" ) )
                         {
