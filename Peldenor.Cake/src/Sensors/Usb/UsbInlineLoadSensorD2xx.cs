@@ -512,7 +512,7 @@ namespace Peldenor.Cake.Sensors.Usb
                             {
                                 if (response[0] == 0xAA)
                                 {
-                                    if (response[1] == (byte)';')
+                                    if (response[1] == ';')
                                     {
                                         byte[] received = new byte[responseCount];
                                         Buffer.BlockCopy(response, 0, received, 0, responseCount);
@@ -682,7 +682,7 @@ namespace Peldenor.Cake.Sensors.Usb
             // The header is checked only when both header bytes lie inside the buffer.
             if (offset + 1 < buffer.Length)
             {
-                if (buffer[offset] != 0xAA || buffer[offset + 1] != (byte)';')
+                if (buffer[offset] != 0xAA || buffer[offset + 1] != ';')
                 {
                     throw new FormatException("Not a valid 3B packet");
                 }
@@ -1234,7 +1234,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                             // A doubled header at the start of a chunk is skipped by two bytes so
                             // that parsing begins at the second header.
-                            if (buffer.Length > 4 && buffer[0] == 0xAA && buffer[1] == (byte)';' && buffer[2] == 0xAA && buffer[3] == (byte)';')
+                            if (buffer.Length > 4 && buffer[0] == 0xAA && buffer[1] == ';' && buffer[2] == 0xAA && buffer[3] == ';')
                             {
                                 if (SensorDiagnostics.HighSpeedStreamSwitch.Enabled)
                                 {
@@ -1265,7 +1265,7 @@ namespace Peldenor.Cake.Sensors.Usb
                                         // packet before ended there.
                                         if (index < 1 || index == packetEnd || buffer[index - 1] != 0xAA)
                                         {
-                                            if (buffer[index + 1] == (byte)';')
+                                            if (buffer[index + 1] == ';')
                                             {
                                                 int bytesConsumed;
                                                 var value = Parse3BPacket(buffer, index, out bytesConsumed);

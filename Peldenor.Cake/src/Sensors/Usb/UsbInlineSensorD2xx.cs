@@ -1022,7 +1022,7 @@ namespace Peldenor.Cake.Sensors.Usb
 							// and the whole exchange is limited to ReadTimeout measured from when
 							// B was sent. A trickle of unrelated bytes therefore cannot keep the
 							// call alive.
-							if (!resetEvent.WaitOne((int)device.ReadTimeout) ||
+							if (!resetEvent.WaitOne(device.ReadTimeout) ||
 								(DateTime.Now - nextRead).TotalMilliseconds > device.ReadTimeout)
 							{
 								throw new SensorException(
