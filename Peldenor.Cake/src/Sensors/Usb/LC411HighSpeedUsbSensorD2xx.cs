@@ -229,9 +229,7 @@ namespace Peldenor.Cake.Sensors.Usb
             {
                 // notStreamingEvent is signalled whenever no streaming thread is running. A zero
                 // timeout only checks it and never blocks.
-                bool isStreaming = !this.notStreamingEvent.WaitOne(0);
-
-                return isStreaming;
+                return !this.notStreamingEvent.WaitOne(0);
             }
         }
 
@@ -699,9 +697,7 @@ namespace Peldenor.Cake.Sensors.Usb
             bytesConsumed = nextOffset - offset;
             // BitConverter uses the machine's byte order, so the wire bytes are taken to be in
             // that same order.
-            float value = BitConverter.ToSingle(floatBuffer, 0);
-
-            return value;
+            return BitConverter.ToSingle(floatBuffer, 0);
         }
 
         private static InvalidOperationException MustBeInitializedException()

@@ -466,9 +466,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                     var mapping = pressureUnitsMapping[splitted[1].Trim()];
 
-                    var result = new PressureMeasurement(value, mapping.Item1, mapping.Item2);
-
-                    return result;
+                    return new PressureMeasurement(value, mapping.Item1, mapping.Item2);
                 }
                 catch (Exception e)
                 {
@@ -585,9 +583,7 @@ namespace Peldenor.Cake.Sensors.Usb
                     }
                 }
 
-                var value = result;
-
-                return value;
+                return result;
             }
             catch (FtdiException e)
             {
@@ -788,9 +784,7 @@ namespace Peldenor.Cake.Sensors.Usb
             bytesConsumed = p - offset;
             // BitConverter uses the host byte order. The four payload bytes are read as they
             // arrived.
-            var result = BitConverter.ToSingle(tmp, 0);
-
-            return result;
+            return BitConverter.ToSingle(tmp, 0);
         }
 
         private static InvalidOperationException MustBeInitializedException()

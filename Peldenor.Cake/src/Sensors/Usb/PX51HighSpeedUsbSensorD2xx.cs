@@ -735,8 +735,7 @@ namespace Peldenor.Cake.Sensors.Usb
             // The consumed count includes the header and any escape bytes, so the caller can step
             // exactly past this packet.
             bytesConsumed = byteIndex - offset;
-            var result = BitConverter.ToSingle(data, 0);
-            return result;
+            return BitConverter.ToSingle(data, 0);
         }
 
         private static InvalidOperationException MustBeInitializedException()

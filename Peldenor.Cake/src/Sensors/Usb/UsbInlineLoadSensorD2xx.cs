@@ -717,8 +717,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
             // BitConverter uses the machine's byte order, so the payload bytes are taken as they
             // come off the wire.
-            float result = BitConverter.ToSingle(floatBytes, 0);
-            return result;
+            return BitConverter.ToSingle(floatBytes, 0);
         }
 
         private static InvalidOperationException MustBeInitializedException()

@@ -805,8 +805,7 @@ namespace Peldenor.Cake.Sensors.Usb
             // to the next packet.
             bytesConsumed = fileOffset - offset;
             // The four payload bytes are read as a float in machine byte order.
-            var result = BitConverter.ToSingle( tempBuffer, 0 );
-            return result;
+            return BitConverter.ToSingle( tempBuffer, 0 );
         }
 
         #endregion Protected functions

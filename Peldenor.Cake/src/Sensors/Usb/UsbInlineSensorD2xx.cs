@@ -1295,8 +1295,7 @@ namespace Peldenor.Cake.Sensors.Usb
 			bytesConsumed = bufferOffset - offset;
 			// BitConverter uses the machine's byte order, so the four wire bytes are taken in the
 			// order they arrive.
-			var result = BitConverter.ToSingle(value, 0);
-			return result;
+			return BitConverter.ToSingle(value, 0);
 		}
 
 		private static InvalidOperationException MustBeInitializedException()
