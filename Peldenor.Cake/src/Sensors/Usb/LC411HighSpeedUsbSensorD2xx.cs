@@ -1339,11 +1339,11 @@ namespace Peldenor.Cake.Sensors.Usb
 
                             List<Measurement> measureBatch = new List<Measurement>();
 
-                            DateTime measures = lastCapture + captureInterval;
+                            DateTime sampleTime = lastCapture + captureInterval;
                             for (int i = 0; i < capturedValues.Count; i++)
                             {
-                                measureBatch.Add(new Measurement(capturedValues[i], this.UnitOfMeasure, measures));
-                                measures += captureInterval;
+                                measureBatch.Add(new Measurement(capturedValues[i], this.UnitOfMeasure, sampleTime));
+                                sampleTime += captureInterval;
                             }
 
                             // The next batch's timestamps start from this read's time, so the

@@ -522,7 +522,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                 var buffer = new byte[10];
                 var bufferPos = 0;
-                var endTime = DateTime.Now;
+                var start = DateTime.Now;
                 float result = float.NaN;
 
                 using (var resetEvent = new AutoResetEvent(false))
@@ -544,15 +544,15 @@ namespace Peldenor.Cake.Sensors.Usb
                     {
                         Device.DataReceived += dataReceivedHandler;
 
-                        int offset = 0;
-                        // offset stays 0 until Parse3BPacket reads a whole packet, so the loop
+                        int bytesConsumed = 0;
+                        // bytesConsumed stays 0 until Parse3BPacket reads a whole packet, so the loop
                         // keeps waiting for data until then.
-                        while (offset == 0)
+                        while (bytesConsumed == 0)
                         {
                             // Two limits apply: no DataReceived signal within ReadTimeout, or more
-                            // than ReadTimeout in total since endTime was set before the loop.
+                            // than ReadTimeout in total since start was set before the loop.
                             // Either one throws.
-                            if (!resetEvent.WaitOne(Device.ReadTimeout) || (DateTime.Now - endTime).TotalMilliseconds > Device.ReadTimeout)
+                            if (!resetEvent.WaitOne(Device.ReadTimeout) || (DateTime.Now - start).TotalMilliseconds > Device.ReadTimeout)
                             {
                                 throw new SensorException("Timeout waiting for B query response.",
                                                           new TimeoutException());
@@ -565,10 +565,10 @@ namespace Peldenor.Cake.Sensors.Usb
                             if (bufferPos >= 6 && buffer[0] == 0xAA)
                             {
                                 // Only the bytes received are parsed. A packet that ends in the
-                                // middle of an escape gives offset 0, so parsing waits for more.
+                                // middle of an escape gives bytesConsumed 0, so parsing waits for more.
                                 if (buffer[1] == 0x3b)
                                 {
-                                    result = Parse3BPacket(buffer.Take(bufferPos).ToArray(), 0, out offset);
+                                    result = Parse3BPacket(buffer.Take(bufferPos).ToArray(), 0, out bytesConsumed);
                                 }
                             }
                         }

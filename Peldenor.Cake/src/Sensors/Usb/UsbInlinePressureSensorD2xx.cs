@@ -772,27 +772,27 @@ namespace Peldenor.Cake.Sensors.Usb
             }
 
             var tempBuffer = new byte[4];
-            int readOffset = 0, fileOffset = offset + 2;
+            int readOffset = 0, bufferOffset = offset + 2;
 
             // Inside a packet, an 0xAA is followed by the real data byte, so each 0xAA is dropped
             // and the next byte is taken. For example, the bytes AA AA 01 02 03 after the header
             // decode to AA 01 02 03.
-            while ( readOffset < tempBuffer.Length && fileOffset < buffer.Length )
+            while ( readOffset < tempBuffer.Length && bufferOffset < buffer.Length )
             {
-                if ( buffer[fileOffset] == 0xAA )
+                if ( buffer[bufferOffset] == 0xAA )
                 {
-                    fileOffset++;
+                    bufferOffset++;
                 }
 
                 // Running out of bytes in the middle of an escape returns zero consumed. Callers
                 // treat that as "wait for more data", not as an error.
-                if ( fileOffset >= buffer.Length )
+                if ( bufferOffset >= buffer.Length )
                 {
                     bytesConsumed = 0;
                     return 0.0f;
                 }
 
-                tempBuffer[readOffset++] = buffer[fileOffset++];
+                tempBuffer[readOffset++] = buffer[bufferOffset++];
             }
 
             if ( readOffset != 4 )
@@ -803,7 +803,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
             // The count includes the two header bytes and any escape bytes, so the caller can step
             // to the next packet.
-            bytesConsumed = fileOffset - offset;
+            bytesConsumed = bufferOffset - offset;
             // The four payload bytes are read as a float in machine byte order.
             return BitConverter.ToSingle( tempBuffer, 0 );
         }
@@ -1269,8 +1269,8 @@ namespace Peldenor.Cake.Sensors.Usb
                     throw new SensorException( "Unexpected response to AVG command" );
                 }
 
-                var newIirFilterValue = int.Parse( tokens[2] );
-                boxcarFilterValue = newIirFilterValue;
+                var newBoxcarFilterValue = int.Parse( tokens[2] );
+                boxcarFilterValue = newBoxcarFilterValue;
             }
             catch ( FtdiException e )
             {

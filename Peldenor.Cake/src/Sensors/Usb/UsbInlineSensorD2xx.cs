@@ -992,7 +992,7 @@ namespace Peldenor.Cake.Sensors.Usb
 				var buffer = new byte[10];
 				int bufferLength = 0;
 
-				var nextRead = DateTime.Now;
+				var start = DateTime.Now;
 
 				float measurementValue = float.NaN;
 
@@ -1023,7 +1023,7 @@ namespace Peldenor.Cake.Sensors.Usb
 							// B was sent. A trickle of unrelated bytes therefore cannot keep the
 							// call alive.
 							if (!resetEvent.WaitOne(device.ReadTimeout) ||
-								(DateTime.Now - nextRead).TotalMilliseconds > device.ReadTimeout)
+								(DateTime.Now - start).TotalMilliseconds > device.ReadTimeout)
 							{
 								throw new SensorException(
 									"Timeout waiting for B query response.",
@@ -2598,19 +2598,19 @@ namespace Peldenor.Cake.Sensors.Usb
 					int bufferOffset = 0;
 					int bufferLength = 0;
 
-					int packetIdleCountDown = 0;
+					int packetIdleCount = 0;
 
 					// requestStopStreamingEvent is polled with a zero timeout, so a stop request
 					// is noticed within one 100 ms data wait.
 					while (!this.requestStopStreamingEvent.WaitOne(0))
 					{
-						// Each miss is one 100 ms wait, so the countdown measures idle time in
+						// Each miss is one 100 ms wait, so the count measures idle time in
 						// tenths of a second: 35 is about 3.5 s, 70 about 7 s, and more than 100
 						// about 10 s.
 						if (!dataReceivedEvent.WaitOne(100))
 						{
 							// After about 10 seconds of no data cancel the streaming.
-							if (packetIdleCountDown++ > 100)
+							if (packetIdleCount++ > 100)
 							{
 								SensorDiagnostics.SensorSource.TraceEvent(
 									TraceEventType.Error,
@@ -2622,7 +2622,7 @@ namespace Peldenor.Cake.Sensors.Usb
 								// PS shutdown below.
 								this.requestStopStreamingEvent.Set();
 							}
-							else if (packetIdleCountDown == 35 || packetIdleCountDown == 70)
+							else if (packetIdleCount == 35 || packetIdleCount == 70)
 							{
 								// 3.5 and 7 seconds without data we reset the connection and start streaming again.
 								// Once before this point the PK1 goes into color line dither and full screen white
@@ -2657,7 +2657,7 @@ namespace Peldenor.Cake.Sensors.Usb
 							Buffer.BlockCopy(buffer, bufferOffset, dataBytes, 0, bufferLength);
 							this.Device.Read(dataBytes, bufferLength, bytesToRead);
 
-							packetIdleCountDown = 0;
+							packetIdleCount = 0;
 
 							int pos = 0;
 							var nextReadIn = now + timer.Elapsed;
