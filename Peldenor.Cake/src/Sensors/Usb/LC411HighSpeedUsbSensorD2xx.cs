@@ -284,11 +284,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 // commands are used.
                 this.Device.Write("PS\r");
                 this.Device.WriteLine(" ");
-                string s = this.Device.ReadTo(LC411HighSpeedUsbSensorD2xx.UserPrompt);
+                string reply = this.Device.ReadTo(LC411HighSpeedUsbSensorD2xx.UserPrompt);
 
                 // A normal reply is short. A long one means streamed binary bytes came in ahead of
                 // the prompt, so streaming is stopped again and the buffer drained.
-                if (s.Length > 40)
+                if (reply.Length > 40)
                 {
                     // we got some garbage before the prompt
                     // that should be 7Fs from the PS command

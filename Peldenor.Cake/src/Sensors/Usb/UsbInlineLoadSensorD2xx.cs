@@ -301,11 +301,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 // "PS" stops any streaming left running from an earlier session.
                 Device.Write("PS\r");
                 Device.WriteLine(command);
-                var auto = Device.ReadTo(UserPrompt);
+                var reply = Device.ReadTo(UserPrompt);
 
                 // A long reply means streamed data was still mixed in, so the stop and drain are
                 // sent again.
-                if (auto.Length > 40)
+                if (reply.Length > 40)
                 {
                     Device.Write("PS\r");
                     Device.ReadExisting();

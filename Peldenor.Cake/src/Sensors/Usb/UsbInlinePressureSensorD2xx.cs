@@ -394,11 +394,11 @@ namespace Peldenor.Cake.Sensors.Usb
                 Device.Write( "PS\r" );
 
                 Device.WriteLine( " " );
-                string temp = Device.ReadTo( UserPrompt );
+                string reply = Device.ReadTo( UserPrompt );
 
                 // This indicates that we haven't processed enough responses from the units buffer.  There's only
                 // about 40 characters that we need to clear out.
-                if ( temp.Length > 40 )
+                if ( reply.Length > 40 )
                 {
                     Device.Write( "PS\r" );
                     Device.ReadExisting();
