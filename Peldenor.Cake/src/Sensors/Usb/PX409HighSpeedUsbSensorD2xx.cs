@@ -1305,10 +1305,10 @@ namespace Peldenor.Cake.Sensors.Usb
 
                             // The new buffer holds the carried-over bytes first, then the new
                             // ones, so a packet split across two reads is joined back together.
-                            byte[] buffer2 = new byte[bytesRead + carryover];
-                            Buffer.BlockCopy(buffer, 0, buffer2, 0, carryover);
-                            Device.Read(buffer2, carryover, bytesRead);
-                            buffer = buffer2;
+                            byte[] streamBuffer = new byte[bytesRead + carryover];
+                            Buffer.BlockCopy(buffer, 0, streamBuffer, 0, carryover);
+                            Device.Read(streamBuffer, carryover, bytesRead);
+                            buffer = streamBuffer;
 
                             // Any data resets the silence counter, so only consecutive empty waits
                             // count toward a reopen or a stop.

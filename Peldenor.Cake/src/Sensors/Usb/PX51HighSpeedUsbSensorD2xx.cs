@@ -1229,9 +1229,9 @@ namespace Peldenor.Cake.Sensors.Usb
                         dataReceivedEvent.Reset();
                         var bytesAvailable = Device.GetBytesToRead();
 
-                        var buffer2 = new byte[bytesAvailable + bufferCount];
-                        Buffer.BlockCopy(buffer, bufferOffset, buffer2, 0, bufferCount);
-                        Device.Read(buffer2, bufferCount, bytesAvailable);
+                        var streamBuffer = new byte[bytesAvailable + bufferCount];
+                        Buffer.BlockCopy(buffer, bufferOffset, streamBuffer, 0, bufferCount);
+                        Device.Read(streamBuffer, bufferCount, bytesAvailable);
                         receiveFailures = 0;
 
                         var index = 0;
@@ -1241,7 +1241,7 @@ namespace Peldenor.Cake.Sensors.Usb
 
                         // Two headers back to back at the start of a read are treated as one.
                         // Skipping the first pair lets the second start a normal packet.
-                        if (buffer2.Length > 4 && buffer2[0] == 0xAA && buffer2[1] == ';' && buffer2[2] == 0xAA && buffer2[3] == ';')
+                        if (streamBuffer.Length > 4 && streamBuffer[0] == 0xAA && streamBuffer[1] == ';' && streamBuffer[2] == 0xAA && streamBuffer[3] == ';')
                         {
                             // Double header packet at start
                             if (SensorDiagnostics.HighSpeedStreamSwitch.Enabled)
@@ -1258,19 +1258,19 @@ namespace Peldenor.Cake.Sensors.Usb
                         // trailing bytes are carried into the next read, so a packet split across
                         // reads is completed later.
                         var packetEnd = index;
-                        while (index <= buffer2.Length - 6)
+                        while (index <= streamBuffer.Length - 6)
                         {
                             // detect packet header
-                            if (buffer2.Length - index >= 6 && buffer2[index] == 0xAA)
+                            if (streamBuffer.Length - index >= 6 && streamBuffer[index] == 0xAA)
                             {
                                 // A 0xAA right after another 0xAA is payload escaping, not the
                                 // start of a packet, unless the packet before ended there.
-                                if (index < 1 || index == packetEnd || buffer2[index - 1] != 0xAA)
+                                if (index < 1 || index == packetEnd || streamBuffer[index - 1] != 0xAA)
                                 {
-                                    if (buffer2[index + 1] == ';')
+                                    if (streamBuffer[index + 1] == ';')
                                     {
                                         // 3B packet
-                                        var pressure = Parse3BPacket(buffer2, index, out bytesAvailable);
+                                        var pressure = Parse3BPacket(streamBuffer, index, out bytesAvailable);
                                         if (bytesAvailable == 0)
                                         {
                                             // An incomplete packet ends the scan without moving
@@ -1324,11 +1324,11 @@ namespace Peldenor.Cake.Sensors.Usb
                         }
 
                         // Shift remainder of buffer down
-                        if (index < buffer2.Length)
+                        if (index < streamBuffer.Length)
                         {
                             bufferOffset = 0;
-                            bufferCount = (buffer2.Length - index);
-                            Buffer.BlockCopy(buffer2, index, buffer, 0, bufferCount);
+                            bufferCount = (streamBuffer.Length - index);
+                            Buffer.BlockCopy(streamBuffer, index, buffer, 0, bufferCount);
                         }
                         else
                         {
