@@ -636,8 +636,6 @@ namespace Peldenor.Cake.Sensors.Usb
                 // command and then restores it.
                 Device.ReadTimeout = 2500;
                 Device.WriteTimeout = 2500;
-                // Per the existing note, a 320-byte buffer holds 32 samples, which is 10 bytes per
-                // sample.
                 Device.ReceiveBufferSize = 320; // Let PX409 device buffer 32 samples while waiting for USB transmission
             }
             catch (FtdiException ex)
