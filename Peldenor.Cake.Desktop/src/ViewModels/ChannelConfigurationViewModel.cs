@@ -27,7 +27,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             this.channelManager = channelManager;
 
             this.Channels = new ObservableCollection<ChannelConfigurationItemViewModel>();
-            ((INotifyCollectionChanged)this.channelManager.Channels).CollectionChanged += Channels_CollectionChanged;
+            this.channelManager.Channels.CollectionChanged += Channels_CollectionChanged;
             this.Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.channelManager.Channels.ToList()));
         }
 

@@ -50,7 +50,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
         Channels_CollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, ch));
       }
 
-      ((INotifyCollectionChanged)this.channelManager.Channels).CollectionChanged += Channels_CollectionChanged;
+      this.channelManager.Channels.CollectionChanged += Channels_CollectionChanged;
     }
 
     #endregion
@@ -97,7 +97,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
     /// receiving events.
     /// </summary>
     public override void Cleanup() {
-      ((INotifyCollectionChanged)channelManager.Channels).CollectionChanged -= Channels_CollectionChanged;
+      channelManager.Channels.CollectionChanged -= Channels_CollectionChanged;
       foreach (var vm in Channels) {
         vm.Cleanup();
       }

@@ -213,7 +213,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 					BoxcarFilter = sensor.BoxcarFilterValue,
 					SampleRate = sensor.SampleRate,
 					ShuntType = sensor.ShuntType,
-					LatencyTimeout = ( (UsbSensorBaseD2xx) sensor ).LatencyTimeout
+					LatencyTimeout = sensor.LatencyTimeout
 				};
 
 				// Need to convert a value of 1 to 0 for our User Interface
@@ -246,7 +246,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 					sensor.ShuntType = this.ShuntType;
 
 				if ( !this.LatencyTimeout.Equals( original.LatencyTimeout ) )
-					( (UsbSensorBaseD2xx) sensor ).LatencyTimeout = this.LatencyTimeout;
+					sensor.LatencyTimeout = this.LatencyTimeout;
 			}
 
 			public LC411SensorConfiguration Copy()

@@ -260,7 +260,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                     IirFilter = sensor.IirFilterValue,
                     BoxcarFilter = sensor.BoxcarFilterValue,
                     SampleRate = sensor.SampleRate,
-                    LatencyTimeout = ((UsbSensorBaseD2xx)sensor).LatencyTimeout
+                    LatencyTimeout = sensor.LatencyTimeout
                 };
 
                 // The sensor reports 1 for a disabled filter, while the option lists use 0 for
@@ -312,7 +312,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
                 if (!this.LatencyTimeout.Equals(original.LatencyTimeout))
                 {
-                    ((UsbSensorBaseD2xx)sensor).LatencyTimeout = this.LatencyTimeout;
+                    sensor.LatencyTimeout = this.LatencyTimeout;
                 }
             }
 
