@@ -74,9 +74,7 @@ namespace Peldenor.Cake.Desktop
             applicationMutex = new Mutex(true, applicationGuid.ToString(), out creatingNewMutex);
 
             // Try to get the application mutex
-            bool isOnly = creatingNewMutex && applicationMutex.WaitOne(0);
-
-            return isOnly;
+            return creatingNewMutex && applicationMutex.WaitOne(0);
         }
 
         /// <summary>

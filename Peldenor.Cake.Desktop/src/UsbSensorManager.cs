@@ -294,8 +294,7 @@ namespace Peldenor.Cake.Desktop
         private void RemoveSensorsByDeviceId(IEnumerable<String> devices)
         {
             var serialNumbers = devices.Select(d => ParseSerialNumberFromFtdibusDeviceId(d)).Where(s => !String.IsNullOrEmpty(s));
-            var sensors = usbSensors.Where(s => serialNumbers.Contains(s.UsbSerialNumber)).ToList();
-            this.RemoveSensorsFromCollection(sensors.ToList());
+            this.RemoveSensorsFromCollection(usbSensors.Where(s => serialNumbers.Contains(s.UsbSerialNumber)).ToList());
             this.deviceIdsToRemove.RemoveWhere(d => devices.Contains(d));
         }
 
@@ -309,8 +308,7 @@ namespace Peldenor.Cake.Desktop
 
                     // Each search may wait up to 30 seconds, and it runs inside the lock, so an
                     // overlapping update has to wait until it finishes.
-                    var sensors = UsbSensorDetection.DetectSensorsWithSerialNumbers(serialNumbers.ToList(), TimeSpan.FromSeconds(30), true).ToList();
-                    this.AddSensorsToCollection(sensors);
+                    this.AddSensorsToCollection(UsbSensorDetection.DetectSensorsWithSerialNumbers(serialNumbers.ToList(), TimeSpan.FromSeconds(30), true).ToList());
                 }
             }
         }

@@ -553,9 +553,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             private void ChartChannel_MeasurementsAvailable(object sender, MeasurementsAvailableEventArgs e)
             {
-                var mdp = e.Measurements.Select(m => new MeasurementDataPoint(m)).Cast<IDataPoint>().ToList();
-
-                this.AddDataPoints(mdp);
+                this.AddDataPoints(e.Measurements.Select(m => new MeasurementDataPoint(m)).Cast<IDataPoint>().ToList());
             }
 
             public class MeasurementDataPoint : IDataPoint
@@ -1252,9 +1250,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
         private void AddYAxisCommand_Executed()
         {
-            var axis = new AxisViewModel();
-
-            this.YAxes.Add(axis);
+            this.YAxes.Add(new AxisViewModel());
         }
 
         private void DeleteYAxisCommand_Executed(AxisViewModel axis)

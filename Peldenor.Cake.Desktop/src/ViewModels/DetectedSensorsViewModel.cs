@@ -27,8 +27,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             // here.
             foreach (var sensor in this.usbSensorManager.Sensors)
             {
-                var vm = new SensorViewModel(sensor);
-                sensors.Add(vm);
+                sensors.Add(new SensorViewModel(sensor));
             }
         }
 
@@ -64,8 +63,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                 // manager's positions.
                 foreach(ISensor sensor in e.NewItems.Cast<ISensor>())
                 {
-                    var vm = new SensorViewModel(sensor);
-                    sensors.Add(vm);
+                    sensors.Add(new SensorViewModel(sensor));
                 }
             }
         }

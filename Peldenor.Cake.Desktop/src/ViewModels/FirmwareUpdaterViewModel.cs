@@ -249,7 +249,6 @@ namespace Peldenor.Cake.Desktop.ViewModels
 				{
 					ProgrammerOutput += Environment.NewLine + e.Data;
 				}
-				var p = e.Data.Split( ':' );
 				if ( e.Data.EndsWith( "%" ) )
 				{
 					// Status Outputs

@@ -30,8 +30,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
 			foreach (ISensor sensor in this.usbSensorManager.Sensors)
 			{
-				SensorViewModel vm = new SensorViewModel(sensor);
-				this.sensors.Add(vm);
+				this.sensors.Add(new SensorViewModel(sensor));
 			}
 
 			// First check after ten seconds, then every ten; the callback runs on a thread-pool
@@ -84,8 +83,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
 			{
 				foreach (ISensor sensor in e.NewItems.Cast<ISensor>())
 				{
-					SensorViewModel vm = new SensorViewModel(sensor);
-					this.sensors.Add(vm);
+					this.sensors.Add(new SensorViewModel(sensor));
 				}
 			}
 		}

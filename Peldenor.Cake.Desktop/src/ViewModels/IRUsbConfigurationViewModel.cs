@@ -210,14 +210,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             static IRSensorConfiguration()
             {
-                var zero = new KeyValuePair<string, int>("OFF", 0);
                 // Range(2, 254) yields 2 to 255, so the list holds "OFF" plus 254 values, 255
                 // entries in all.
-                validIirFilterValues = (new [] { zero }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validIirFilterValues = (new [] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
-                var zero2 = new KeyValuePair<string, int>("OFF", 0);
                 // Range(2, 62) yields 2 to 63, as the UTC and TJ moving-average lists do.
-                validMovingAverageFilterValues = (new [] { zero2 }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validMovingAverageFilterValues = (new [] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
                 // Range(10, 91) divided by 100 gives 0.10 to 1.00 in steps of 0.01; an emissivity
                 // off this grid matches no entry.

@@ -189,14 +189,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             static TJSensorConfiguration()
             {
-                var zero = new KeyValuePair<string, int>("OFF", 0);
                 // Range(2, 254) yields 2 to 255, so the IIR list holds "OFF" plus 254 values.
-                validIirFilterValues = (new[] { zero }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validIirFilterValues = (new[] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
-                var zero2 = new KeyValuePair<string, int>("OFF", 0);
                 // Range(2, 62) yields 2 to 63, so the moving-average list has "OFF" plus 62
                 // values.
-                validMovingAverageFilterValues = (new[] { zero2 }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validMovingAverageFilterValues = (new[] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
             }
         }
     }

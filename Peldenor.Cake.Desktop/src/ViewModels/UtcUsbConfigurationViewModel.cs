@@ -208,13 +208,11 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
             static UtcSensorConfiguration()
             {
-                var zero = new KeyValuePair<string, int>("OFF", 0);
-                validIirFilterValues = (new[] { zero }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validIirFilterValues = (new[] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 254).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
 
-                var zero2 = new KeyValuePair<string, int>("OFF", 0);
                 // Range(2, 62) yields 2 to 63, so the moving-average list has "OFF" plus 62
                 // values.
-                validMovingAverageFilterValues = (new[] { zero2 }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
+                validMovingAverageFilterValues = (new[] { new KeyValuePair<string, int>("OFF", 0) }.Concat(Enumerable.Range(2, 62).Select(i => new KeyValuePair<string, int>(i.ToString(), i))).ToList());
             }
         }
     }
