@@ -917,7 +917,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
             UpdateChartWindow();
 
             // update plot every 50 milliseconds
-            updatePlotTimer = new Timer(UpdatePlotTimer_Callback, null, 100, -1);
+            updatePlotTimer = new Timer(UpdatePlotTimer_Callback, null, 100, Timeout.Infinite);
         }
 
         private void StopCharting_Executed()

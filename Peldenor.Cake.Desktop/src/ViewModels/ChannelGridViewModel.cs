@@ -446,7 +446,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
           flashUpdateTimer = new Timer(FlashUpdateTimer_Callback);
           if (displayAlarms.Any()) {
             // The first flash starts after 100 ms when alarms are already active at creation.
-            flashUpdateTimer.Change(100, -1);
+            flashUpdateTimer.Change(100, Timeout.Infinite);
           }
         }
 
@@ -462,7 +462,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
                   DisplayedAlarmIndex = 0;
                   // The first active alarm starts flashing immediately from index 0. Later alarms
                   // join the existing cycle.
-                  flashUpdateTimer.Change(0, -1);
+                  flashUpdateTimer.Change(0, Timeout.Infinite);
                 }
               }
             }
@@ -473,7 +473,7 @@ namespace Peldenor.Cake.Desktop.ViewModels {
                 RaisePropertyChanged(() => IsVisible);
                 // Due time -1 stops the timer. IsVisible is raised because its getter turns false
                 // once the list is empty.
-                flashUpdateTimer.Change(-1, -1);
+                flashUpdateTimer.Change(Timeout.Infinite, Timeout.Infinite);
               }
             }
           }
