@@ -477,7 +477,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbLoadVM = this.SensorConfigurationVM as LC411HighSpeedUsbConfigurationViewModel;
                             if (usbLoadVM != null)
                             {
-                                var lastPollingRateValue = usbLoadVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbLoadVM.Configuration.SampleRate;
                                 // The value is already known to be a PX409HighSpeedSampleRate, so
                                 // the cast cannot fail. Each sensor view model accepts this type
                                 // for its SampleRate.
@@ -485,7 +485,7 @@ namespace Peldenor.Cake.Desktop.ViewModels
                                 usbLoadVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbLoadVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbLoadVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbLoadVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;
@@ -495,12 +495,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbConnVM = this.SensorConfigurationVM as PX409HighSpeedUsbConfigurationViewModel;
                             if (usbConnVM != null)
                             {
-                                var lastPollingRateValue = usbConnVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbConnVM.Configuration.SampleRate;
                                 usbConnVM.Configuration.SampleRate = (PX409HighSpeedSampleRate)value;
                                 usbConnVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbConnVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbConnVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbConnVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;
@@ -510,12 +510,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbPressureVM = this.SensorConfigurationVM as UsbInlinePressureConfigurationViewModel;
                             if (usbPressureVM != null)
                             {
-                                var lastPollingRateValue = usbPressureVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbPressureVM.Configuration.SampleRate;
                                 usbPressureVM.Configuration.SampleRate = (PX409HighSpeedSampleRate)value;
                                 usbPressureVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbPressureVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbPressureVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbPressureVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;
@@ -525,12 +525,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbLoadInlineVM = this.SensorConfigurationVM as UsbInlineLoadConfigurationViewModel;
                             if (usbLoadInlineVM != null)
                             {
-                                var lastPollingRateValue = usbLoadInlineVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbLoadInlineVM.Configuration.SampleRate;
                                 usbLoadInlineVM.Configuration.SampleRate = (PX409HighSpeedSampleRate)value;
                                 usbLoadInlineVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbLoadInlineVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbLoadInlineVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbLoadInlineVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;
@@ -540,12 +540,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbPX51HighSpeedVM = this.SensorConfigurationVM as PX51HighSpeedUsbConfigurationViewModel;
                             if (usbPX51HighSpeedVM != null)
                             {
-                                var lastPollingRateValue = usbPX51HighSpeedVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbPX51HighSpeedVM.Configuration.SampleRate;
                                 usbPX51HighSpeedVM.Configuration.SampleRate = (PX409HighSpeedSampleRate)value;
                                 usbPX51HighSpeedVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbPX51HighSpeedVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbPX51HighSpeedVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbPX51HighSpeedVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;
@@ -555,12 +555,12 @@ namespace Peldenor.Cake.Desktop.ViewModels
                             var usbInlineVM = this.SensorConfigurationVM as UsbInlineConfigurationViewModel;
                             if (usbInlineVM != null)
                             {
-                                var lastPollingRateValue = usbInlineVM.Configuration.SampleRate;
+                                var lastSampleRateValue = usbInlineVM.Configuration.SampleRate;
                                 usbInlineVM.Configuration.SampleRate = (PX409HighSpeedSampleRate)value;
                                 usbInlineVM.ApplySensorSettingsCommand.Execute(null);
                                 if (usbInlineVM.ApplySensorSettingsCommand.CanExecute(null))
                                 {
-                                    usbInlineVM.Configuration.SampleRate = lastPollingRateValue;
+                                    usbInlineVM.Configuration.SampleRate = lastSampleRateValue;
                                     this.channelRate = curRate;
                                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => this.RaisePropertyChanged(() => this.ChannelRate)));
                                     return;

@@ -335,13 +335,13 @@ namespace Peldenor.Cake.Desktop.ViewModels {
       }
 
       private void ClearOverloadAlarmsCommand_Executed() {
-        var sensor = Channel as SensorChannel;
-        if (sensor != null) {
-          if (sensor.Configuration.OverloadAlarmHigh != null) {
-            sensor.Configuration.OverloadAlarmHigh.ResetAlarm();
+        var sensorChannel = Channel as SensorChannel;
+        if (sensorChannel != null) {
+          if (sensorChannel.Configuration.OverloadAlarmHigh != null) {
+            sensorChannel.Configuration.OverloadAlarmHigh.ResetAlarm();
           }
-          if (sensor.Configuration.OverloadAlarmLow != null) {
-            sensor.Configuration.OverloadAlarmLow.ResetAlarm();
+          if (sensorChannel.Configuration.OverloadAlarmLow != null) {
+            sensorChannel.Configuration.OverloadAlarmLow.ResetAlarm();
           }
         }
       }
