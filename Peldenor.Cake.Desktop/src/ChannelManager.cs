@@ -81,21 +81,21 @@ namespace Peldenor.Cake.Desktop
                         var channel = new SensorChannel(sensor);
                         // Matches a saved configuration by sensor identifier. Entries that are not
                         // SensorChannelConfiguration are ignored.
-                        var c = channelConfigurations.Select(c1 => c1 as SensorChannelConfiguration).FirstOrDefault(c2 => c2 != null && c2.AssignedSensorId == sensor.Identifier);
+                        var savedConfiguration = channelConfigurations.Select(config => config as SensorChannelConfiguration).FirstOrDefault(config => config != null && config.AssignedSensorId == sensor.Identifier);
 
-                        if (c != null)
+                        if (savedConfiguration != null)
                         {
                             // Overload alarm limits always come from the new channel's defaults,
                             // replacing the saved values.
-                            c.SensorOverloadAlarmHigh = channel.Configuration.SensorOverloadAlarmHigh;
-                            c.SensorOverloadAlarmLow = channel.Configuration.SensorOverloadAlarmLow;
+                            savedConfiguration.SensorOverloadAlarmHigh = channel.Configuration.SensorOverloadAlarmHigh;
+                            savedConfiguration.SensorOverloadAlarmLow = channel.Configuration.SensorOverloadAlarmLow;
 
                             UnitConversion conversion;
                             // The saved configuration is used only when its unit is convertible
                             // from the channel's default unit. Otherwise the channel keeps its
                             // default, and the saved entry stays in the list.
-                            if (UnitConversionGraph.Default.TryFindConversion(channel.Configuration.ChannelUnit, c.ChannelUnit, out conversion))
-                                channel.Configuration = c;
+                            if (UnitConversionGraph.Default.TryFindConversion(channel.Configuration.ChannelUnit, savedConfiguration.ChannelUnit, out conversion))
+                                channel.Configuration = savedConfiguration;
                         }
                         else
                         {

@@ -855,17 +855,17 @@ namespace Peldenor.Cake.Desktop.ViewModels
                     string sharedUnit = ch.Channel.ChannelUnitAbbreviation;
 
                     // Channels with the same unit share one axis, matched by title.
-                    var temp = this.PlotModel.Axes.FirstOrDefault(a => a.Title == sharedUnit) as LinearAxis;
+                    var axis = this.PlotModel.Axes.FirstOrDefault(a => a.Title == sharedUnit) as LinearAxis;
 
-                    if (temp == null)
+                    if (axis == null)
                     {
                         // New axes alternate left, right, left, right. The tier rises after each
                         // right-side axis, so the first two sit on tier 0 and the next two on tier
                         // 1.
-                        temp = new LinearAxis { Position = left ? AxisPosition.Right : AxisPosition.Left, Title = sharedUnit };
-                        temp.Key = sharedUnit;
-                        temp.PositionTier = heightCounter;
-                        this.YAxes.Add(new AxisViewModel(temp));
+                        axis = new LinearAxis { Position = left ? AxisPosition.Right : AxisPosition.Left, Title = sharedUnit };
+                        axis.Key = sharedUnit;
+                        axis.PositionTier = heightCounter;
+                        this.YAxes.Add(new AxisViewModel(axis));
 
                         left = !left;
                         if (left == false)
@@ -966,9 +966,9 @@ namespace Peldenor.Cake.Desktop.ViewModels
 
                 using (var fs = File.Create(tempFilePng))
                 {
-                    BitmapSource bw = OxyPlot.Wpf.PngExporter.ExportToBitmap(PlotModel, 1920, 1080, OxyColors.White, 96);
+                    BitmapSource bitmap = OxyPlot.Wpf.PngExporter.ExportToBitmap(PlotModel, 1920, 1080, OxyColors.White, 96);
                     var encoder = new PngBitmapEncoder();
-                    encoder.Frames.Add(BitmapFrame.Create(bw));
+                    encoder.Frames.Add(BitmapFrame.Create(bitmap));
                     encoder.Save(fs);
                 }
 

@@ -210,8 +210,8 @@ namespace Peldenor.Cake.Desktop.ViewModels
 				sensorManager.StopMonitoring();
 				// Cancelling here undoes the setup: quitting is allowed again, monitoring restarts
 				// and the sensor is re-added.
-				var result2 = MessageBox.Show( "Please unplug the sensor, then plug the sensor back in", "Please Reset The Sensor", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation );
-				if ( result2 == MessageBoxResult.OK )
+				var resetResult = MessageBox.Show( "Please unplug the sensor, then plug the sensor back in", "Please Reset The Sensor", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation );
+				if ( resetResult == MessageBoxResult.OK )
 				{
 					//Begin Process
 					programmerProcess.Start();
